@@ -170,7 +170,7 @@ namespace MessageEngine
         /// <summary>
         /// Communication with hosts will finish
         /// </summary>
-        public virtual void disconnect()
+        public override void disconnect()
         {
             LogEvent evt = new LogEvent(this, "disconnect");
             if (Socket != null)

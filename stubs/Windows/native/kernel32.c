@@ -67,3 +67,26 @@ BOOL MoveFileEx(const uint16_t *lpExistingFileName, const uint16_t *lpNewFileNam
     (void)dwFlags;
     return utf16_to_utf8(lpExistingFileName, from, sizeof from) && utf16_to_utf8(lpNewFileName, to, sizeof to) && rename(from, to) == 0;
 }
+
+/* Waitable timer (WakeUP.cs): one timer; its due time is kept, nothing is ever woken here. */
+static int64_t waitableTimerDueTime = 0;
+
+void *CreateWaitableTimerW(void *lpTimerAttributes, BOOL bManualReset, const uint16_t *lpTimerName)
+{
+    (void)lpTimerAttributes;
+    (void)bManualReset;
+    (void)lpTimerName;
+    return (void *)&waitableTimerDueTime;
+}
+
+BOOL SetWaitableTimer(void *hTimer, const int64_t *pDueTime, int32_t lPeriod, void *pfnCompletionRoutine, void *lpArgToCompletionRoutine, BOOL fResume)
+{
+    (void)lPeriod;
+    (void)pfnCompletionRoutine;
+    (void)lpArgToCompletionRoutine;
+    (void)fResume;
+    if (hTimer != (void *)&waitableTimerDueTime)
+        return 0;
+    waitableTimerDueTime = *pDueTime;
+    return 1;
+}

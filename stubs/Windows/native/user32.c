@@ -98,3 +98,73 @@ BOOL GetLastInputInfo(LASTINPUTINFO *plii)
     plii->dwTime = 0;
     return 1;
 }
+
+/* LockWorkStation (Helpers.LockScreen): there is no session to lock here; it answers success. */
+BOOL LockWorkStation(void)
+{
+    return 1;
+}
+
+/* The one display (ScreenCapture): \\.\DISPLAY1, attached to the desktop and primary, at 0,0 in
+ * 1920x1080. UTF-16 strings, as the W functions take them. */
+typedef struct
+{
+    uint32_t cb;
+    uint16_t DeviceName[32];
+    uint16_t DeviceString[128];
+    uint32_t StateFlags;
+    uint16_t DeviceID[128];
+    uint16_t DeviceKey[128];
+} DISPLAY_DEVICEW;
+
+typedef struct
+{
+    uint16_t dmDeviceName[32];
+    uint16_t dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
+    uint32_t dmFields;
+    int32_t dmPositionX, dmPositionY;
+    uint32_t dmDisplayOrientation, dmDisplayFixedOutput;
+    int16_t dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
+    uint16_t dmFormName[32];
+    uint16_t dmLogPixels;
+    uint32_t dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
+    uint32_t dmICMMethod, dmICMIntent, dmMediaType, dmDitherType, dmReserved1, dmReserved2, dmPanningWidth, dmPanningHeight;
+} DEVMODEW;
+
+static const char displayName[] = "\\\\.\\DISPLAY1";
+
+static void to_utf16(const char *in, uint16_t *out, size_t size)
+{
+    size_t i = 0;
+    for (; in[i] && i + 1 < size; i++)
+        out[i] = (uint16_t)(unsigned char)in[i];
+    out[i] = 0;
+}
+
+BOOL EnumDisplayDevicesW(const uint16_t *lpDevice, uint32_t iDevNum, DISPLAY_DEVICEW *lpDisplayDevice, uint32_t dwFlags)
+{
+    (void)dwFlags;
+    if (lpDevice != NULL || iDevNum != 0)
+        return 0;
+    to_utf16(displayName, lpDisplayDevice->DeviceName, 32);
+    to_utf16("Stand-in Display Adapter", lpDisplayDevice->DeviceString, 128);
+    lpDisplayDevice->StateFlags = 0x1 | 0x4; /* attached to desktop, primary */
+    lpDisplayDevice->DeviceID[0] = 0;
+    lpDisplayDevice->DeviceKey[0] = 0;
+    return 1;
+}
+
+BOOL EnumDisplaySettingsW(const uint16_t *lpszDeviceName, int32_t iModeNum, DEVMODEW *lpDevMode)
+{
+    (void)lpszDeviceName;
+    if (iModeNum != -1 && iModeNum != 0) /* ENUM_CURRENT_SETTINGS, or the one mode */
+        return 0;
+    to_utf16(displayName, lpDevMode->dmDeviceName, 32);
+    lpDevMode->dmPositionX = 0;
+    lpDevMode->dmPositionY = 0;
+    lpDevMode->dmBitsPerPel = 32;
+    lpDevMode->dmPelsWidth = 1920;
+    lpDevMode->dmPelsHeight = 1080;
+    lpDevMode->dmDisplayFrequency = 60;
+    return 1;
+}

@@ -80,7 +80,7 @@ namespace ValviNex.Controllers
         public async Task<IActionResult> GetAgentConfigAsync()
         {
             // The version map is always sent empty.
-            return Ok(new { version = new Dictionary<string, string>(), data = Cdn.GetDranodexAgentProxyServices(HttpContext) });
+            return Ok(new { version = new Dictionary<string, string>(), data = Cdn.GetElpyAgentProxyServices(HttpContext) });
         }
 
         [HttpGet("/ValviNex/Panel/Info")]

@@ -24,7 +24,6 @@ using Microsoft.Win32;
 
 using Newtonsoft.Json;
 using NAudio.CoreAudioApi;
-using WindowsInput.Native;
 
 namespace ValviNex.Controllers
 {
@@ -319,8 +318,8 @@ namespace ValviNex.Controllers
             return Ok(new
             {
                 AllMediaCount = downloadingStat.downloadingCount,
-                TotalPercent = downloadingStat.totalPercent,
-                DownloadedFileCount = downloadingStat.downloadedCount,
+                TotalPercent = downloadingStat.downloadingSize,
+                DownloadedFileCount = downloadingStat.failedCount,
                 _localStorageService.FreeStorageStatus,
                 LiveSignageCommand = command,
                 LiveSignageCommandId = id,

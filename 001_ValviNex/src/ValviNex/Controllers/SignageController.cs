@@ -761,8 +761,8 @@ namespace ValviNex.Controllers
             return Ok(new
             {
                 downloadingCount = downloadingCount,
-                callerDownloadedSize = totalDownloadedSize,
-                totalDownloadedSize = callerDownloadedSize,
+                callerDownloadedSize = callerDownloadedSize,
+                totalDownloadedSize = totalDownloadedSize,
                 freeStorage = _localStorageService.FreeStorageStatus,
 				sasLastSignageCommand,
 				sasReceivedSignageCommandCount,

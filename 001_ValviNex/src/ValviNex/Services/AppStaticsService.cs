@@ -8,7 +8,6 @@ using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using ValviNex.Helpers;
-using ValviNex.Interfaces;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
@@ -151,7 +150,7 @@ namespace ValviNex.Services
 		/// Returns true only when config.json was written from a checked temp file. Empty states,
 		/// bad serialization and exceptions all return false, and the exceptions are logged.
 		/// </summary>
-		public async Task<bool> SaveAppStates(bool isServerChanged = false)
+		public async Task<bool> SaveAppStates(bool isServerChanged = false, bool log = true)
 		{
 			await ConfigFileLock.WaitAsync();
 
@@ -269,7 +268,7 @@ namespace ValviNex.Services
 			}
 			catch (System.Exception ex)
 			{
-				_logger.LogError(ex, "SaveAppStates");
+				if (log) _logger.LogError(ex, "SaveAppStates");
 				ConfigFileLock.Release();
 				return false;
 			}

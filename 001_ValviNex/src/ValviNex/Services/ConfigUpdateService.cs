@@ -28,7 +28,7 @@ public class ConfigUpdateService
         _selfCheckoutService = selfCheckoutService;
     }
 
-    public async Task<(bool Success, bool IsServerChanged)> SaveMainConfigAsync(
+    public async Task<(bool Saved, bool ServicesChanged)> SaveMainConfigAsync(
         Dictionary<string, string>? configs,
         Action initializeMonitoring)
     {

@@ -26,7 +26,7 @@ namespace ValviNex.Services {
 
         public PrinterService()
         {
-            _printerCheckTimer = new Timer(10 * 1000);
+            _printerCheckTimer = new System.Timers.Timer(10 * 1000);
             _printerCheckTimer.Elapsed += _printerCheckTimer_Elapsed;
         }
 

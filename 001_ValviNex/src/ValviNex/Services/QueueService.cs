@@ -112,8 +112,8 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
         // clean up the records whose cache has been expired by a periodic timer
         _cleanUpCheckupTimer?.Stop();
-        // Only the cleanup timer starts here. The announce timer starts from InitializeDotMatrix,
-        // and only once a dot-matrix config is loaded.
+        // Only the cleanup timer starts here. The announce and display timers start from
+        // InitializeDotMatrix, and only once a dot-matrix config is loaded.
         _cleanUpCheckupTimer = new System.Timers.Timer(120000);
         _cleanUpCheckupTimer.Elapsed += CleanUpCheckupTimer_Elapsed;
         _cleanUpCheckupTimer.Start();
@@ -236,8 +236,9 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
         _logger.LogInformation("DotMatrixDisplay Initialized");
 
-        // start the announce timer here
+        // start the announce and display timers here
         _announcePollingTimer!.Start();
+        _displayPollingTimer!.Start();
     }
 
     #endregion Initialization

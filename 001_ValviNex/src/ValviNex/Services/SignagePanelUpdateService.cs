@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using SharpCompress.Archives;
 using SharpCompress.Common;
+using SharpCompress.Readers;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -298,7 +299,7 @@ namespace ValviNex.Services
                     await Task.Delay(100);
                 }
             }
-            _localStorageService.AddDownload(fileName);
+            _localStorageService.AddDownload(fileName, 0);
             _logger.LogInformation($"DownloadSignagePanelFileAsync: download added " + fileName);
 
             var downloadTryCount = 0;

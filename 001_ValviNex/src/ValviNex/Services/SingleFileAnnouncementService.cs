@@ -71,7 +71,7 @@ namespace ValviNex.Services
         /// With an output path the call blocks until the MP3 is written. Without one it returns at
         /// once, and errors reach only the log.
         /// </summary>
-        public void CreateNumberCounterAudio(int n1, int n2, string outputPath)
+        public void CreateNumberCounterAudio(int n1, int n2, string outputPath = null)
         {
             if (!string.IsNullOrWhiteSpace(outputPath))
             {

@@ -3144,7 +3144,7 @@ namespace DALLEVO.PcPos.BaseClasses
                     this.SepTimer.SetTimer(0);
                     return null;
                 }
-                if (posMsg.hasField(39) && posMsg.getString(3) == Common.ALDEFENNackRes)
+                if (posMsg.hasField(39) && posMsg.getString(39) == Common.ALDEFENNackRes)
                 {
                     this.WaitForAckNak = true;
                     this.AckNakTimer.UnSetTimer();

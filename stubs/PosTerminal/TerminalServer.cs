@@ -1,0 +1,217 @@
+// Stand-in for the card terminal that the 002 library (PcPosFactory over LAN) talks to: a device,
+// so this is a plain TCP listener on a loopback address and Common.AldeFenPort. It reads the
+// library's frames as NetworkChannel writes them (a bare packed message, no length prefix) and
+// answers as the terminal does, through the library's own HypercomPackager, each answer after the
+// seven bytes NetworkChannel skips (here a two-byte length and a five-byte TPDU). A request is
+// acknowledged, then (after a moment for the customer, unless the library cancels first) answered
+// with the result built from the request's own fields, and once the library acknowledges that,
+// closed with an end-of-transaction message. The sale is approved for the asked amount, or
+// declined with code 51 when the amount's whole part ends in 51 or when told to decline all.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DALLEVO.PcPos.Infrastructure;
+using MessageEngine;
+
+namespace PosTerminal
+{
+    public sealed class TerminalServer : IDisposable
+    {
+        public const string TerminalId = "10000001";
+        public const string CardNumberMask = "603799******0001";
+        public const string DeclineCode = "51";
+
+        /// <summary>How long the customer takes at the terminal between acknowledge and result.</summary>
+        private const int CustomerMilliseconds = 500;
+
+        private static readonly byte[] Tpdu = { 0x60, 0x00, 0x00, 0x00, 0x00 };
+
+        private readonly TcpListener _listener;
+        private readonly bool _declineAll;
+        private readonly HypercomPackager _packager = new HypercomPackager();
+        private int _serial;
+
+        /// <summary>Processing codes (field 3) of the library's messages, in the order they came.</summary>
+        public ConcurrentQueue<string> Received { get; } = new ConcurrentQueue<string>();
+
+        public TerminalServer(IPAddress address, bool declineAll)
+        {
+            _listener = new TcpListener(address, Common.AldeFenPort);
+            _declineAll = declineAll;
+        }
+
+        public void Start()
+        {
+            _listener.Start();
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            _listener.Stop();
+        }
+
+        /// <summary>
+        /// Each connection is served on a thread of its own, as a device would, so that the stand-in
+        /// holds no thread-pool thread that the library's callbacks need.
+        /// </summary>
+        private void AcceptLoop()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = _listener.AcceptTcpClient();
+                }
+                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
+                {
+                    return;
+                }
+                new Thread(() => Serve(client)) { IsBackground = true }.Start();
+            }
+        }
+
+        private void Serve(TcpClient client)
+        {
+            using (client)
+            {
+                NetworkStream stream = client.GetStream();
+                var buffer = new List<byte>();
+                PcPosMsg awaitingAck = null;
+                try
+                {
+                    PcPosMsg msg;
+                    while ((msg = Read(stream, buffer, out bool macValid)) != null)
+                    {
+                        string code = msg.getString(3);
+                        Received.Enqueue(code);
+                        if (!macValid)
+                        {
+                            Send(stream, Answer(msg, Common.ALDEFENInvalidRes));
+                        }
+                        else if (code == Common.ALDEFENAck)
+                        {
+                            if (awaitingAck != null)
+                                Send(stream, Answer(awaitingAck, Common.SSPEOTRes));
+                            awaitingAck = null;
+                        }
+                        else if (code == Common.ALDEFENNack || code == Common.ALDEFENCancle ||
+                                 code == Common.ALDEFENTimeout || code == Common.ALDEFENInvalid)
+                        {
+                            awaitingAck = null;
+                        }
+                        else
+                        {
+                            Send(stream, Answer(msg, Common.ALDEFENAckRes));
+                            // Anything the library sends meanwhile (its cancel) comes first.
+                            if (buffer.Count > 0 || client.Client.Poll(CustomerMilliseconds * 1000, SelectMode.SelectRead))
+                                continue;
+                            Send(stream, Result(msg));
+                            awaitingAck = msg;
+                        }
+                    }
+                }
+                catch (Exception e) when (e is System.IO.IOException || e is SocketException)
+                {
+                    // The library closed the connection.
+                }
+            }
+        }
+
+        /// <summary>
+        /// The next message from the stream, null when the library has closed it. macValid tells
+        /// whether field 64 is the MAC of the bytes before it.
+        /// </summary>
+        private PcPosMsg Read(NetworkStream stream, List<byte> buffer, out bool macValid)
+        {
+            byte[] chunk = new byte[4096];
+            while (true)
+            {
+                if (buffer.Count > 0)
+                {
+                    var msg = new PcPosMsg();
+                    msg.setPackager(_packager);
+                    byte[] data = buffer.ToArray();
+                    int used = -1;
+                    try
+                    {
+                        used = msg.unpack(data);
+                    }
+                    catch (ISOException)
+                    {
+                        // Not all of it has arrived yet.
+                    }
+                    if (used > 0)
+                    {
+                        buffer.RemoveRange(0, used);
+                        byte[] frame = data.Take(used).ToArray();
+                        macValid = msg.hasField(64) && used > 8 &&
+                            ISOUtil.CalculateMAC(Common.SSPkey, frame.Take(used - 8).ToArray())
+                                .SequenceEqual(frame.Skip(used - 8));
+                        return msg;
+                    }
+                }
+                int n = stream.Read(chunk, 0, chunk.Length);
+                if (n == 0)
+                {
+                    macValid = false;
+                    return null;
+                }
+                buffer.AddRange(chunk.Take(n));
+            }
+        }
+
+        private void Send(NetworkStream stream, PcPosMsg msg)
+        {
+            msg.setPackager(_packager);
+            msg.set(new ISOBinaryField(64, ISOUtil.CalculateMAC(Common.SSPkey, msg.mac_pack())));
+            byte[] body = msg.pack();
+            int len = Tpdu.Length + body.Length;
+            byte[] frame = new byte[] { (byte)(len >> 8), (byte)len }.Concat(Tpdu).Concat(body).ToArray();
+            stream.Write(frame, 0, frame.Length);
+        }
+
+        private PcPosMsg Answer(PcPosMsg request, string responseCode)
+        {
+            var msg = new PcPosMsg(Common.ALDEFENMti);
+            if (request.hasField(3))
+                msg.set(new ISOField(3, request.getString(3)));
+            msg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
+            msg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
+            msg.set(new ISOField(39, responseCode));
+            msg.set(new ISOField(41, TerminalId));
+            return msg;
+        }
+
+        private PcPosMsg Result(PcPosMsg request)
+        {
+            long amount = request.hasField(4) && request.getString(4).Length > 0 ? long.Parse(request.getString(4)) : 0;
+            bool decline = _declineAll || amount % 100 == 51;
+            int serial = Interlocked.Increment(ref _serial);
+            DateTime now = DateTime.Now;
+            var pc = new PersianCalendar();
+
+            PcPosMsg msg = Answer(request, decline ? DeclineCode : "00");
+            if (request.hasField(4))
+                msg.set(new ISOField(4, request.getString(4)));
+            msg.set(new ISOField(11, serial.ToString("000000")));
+            msg.set(new ISOField(37, now.ToString("yyMMdd") + serial.ToString("000000")));
+            msg.set(new ISOField(38, serial.ToString("000000")));
+            msg.set(new ISOField(46, string.Format(CultureInfo.InvariantCulture, "{0:0000}/{1:00}/{2:00} {3:HH:mm:ss}",
+                pc.GetYear(now), pc.GetMonth(now), pc.GetDayOfMonth(now), now)));
+            msg.set(new ISOField(54, amount.ToString(CultureInfo.InvariantCulture)));
+            if (!decline)
+            {
+                msg.set(new ISOField(6, amount.ToString(CultureInfo.InvariantCulture)));
+                msg.set(new ISOField(62, CardNumberMask));
+            }
+            return msg;
+        }
+    }
+}
