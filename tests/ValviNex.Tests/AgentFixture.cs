@@ -1,0 +1,107 @@
+using Microsoft.AspNetCore.Builder;
+using System.Diagnostics;
+using System.Net.Sockets;
+using System.Reflection;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using ValviNex.Services;
+using Xunit;
+
+namespace ValviNex.Tests;
+
+/// <summary>
+/// One agent for all tests, as ValviNexHost starts it: a copy of 001_ValviNex/data (with the program
+/// stand-ins) as the current directory, stubs/Windows/bin first on PATH, the agent's own
+/// Program.CreateHostBuilder and Startup, and the cloud stand-in as a process on CloudPort.
+/// </summary>
+public sealed class AgentFixture : IDisposable
+{
+    public const int CloudPort = 16263;
+    public static readonly string RepoRoot = Metadata("RepoRoot");
+    public readonly string DataDir = Directory.CreateTempSubdirectory("valvinex-data").FullName;
+    public readonly string CloudDataDir = Directory.CreateTempSubdirectory("valvinex-cloud").FullName;
+    public readonly WebApplicationFactory<Program> Factory;
+    private Process _cloud;
+
+    public AgentFixture()
+    {
+        CopyDirectory(Path.Combine(RepoRoot, "001_ValviNex", "data"), DataDir);
+        CopyDirectory(Path.Combine(RepoRoot, "stubs", "AgentPrograms"), DataDir);
+        CopyDirectory(Path.Combine(RepoRoot, "stubs", "CloudServer", "data"), CloudDataDir);
+        var configPath = Path.Combine(DataDir, "config.json");
+        File.WriteAllText(configPath, File.ReadAllText(configPath).Replace("127.0.0.1:6263", "127.0.0.1:" + CloudPort));
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "Windows", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+
+        StartCloud();
+        Environment.CurrentDirectory = DataDir;
+        AppStaticsService.LoadConfigFileAsync().GetAwaiter().GetResult();
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseContentRoot(DataDir).ConfigureServices(s => s.AddTransient<Microsoft.AspNetCore.Hosting.IStartupFilter, LocalPortFilter>()));
+        Factory.CreateClient().Dispose();
+        for (var i = 0; i < 600 && !Program.AgentStartedAndRunning; i++) Thread.Sleep(100);
+    }
+
+    public T Service<T>() => Factory.Services.GetRequiredService<T>();
+
+    /// <summary>A client whose requests arrive on the given local port (the LAN ports 6240–6260).</summary>
+    public HttpClient Client(int localPort = 5005)
+    {
+        var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        client.DefaultRequestHeaders.Add(LocalPortFilter.Header, localPort.ToString());
+        return client;
+    }
+
+    public void StartCloud()
+    {
+        if (_cloud is { HasExited: false }) return;
+        _cloud = Process.Start(new ProcessStartInfo("dotnet", [Metadata("CloudServerDll"), "--urls", "http://127.0.0.1:" + CloudPort, "--data", CloudDataDir]) { RedirectStandardOutput = true });
+        _cloud.OutputDataReceived += (_, _) => { };
+        _cloud.BeginOutputReadLine();
+        for (var i = 0; i < 300; i++)
+        {
+            try { using var tcp = new TcpClient("127.0.0.1", CloudPort); return; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+    }
+
+    public void StopCloud()
+    {
+        if (_cloud is { HasExited: false }) { _cloud.Kill(true); _cloud.WaitForExit(); }
+    }
+
+    public void Dispose()
+    {
+        Factory.Dispose();
+        StopCloud();
+    }
+
+    private static string Metadata(string key) => typeof(AgentFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value;
+
+    private static void CopyDirectory(string from, string to)
+    {
+        foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
+            Directory.CreateDirectory(dir.Replace(from, to));
+        foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            File.Copy(file, file.Replace(from, to), true);
+    }
+
+    /// <summary>TestServer has no sockets: the local port a request "arrived on" comes from a header.</summary>
+    private sealed class LocalPortFilter : IStartupFilter
+    {
+        public const string Header = "X-Test-Local-Port";
+
+        public Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> Configure(Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> next) => app =>
+        {
+            app.Use(async (context, nextMiddleware) =>
+            {
+                if (int.TryParse(context.Request.Headers[Header], out var port)) context.Connection.LocalPort = port;
+                await nextMiddleware();
+            });
+            next(app);
+        };
+    }
+}
+
+[CollectionDefinition("Agent")]
+public class AgentCollection : ICollectionFixture<AgentFixture> { }
