@@ -18,7 +18,7 @@ namespace ValviNex.Tests;
 /// </summary>
 public sealed class AgentFixture : IDisposable
 {
-    public const int CloudPort = 16263;
+    public static readonly int CloudPort = FreePort();
     public static readonly string RepoRoot = Metadata("RepoRoot");
     public readonly string DataDir = Directory.CreateTempSubdirectory("valvinex-data").FullName;
     public readonly string CloudDataDir = Directory.CreateTempSubdirectory("valvinex-cloud").FullName;
@@ -74,6 +74,15 @@ public sealed class AgentFixture : IDisposable
     {
         Factory.Dispose();
         StopCloud();
+    }
+
+    public static int FreePort()
+    {
+        var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
     }
 
     private static string Metadata(string key) => typeof(AgentFixture).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == key).Value;
