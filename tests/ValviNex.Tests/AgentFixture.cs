@@ -74,6 +74,7 @@ public sealed class AgentFixture : IDisposable
     {
         Factory.Dispose();
         StopCloud();
+        try { Directory.Delete(DataDir, true); Directory.Delete(CloudDataDir, true); } catch (IOException) { }
     }
 
     public static int FreePort()
