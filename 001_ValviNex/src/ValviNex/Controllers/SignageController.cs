@@ -761,8 +761,8 @@ namespace ValviNex.Controllers
             return Ok(new
             {
                 downloadingCount = downloadingCount,
-                callerDownloadedSize = callerDownloadedSize,
-                totalDownloadedSize = totalDownloadedSize,
+                callerDownloadedSize = totalDownloadedSize,
+                totalDownloadedSize = callerDownloadedSize,
                 freeStorage = _localStorageService.FreeStorageStatus,
 				sasLastSignageCommand,
 				sasReceivedSignageCommandCount,
@@ -851,12 +851,12 @@ namespace ValviNex.Controllers
                     System.IO.File.Copy(tmpFilePath, filePath, true);
                     System.IO.File.Delete(tmpFilePath);
 
-                    _localStorageService.UrlDownloadCompleted(pathAndQuery);
+                    _localStorageService.UrlDownloadCompleted(requestPath + queryString);
                     return PhysicalFile(filePath, contentType, false);
                 }
                 catch
                 {
-                    _localStorageService.UrlDownloadCompleted(pathAndQuery);
+                    _localStorageService.UrlDownloadCompleted(requestPath + queryString);
 
                     if (System.IO.File.Exists(filePath))
                     {
