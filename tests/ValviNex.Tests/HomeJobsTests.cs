@@ -217,6 +217,7 @@ public class HomeJobsTests(AgentFixture agent)
         try
         {
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Api/v1/OpenSignage")).StatusCode);
+            for (var i = 0; i < 50 && !LastLaunch().EndsWith("panel/"); i++) await Task.Delay(100);
             Assert.EndsWith("--url " + CloudUrl + "panel/", LastLaunch());
             Assert.True(PlayerRunning());
 

@@ -28,7 +28,7 @@ namespace TorlaVan.Controllers
         }
 
         [HttpPost("/Api/v1/Ticket/Issue/{apiKey}/{queueId}/{hasProfile}")]
-        public async Task<IActionResult> IssueTicketAsync([FromBody] TicketProfileForAddApiDto? ticketProfileForAddApiDto, Guid queueId,string apiKey, bool hasProfile,[FromQuery] string? reservationCode, [FromQuery] bool isQrCode = false)
+        public async Task<IActionResult> IssueTicketAsync([FromBody] TicketProfileForAddApiDto? ticketProfileForAddApiDto, Guid queueId,string apiKey, bool hasProfile,[FromQuery] string reservationCode, [FromQuery] bool isQrCode = false)
         {
             if (!ModelState.IsValid)
             {

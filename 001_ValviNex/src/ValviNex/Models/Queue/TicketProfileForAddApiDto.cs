@@ -6,10 +6,10 @@ namespace ValviNex.Models.Queue
     /// </summary>
     public class TicketProfileForAddApiDto
     {
-        public string? Name { get; set; }
-        public string? CellPhoneNumber { get; set; }
-        public string? Email { get; set; }
-        public string? NationalId { get; set; }
-        public string? Request { get; set; }
+        public string Name { get; set; }
+        public string CellPhoneNumber { get; set; }
+        public string Email { get; set; }
+        public string NationalId { get; set; }
+        public string Request { get; set; }
     }
 }
