@@ -1,6 +1,8 @@
 // Stand-in for Windows' System.Windows.Forms: the two base types the agent's tray classes derive
 // from (Program.Tray : ApplicationContext, TrayMenuColorTable : ProfessionalColorTable), with the
 // members those classes override. No message loop runs here, so nothing of them is ever shown.
+// Application.SetSuspendState (AutoPowerService's hibernate) never suspends this machine: it records
+// the call, with the time, in System.Windows.Forms.log in the current directory (the agent's folder).
 using System;
 using System.Drawing;
 
@@ -10,6 +12,21 @@ namespace System.Windows.Forms
     {
         public void Dispose()
         {
+        }
+    }
+
+    public enum PowerState
+    {
+        Suspend = 0,
+        Hibernate = 1,
+    }
+
+    public sealed class Application
+    {
+        public static bool SetSuspendState(PowerState state, bool force, bool disableWakeEvent)
+        {
+            IO.File.AppendAllText("System.Windows.Forms.log", $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} SetSuspendState {state} {force} {disableWakeEvent}\n");
+            return true;
         }
     }
 

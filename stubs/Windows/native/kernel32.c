@@ -1,8 +1,9 @@
 /* Stand-in for Windows' kernel32.dll: the functions the agent declares with DllImport
  * (Program.cs, DisplayService.cs, HomeController.cs). GetTickCount counts milliseconds since the
  * machine started; SetThreadExecutionState keeps the state and answers the previous one;
- * MoveFileEx renames the file (its UTF-16 paths read as UTF-8; the flags are not read).
- * Built into libkernel32.dll.so by Native.targets. */
+ * MoveFileEx renames the file (its UTF-16 paths read as UTF-8; the flags are not read);
+ * SetWaitableTimer records the wake time it is given, with the time of the call, in kernel32.log
+ * in the current directory (the agent's folder). Built into libkernel32.dll.so by Native.targets. */
 #include <stdint.h>
 #include <stdio.h>
 #include <time.h>
@@ -88,5 +89,14 @@ BOOL SetWaitableTimer(void *hTimer, const int64_t *pDueTime, int32_t lPeriod, vo
     if (hTimer != (void *)&waitableTimerDueTime)
         return 0;
     waitableTimerDueTime = *pDueTime;
+    FILE *log = fopen("kernel32.log", "a");
+    if (log != NULL)
+    {
+        char stamp[32];
+        time_t now = time(NULL);
+        strftime(stamp, sizeof stamp, "%Y-%m-%d %H:%M:%S", localtime(&now));
+        fprintf(log, "%s SetWaitableTimer %lld\n", stamp, (long long)waitableTimerDueTime);
+        fclose(log);
+    }
     return 1;
 }

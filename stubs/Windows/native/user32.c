@@ -1,9 +1,13 @@
 /* Stand-in for Windows' user32.dll: the functions the agent declares with DllImport
  * (Program.cs, DisplayService.cs). No key is down, no window is found, nobody has given input
  * since the machine started, and there is one display whose topology SetDisplayConfig sets and
- * QueryDisplayConfig reports (pc-only at start). Built into libuser32.dll.so by Native.targets. */
+ * QueryDisplayConfig reports (pc-only at start). SetDisplayConfig and PostMessage (the display
+ * mode and the monitor's power) record each call, with the time, in user32.log in the current
+ * directory (the agent's folder). Built into libuser32.dll.so by Native.targets. */
 #include <stdint.h>
 #include <stddef.h>
+#include <stdio.h>
+#include <time.h>
 
 typedef int32_t BOOL;
 
@@ -17,6 +21,18 @@ typedef struct
 #define SDC_TOPOLOGY_MASK 0xFu
 
 static uint32_t topology = DISPLAYCONFIG_TOPOLOGY_INTERNAL;
+
+static void record(const char *call, uint64_t a, int64_t b)
+{
+    char stamp[32];
+    time_t now = time(NULL);
+    FILE *log = fopen("user32.log", "a");
+    if (log == NULL)
+        return;
+    strftime(stamp, sizeof stamp, "%Y-%m-%d %H:%M:%S", localtime(&now));
+    fprintf(log, "%s %s 0x%llx %lld\n", stamp, call, (unsigned long long)a, (long long)b);
+    fclose(log);
+}
 
 int16_t GetAsyncKeyState(int32_t virtualKey)
 {
@@ -51,6 +67,7 @@ int32_t SetDisplayConfig(uint32_t numPathArrayElements, void *pathArray, uint32_
     (void)pathArray;
     (void)numModeInfoArrayElements;
     (void)modeInfoArray;
+    record("SetDisplayConfig", flags, 0);
     if (flags & SDC_TOPOLOGY_MASK)
         topology = flags & SDC_TOPOLOGY_MASK;
     return 0;
@@ -79,8 +96,7 @@ BOOL PostMessage(void *hWnd, uint32_t msg, intptr_t wParam, intptr_t lParam)
 {
     (void)hWnd;
     (void)msg;
-    (void)wParam;
-    (void)lParam;
+    record("PostMessage", (uint64_t)wParam, lParam);
     return 1;
 }
 

@@ -38,7 +38,7 @@ namespace ValviNex.Services
         /// <summary>
         /// (Re)connects to the monitoring server named by the current settings. Returns at once:
         /// the connection is tried in the background every 30 seconds until it holds, and then
-        /// kept up by the client's automatic reconnect.
+        /// kept up by the client's automatic reconnect, and by those tries again once that gives up.
         /// </summary>
         public void Initialize()
         {
@@ -88,6 +88,7 @@ namespace ValviNex.Services
 
                 _connection = connection;
                 _connectCancellation = cancellation = new CancellationTokenSource();
+                connection.Closed += error => ConnectAsync(connection, hubUrl, cancellation.Token);
                 _ = ConnectAsync(connection, hubUrl, cancellation.Token);
             }
         }

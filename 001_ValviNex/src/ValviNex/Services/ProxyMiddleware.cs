@@ -93,8 +93,8 @@ namespace ValviNex.Services
 
                 try
                 {
-                    await ProxyRequestAsync(context, url, departmentMatch, displayMatch, announceMatch, announceFileMatch);
                     context.Response.Headers["x-agent-proxy"] = url;
+                    await ProxyRequestAsync(context, url, departmentMatch, displayMatch, announceMatch, announceFileMatch);
 
                     if (departmentMatch != null && departmentMatch.Success) DepartmentRequestLock.Release();
                     else if (displayMatch != null && displayMatch.Success) DisplayRequestLock.Release();
@@ -272,7 +272,8 @@ namespace ValviNex.Services
                     var targetWsUri = new UriBuilder(proxyUrl.Replace("localhost", "127.0.0.1", StringComparison.OrdinalIgnoreCase))
                     {
                         Scheme = proxyUrl.StartsWith("https", StringComparison.OrdinalIgnoreCase) ? "wss" : "ws",
-                        Path = context.Request.Path
+                        Path = context.Request.Path,
+                        Query = context.Request.QueryString.ToString()
                     }.Uri;
 
                     using (var serverWebSocket = await context.WebSockets.AcceptWebSocketAsync())
