@@ -27,7 +27,7 @@ namespace PosTerminal
         public const string DeclineCode = "51";
 
         /// <summary>How long the customer takes at the terminal between acknowledge and result.</summary>
-        private const int CustomerMilliseconds = 500;
+        private const int CustomerMilliseconds = 2000;
 
         private static readonly byte[] Tpdu = { 0x60, 0x00, 0x00, 0x00, 0x00 };
 

@@ -80,6 +80,8 @@ public class SelfCheckoutJobsTests(AgentFixture agent)
                 await agent.Client().PostAsJsonAsync("/Api/v1/SelfCheckout/Pos/", new { requestId = Guid.NewGuid(), amount = 12000 });
                 using var sale = await terminal.AcceptTcpClientAsync();
                 await sale.GetStream().ReadAtLeastAsync(new byte[64], 1);
+                // The customer takes a while: the agent's reader thread is waiting on the terminal.
+                await Task.Delay(500);
                 await agent.Client().GetAsync("/Api/v1/SelfCheckout/Pos/Cancel");
                 Assert.Equal("error_pos_connection", (string)(await Follow())["posStatus"]);
             });
