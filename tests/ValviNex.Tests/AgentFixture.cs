@@ -1,9 +1,7 @@
-using Microsoft.AspNetCore.Builder;
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Reflection;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using ValviNex.Services;
@@ -37,20 +35,15 @@ public sealed class AgentFixture : IDisposable
         StartCloud();
         Environment.CurrentDirectory = DataDir;
         AppStaticsService.LoadConfigFileAsync().GetAwaiter().GetResult();
-        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseContentRoot(DataDir).ConfigureServices(s => s.AddTransient<Microsoft.AspNetCore.Hosting.IStartupFilter, LocalPortFilter>()));
+        Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseContentRoot(DataDir));
         Factory.CreateClient().Dispose();
         for (var i = 0; i < 600 && !Program.AgentStartedAndRunning; i++) Thread.Sleep(100);
     }
 
     public T Service<T>() => Factory.Services.GetRequiredService<T>();
 
-    /// <summary>A client whose requests arrive on the given local port (the LAN ports 6240–6260).</summary>
-    public HttpClient Client(int localPort = 5005)
-    {
-        var client = Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-        client.DefaultRequestHeaders.Add(LocalPortFilter.Header, localPort.ToString());
-        return client;
-    }
+    /// <summary>A client of the agent; the LAN port a request is for is the port of its Host (as ProxyMiddleware reads it).</summary>
+    public HttpClient Client() => Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
     public void StartCloud()
     {
@@ -94,22 +87,6 @@ public sealed class AgentFixture : IDisposable
             Directory.CreateDirectory(dir.Replace(from, to));
         foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
             File.Copy(file, file.Replace(from, to), true);
-    }
-
-    /// <summary>TestServer has no sockets: the local port a request "arrived on" comes from a header.</summary>
-    private sealed class LocalPortFilter : IStartupFilter
-    {
-        public const string Header = "X-Test-Local-Port";
-
-        public Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> Configure(Action<Microsoft.AspNetCore.Builder.IApplicationBuilder> next) => app =>
-        {
-            app.Use(async (context, nextMiddleware) =>
-            {
-                if (int.TryParse(context.Request.Headers[Header], out var port)) context.Connection.LocalPort = port;
-                await nextMiddleware();
-            });
-            next(app);
-        };
     }
 }
 

@@ -221,7 +221,7 @@ public class QueueJobsTests(AgentFixture agent)
     /// <summary>A client on the queue's LAN port (ProxyMiddleware reads the port from the Host).</summary>
     private HttpClient QueueClient()
     {
-        var client = agent.Client(6248);
+        var client = agent.Client();
         client.BaseAddress = new Uri("http://localhost:6248/");
         return client;
     }
