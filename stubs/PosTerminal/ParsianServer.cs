@@ -14,51 +14,16 @@ using System.Threading;
 
 namespace PosTerminal
 {
-    public sealed class ParsianServer : IDisposable
+    public sealed class ParsianServer : TerminalListener
     {
-        private readonly TcpListener _listener;
-        private readonly bool _declineAll;
         private int _serial;
 
         public ParsianServer(IPAddress address, int port, bool declineAll)
+            : base(address, port, declineAll)
         {
-            _listener = new TcpListener(address, port);
-            _declineAll = declineAll;
         }
 
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
-        }
-
-        /// <summary>
-        /// Each connection is served on a thread of its own, as a device would, so that the stand-in
-        /// holds no thread-pool thread that the library's callbacks need.
-        /// </summary>
-        private void AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = _listener.AcceptTcpClient();
-                }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-                {
-                    return;
-                }
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             using (client)
             {

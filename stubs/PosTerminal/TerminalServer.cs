@@ -20,7 +20,7 @@ using MessageEngine;
 
 namespace PosTerminal
 {
-    public sealed class TerminalServer : IDisposable
+    public sealed class TerminalServer : TerminalListener
     {
         public const string TerminalId = "10000001";
         public const string CardNumberMask = "603799******0001";
@@ -31,8 +31,6 @@ namespace PosTerminal
 
         private static readonly byte[] Tpdu = { 0x60, 0x00, 0x00, 0x00, 0x00 };
 
-        private readonly TcpListener _listener;
-        private readonly bool _declineAll;
         private readonly HypercomPackager _packager = new HypercomPackager();
         private int _serial;
 
@@ -40,44 +38,11 @@ namespace PosTerminal
         public ConcurrentQueue<string> Received { get; } = new ConcurrentQueue<string>();
 
         public TerminalServer(IPAddress address, bool declineAll)
+            : base(address, Common.AldeFenPort, declineAll)
         {
-            _listener = new TcpListener(address, Common.AldeFenPort);
-            _declineAll = declineAll;
         }
 
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
-        }
-
-        public void Dispose()
-        {
-            _listener.Stop();
-        }
-
-        /// <summary>
-        /// Each connection is served on a thread of its own, as a device would, so that the stand-in
-        /// holds no thread-pool thread that the library's callbacks need.
-        /// </summary>
-        private void AcceptLoop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = _listener.AcceptTcpClient();
-                }
-                catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
-                {
-                    return;
-                }
-                new Thread(() => Serve(client)) { IsBackground = true }.Start();
-            }
-        }
-
-        private void Serve(TcpClient client)
+        protected override void Serve(TcpClient client)
         {
             using (client)
             {

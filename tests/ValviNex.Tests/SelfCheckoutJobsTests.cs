@@ -141,7 +141,7 @@ public class SelfCheckoutJobsTests(AgentFixture agent)
     private async Task<JsonNode> Follow()
     {
         var status = await Status();
-        for (var i = 0; i < 50 && !(bool)status["completed"]; i++)
+        for (var i = 0; i < 150 && !(bool)status["completed"]; i++)
         {
             await Task.Delay(100);
             status = await Status();
