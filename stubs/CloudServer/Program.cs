@@ -63,6 +63,7 @@ app.MapGet("/Api/v1/Signage/IsKeyValid/{apiKey}", (string apiKey) => ReadJson("a
     _ => Results.Text("ApiKeyNotValid", statusCode: 400),
 });
 app.MapGet("/Api/v1/Signage/{apiKey}/AutoPower/Schedule", (HttpRequest r) => Serve(r, "api", "autopower.json"));
+app.MapPost("/Api/v1/Signage/{apiKey}/Record", (HttpRequest r, string apiKey) => Record(r, apiKey, "record"));
 app.MapPost("/Api/v1/Signage/{apiKey}/Sms", (HttpRequest r, string apiKey) => Record(r, apiKey, "sms"));
 app.MapPost("/Api/v1/Signage/{apiKey}/Email", (HttpRequest r, string apiKey) => Record(r, apiKey, "email"));
 app.MapPost("/Api/v1/Signage/{apiKey}/KioskReport/", (HttpRequest r, string apiKey) => Record(r, apiKey, "kioskreport"));

@@ -9,9 +9,9 @@ using System.Linq;
 
 namespace LibreHardwareMonitor.Hardware
 {
-    public enum HardwareType { Motherboard, SuperIO, Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Cooler, EmbeddedController, Psu, Battery }
+    public enum HardwareType { Cpu, Memory, GpuNvidia, GpuAmd, GpuIntel, Storage, Network, Battery }
 
-    public enum SensorType { Voltage, Current, Power, Clock, Temperature, Load, Frequency, Fan, Flow, Control, Level, Factor, Data, SmallData, Throughput, TimeSpan, Energy, Noise }
+    public enum SensorType { Voltage, Power, Clock, Temperature, Load, Fan, Level, Data, SmallData, Throughput }
 
     public interface ISensor
     {

@@ -66,8 +66,8 @@ namespace ValviNex
         /// <summary>
         /// Starts the agent's jobs in the order they depend on each other, as a config change does
         /// (ConfigUpdateService): the servers first, then monitoring, storage, the offline layout,
-        /// power and display, the panel, the announcements and the player's lock. A failing step is
-        /// logged and the next one still starts.
+        /// power and display, the panel, the announcements, the player's lock and the screen saver.
+        /// A failing step is logged and the next one still starts.
         /// </summary>
         private static async Task StartAgentAsync(IServiceProvider services, ILogger logger)
         {
@@ -95,6 +95,7 @@ namespace ValviNex
                 return Task.CompletedTask;
             });
             await StartAsync(logger, "LockService", () => { services.GetRequiredService<LockService>().Lock(); return Task.CompletedTask; });
+            await StartAsync(logger, "ScreenSaverService", () => { services.GetRequiredService<ScreenSaverService>().Init(false); return Task.CompletedTask; });
             await StartAsync(logger, "QueueService", () =>
             {
                 services.GetRequiredService<QueueService>();

@@ -3,6 +3,8 @@
 // members those classes override. No message loop runs here, so nothing of them is ever shown.
 // Application.SetSuspendState (AutoPowerService's hibernate) never suspends this machine: it records
 // the call, with the time, in System.Windows.Forms.log in the current directory (the agent's folder).
+// Screen (SystemMetricsCollector's displays) lists the one display that the user32 stand-in
+// reports: \\.\DISPLAY1, primary, 1920x1080 at 0,0, 32 bits a pixel, with no task bar.
 using System;
 using System.Drawing;
 
@@ -28,6 +30,17 @@ namespace System.Windows.Forms
             IO.File.AppendAllText("System.Windows.Forms.log", $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} SetSuspendState {state} {force} {disableWakeEvent}\n");
             return true;
         }
+    }
+
+    public class Screen
+    {
+        public static Screen[] AllScreens { get; } = { new Screen() };
+
+        public string DeviceName => @"\\.\DISPLAY1";
+        public bool Primary => true;
+        public Rectangle Bounds => new Rectangle(0, 0, 1920, 1080);
+        public Rectangle WorkingArea => Bounds;
+        public int BitsPerPixel => 32;
     }
 
     public class ProfessionalColorTable

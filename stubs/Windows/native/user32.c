@@ -1,7 +1,8 @@
 /* Stand-in for Windows' user32.dll: the functions the agent declares with DllImport
  * (Program.cs, DisplayService.cs). No key is down, no window is found, nobody has given input
- * since the machine started, and there is one display whose topology SetDisplayConfig sets and
- * QueryDisplayConfig reports (pc-only at start). SetDisplayConfig and PostMessage (the display
+ * since the machine started (unless a test says otherwise with SetLastInputTime), and there is
+ * one display whose topology SetDisplayConfig sets and QueryDisplayConfig reports (pc-only at
+ * start). SetDisplayConfig and PostMessage (the display
  * mode and the monitor's power) record each call, with the time, in user32.log in the current
  * directory (the agent's folder). Built into libuser32.dll.so by Native.targets. */
 #include <stdint.h>
@@ -109,9 +110,18 @@ void mouse_event(uint32_t dwFlags, int32_t dx, int32_t dy, uint32_t dwData, void
     (void)dwExtraInfo;
 }
 
+static uint32_t lastInput = 0;
+
+/* Not Windows': only the agent's tests call it, to say when the last input was, on
+ * GetTickCount's clock. */
+void SetLastInputTime(uint32_t tickCount)
+{
+    lastInput = tickCount;
+}
+
 BOOL GetLastInputInfo(LASTINPUTINFO *plii)
 {
-    plii->dwTime = 0;
+    plii->dwTime = lastInput;
     return 1;
 }
 

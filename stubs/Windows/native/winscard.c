@@ -63,11 +63,6 @@ LONG SCardEstablishContext(DWORD dwScope, const void *pvReserved1, const void *p
     return SCARD_S_SUCCESS;
 }
 
-LONG SCardReleaseContext(SCARDHANDLE hContext)
-{
-    return hContext == CONTEXT ? SCARD_S_SUCCESS : SCARD_E_INVALID_HANDLE;
-}
-
 /* The one reader, as a list of names ending with an empty one. */
 LONG SCardListReadersA(SCARDHANDLE hContext, const char *mszGroups, char *mszReaders, DWORD *pcchReaders)
 {

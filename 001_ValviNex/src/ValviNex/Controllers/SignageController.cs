@@ -254,9 +254,25 @@ namespace ValviNex.Controllers
         }
 
         [HttpPost("/Api/v1/Signage/{apiKey}/Record")]
-        public async Task<IActionResult> AddInfoItemRecord([FromBody] InfoItemRecordForAddApiDto infoItemRecordForAddApiDto, string apiKey)
+        public async Task AddInfoItemRecord([FromBody] InfoItemRecordForAddApiDto infoItemRecordForAddApiDto, string apiKey)
         {
-            return Ok();
+            var httpClient = GetSignageClient();
+            if (httpClient == null)
+                return;
+            var serverRelativeUrl = "Api/v1/Signage/" + apiKey + "/Record";
+            try
+            {
+                var jsonModel = JsonConvert.SerializeObject(infoItemRecordForAddApiDto);
+
+                var response = await httpClient.PostAsync(serverRelativeUrl, new StringContent(jsonModel, Encoding.UTF8, "application/json"));
+
+                await HttpContext.CopyProxyHttpResponse(response);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "AddInfoItemRecord");
+                HttpContext.Response.StatusCode = 500;
+            }
         }
 
         [HttpPost("/Api/v1/Signage/{apiKey}/Sms")]
@@ -309,7 +325,7 @@ namespace ValviNex.Controllers
             var httpClient = GetSignageClient();
             if (httpClient == null)
                 return;
-            var serverRelativeUrl = "Api/v1/Signage/" + apiKey + "/Feed" + "?feedUrl=" + feedUrl;
+            var serverRelativeUrl = "Api/v1/Signage/" + apiKey + "/Feed" + "?feedUrl=" + WebUtility.UrlEncode(feedUrl);
             try
             {
                 var response = await httpClient.GetAsync(serverRelativeUrl);
@@ -328,7 +344,7 @@ namespace ValviNex.Controllers
             var httpClient = GetSignageClient();
             if (httpClient == null)
                 return;
-            var serverRelativeUrl = $"Api/v1/Signage/{apiKey}/Relay?url={url}&cache={cache}";
+            var serverRelativeUrl = $"Api/v1/Signage/{apiKey}/Relay?url={WebUtility.UrlEncode(url)}&cache={WebUtility.UrlEncode(cache)}";
             try
             {
                 var response = await httpClient.GetAsync(serverRelativeUrl);
@@ -347,7 +363,7 @@ namespace ValviNex.Controllers
             var httpClient = GetSignageClient();
             if (httpClient == null)
                 return;
-            var serverRelativeUrl = $"Api/v1/Signage/{apiKey}/Relay/File?url={url}&cache={cache}";
+            var serverRelativeUrl = $"Api/v1/Signage/{apiKey}/Relay/File?url={WebUtility.UrlEncode(url)}&cache={WebUtility.UrlEncode(cache)}";
             try
             {
                 var response = await httpClient.GetAsync(serverRelativeUrl);

@@ -148,7 +148,8 @@ namespace ValviNex.Services
 		}
 		/// <summary>
 		/// Returns true only when config.json was written from a checked temp file. Empty states,
-		/// bad serialization and exceptions all return false, and the exceptions are logged.
+		/// bad serialization and exceptions all return false, and the exceptions are logged unless
+		/// log is false.
 		/// </summary>
 		public async Task<bool> SaveAppStates(bool isServerChanged = false, bool log = true)
 		{

@@ -63,7 +63,7 @@ namespace ValviNex.Services
                 }
                 if (string.IsNullOrWhiteSpace(monitorServer) || string.IsNullOrWhiteSpace(apiKey) || !Flurl.Url.IsValid(monitorServer))
                 {
-                    _logger.LogInformation("monitoring: no monitor server or api key");
+                    _logger.LogInformation("Initialize: no monitor server or api key");
                     return;
                 }
                 if (!monitorServer.EndsWith("/"))
@@ -78,7 +78,7 @@ namespace ValviNex.Services
                     .Build();
                 connection.On<string, string, string>("LiveSignageCommand", (id, command, data) =>
                 {
-                    _logger.LogInformation($"monitoring: live signage command {id} {command}");
+                    _logger.LogInformation($"LiveSignageCommand: {id} {command}");
                     lock (_commandLock)
                     {
                         _liveSignageCommand = (true, id, command, data);
@@ -100,14 +100,14 @@ namespace ValviNex.Services
                 try
                 {
                     await connection.StartAsync(cancellationToken);
-                    _logger.LogInformation("monitoring: connected to " + hubUrl);
+                    _logger.LogInformation("ConnectAsync: connected to " + hubUrl);
                     await SendMetricsAsync();
                     _metricsTimer.Start();
                     return;
                 }
                 catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                 {
-                    _logger.LogWarning($"monitoring: connecting to {hubUrl} failed: {ex.Message}");
+                    _logger.LogWarning($"ConnectAsync: connecting to {hubUrl} failed: {ex.Message}");
                 }
                 catch
                 {
@@ -139,7 +139,7 @@ namespace ValviNex.Services
             }
             catch (Exception ex)
             {
-                _logger.LogWarning($"monitoring: sending metrics failed: {ex.Message}");
+                _logger.LogWarning($"SendMetricsAsync: sending metrics failed: {ex.Message}");
             }
         }
 
@@ -193,14 +193,13 @@ namespace ValviNex.Services
                     var response = await client.GetAsync("Api/v1/App/Agent");
                     if (!response.IsSuccessStatusCode)
                     {
-                        _logger.LogError($"agent update: Api/v1/App/Agent answered {response.StatusCode}");
+                        _logger.LogError($"Update: Api/v1/App/Agent answered {response.StatusCode}");
                         return;
                     }
                     var agentInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(await response.Content.ReadAsStringAsync());
-                    if (agentInfo == null || !agentInfo.TryGetValue("ValviNexFileName", out var fileName) || !agentInfo.TryGetValue("ValviNexUrl", out var fileUrl) ||
-                        string.IsNullOrWhiteSpace(fileName) || fileName != Path.GetFileName(fileName) || fileName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
+                    if (agentInfo == null || !agentInfo.TryGetValue("ValviNexFileName", out var fileName) || !agentInfo.TryGetValue("ValviNexUrl", out var fileUrl))
                     {
-                        _logger.LogError("agent update: no valid package named by Api/v1/App/Agent");
+                        _logger.LogError("Update: no package named by Api/v1/App/Agent");
                         return;
                     }
 
@@ -216,7 +215,7 @@ namespace ValviNex.Services
                     {
                         if (!fileResponse.IsSuccessStatusCode)
                         {
-                            _logger.LogError($"agent update: {fileUrl} answered {fileResponse.StatusCode}");
+                            _logger.LogError($"Update: {fileUrl} answered {fileResponse.StatusCode}");
                             return;
                         }
                         await using var fileStream = File.Create(tmpFilePath);
@@ -225,12 +224,12 @@ namespace ValviNex.Services
 
                     if (await _sharedAssetsService.CreateSharedAgentUpdateAsync(tmpFilePath, agentInfo))
                     {
-                        _logger.LogInformation("agent update: shared " + fileName);
+                        _logger.LogInformation("Update: shared " + fileName);
                     }
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError(ex, "agent update");
+                    _logger.LogError(ex, "Update");
                 }
                 finally
                 {
