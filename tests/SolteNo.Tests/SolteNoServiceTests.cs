@@ -50,7 +50,7 @@ public class SolteNoServiceTests : IClassFixture<SolteNoService>
     }
 
     [Fact]
-    public void GetLibreMetric_AnswersWithThisMachinesFigures()
+    public void GetLibreMetricAnswersWithThisMachinesFigures()
     {
         var metrics = Request("GetLibreMetric");
 
@@ -61,7 +61,7 @@ public class SolteNoServiceTests : IClassFixture<SolteNoService>
     }
 
     [Fact]
-    public void ConnectedIdleClient_DoesNotBlockAnother()
+    public void ConnectedIdleClientDoesNotBlockAnother()
     {
         using var idle = new NamedPipeClientStream(".", "SolteNoPipe", PipeDirection.InOut);
         idle.Connect(3000);
@@ -70,7 +70,7 @@ public class SolteNoServiceTests : IClassFixture<SolteNoService>
     }
 
     [Fact]
-    public void SetSystemDateTime_WithUnreadableValue_GetsNoReplyAndTheServiceGoesOn()
+    public void SetSystemDateTimeWithUnreadableValueGetsNoReplyAndTheServiceGoesOn()
     {
         // The only reply on the line is the metrics one: the clock request answers nothing.
         var metrics = Request("SetSystemDateTime:not a date", "GetLibreMetric");

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -29,7 +30,10 @@ public sealed class AgentFixture : IDisposable
         CopyDirectory(Path.Combine(RepoRoot, "stubs", "AgentPrograms"), DataDir);
         CopyDirectory(Path.Combine(RepoRoot, "stubs", "CloudServer", "data"), CloudDataDir);
         var configPath = Path.Combine(DataDir, "config.json");
-        File.WriteAllText(configPath, File.ReadAllText(configPath).Replace("127.0.0.1:6263", "127.0.0.1:" + CloudPort));
+        File.WriteAllText(configPath, File.ReadAllText(configPath).Replace("127.0.0.1:6263", "127.0.0.1:" + CloudPort)
+            .Replace("\"screenSaverMode\": \"false\"", "\"screenSaverMode\": \"true\"").Replace("\"screenSaverIdleTimeout\": \"300\"", "\"screenSaverIdleTimeout\": \"3600\""));
+        // Input just now, so the screen saver (an hour idle) waits for a test, whatever the machine's uptime.
+        LastInput(TimeSpan.Zero);
         Environment.SetEnvironmentVariable("PATH", Path.Combine(RepoRoot, "stubs", "Windows", "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
 
         StartCloud();
@@ -39,6 +43,15 @@ public sealed class AgentFixture : IDisposable
         Factory.CreateClient().Dispose();
         for (var i = 0; i < 600 && !Program.AgentStartedAndRunning; i++) Thread.Sleep(100);
     }
+
+    [DllImport("user32.dll")]
+    private static extern void SetLastInputTime(uint tickCount);
+
+    [DllImport("kernel32.dll")]
+    private static extern uint GetTickCount();
+
+    /// <summary>Tells the user32 stand-in that the last input was the given time ago.</summary>
+    public static void LastInput(TimeSpan ago) => SetLastInputTime(GetTickCount() - (uint)ago.TotalMilliseconds);
 
     public T Service<T>() => Factory.Services.GetRequiredService<T>();
 

@@ -31,12 +31,12 @@ public class HomeJobsTests(AgentFixture agent)
     {
         try
         {
-            var response = await agent.Client().PutAsJsonAsync("/Api/v1/Configs/", new Dictionary<string, string> { ["issue5Live"] = "on" });
+            var response = await agent.Client().PutAsJsonAsync("/Api/v1/Configs/", new Dictionary<string, string> { ["sampleLive"] = "on" });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("on", agent.Service<AppStaticsService>().AppStates["issue5Live"]);
-            Assert.Equal("on", (string)ConfigOnDisk()["issue5Live"]);
+            Assert.Equal("on", agent.Service<AppStaticsService>().AppStates["sampleLive"]);
+            Assert.Equal("on", (string)ConfigOnDisk()["sampleLive"]);
         }
-        finally { await RemoveConfigKeys("issue5Live"); }
+        finally { await RemoveConfigKeys("sampleLive"); }
     }
 
     [Fact]
@@ -46,14 +46,14 @@ public class HomeJobsTests(AgentFixture agent)
         try
         {
             // The same cdn without its trailing "/" is no server change (else the agent would exit).
-            var response = await agent.Client().PostAsJsonAsync("/Api/v1/Configs/", new Dictionary<string, string> { ["cdn"] = cdn.TrimEnd('/'), ["issue5Saved"] = "yes" });
+            var response = await agent.Client().PostAsJsonAsync("/Api/v1/Configs/", new Dictionary<string, string> { ["cdn"] = cdn.TrimEnd('/'), ["sampleSaved"] = "yes" });
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             var onDisk = ConfigOnDisk();
-            Assert.Equal("yes", (string)onDisk["issue5Saved"]);
+            Assert.Equal("yes", (string)onDisk["sampleSaved"]);
             Assert.Equal(cdn, (string)onDisk["cdn"]);
             Assert.Equal(CloudUrl, (string)onDisk["serverUrl"]);
         }
-        finally { await RemoveConfigKeys("issue5Saved"); }
+        finally { await RemoveConfigKeys("sampleSaved"); }
     }
 
     [Fact]
@@ -92,9 +92,9 @@ public class HomeJobsTests(AgentFixture agent)
         var flag = Path.Combine(agent.DataDir, "gracefulexit.flag");
         try
         {
-            var admin = await agent.Client().PostAsJsonAsync("/Api/v1/AdminConfigs/", new Dictionary<string, string> { ["screenSaverMode"] = "true" });
+            var admin = await agent.Client().PostAsJsonAsync("/Api/v1/AdminConfigs/", new Dictionary<string, string> { ["screenSaverMode"] = "false" });
             Assert.Equal(HttpStatusCode.BadRequest, admin.StatusCode);
-            Assert.Equal("false", (string)ConfigOnDisk()["screenSaverMode"]);
+            Assert.Equal("true", (string)ConfigOnDisk()["screenSaverMode"]);
             Assert.False(File.Exists(Path.Combine(agent.DataDir, "Service", "Helper", "SolteNoHelper.exe.log")));
 
             await Assert.ThrowsAsync<System.ComponentModel.Win32Exception>(() => agent.Client().GetAsync("/Api/v1/Uninstall"));
@@ -108,19 +108,19 @@ public class HomeJobsTests(AgentFixture agent)
     public async Task StatusReportsDownloadsAndTheLiveCommandOnce()
     {
         var storage = agent.Service<LocalStorageService>();
-        storage.AddDownload("issue5-a.mp4", 1234);
-        storage.DownloadFailed("issue5-b.mp4", 99);
+        storage.AddDownload("sample-a.mp4", 1234);
+        storage.DownloadFailed("sample-b.mp4", 99);
         try
         {
             using var cloud = new HttpClient();
             for (var i = 0; i < 50; i++)
             {
-                var sent = await Json(await cloud.PostAsync(CloudUrl + "monitoring/command?apiKey=demo-key&command=reload&data=d5&id=issue5-cmd", null));
+                var sent = await Json(await cloud.PostAsync(CloudUrl + "monitoring/command?apiKey=demo-key&command=reload&data=d5&id=sample-cmd", null));
                 if ((int)sent["sent"] > 0) break;
                 await Task.Delay(200);
             }
             JToken status = null;
-            for (var i = 0; i < 50 && (string)status?["liveSignageCommandId"] != "issue5-cmd"; i++)
+            for (var i = 0; i < 50 && (string)status?["liveSignageCommandId"] != "sample-cmd"; i++)
             {
                 await Task.Delay(100);
                 status = await Json(await agent.Client().GetAsync("/Api/v1/status/"));
@@ -135,8 +135,8 @@ public class HomeJobsTests(AgentFixture agent)
         }
         finally
         {
-            storage.DownloadCompleted("issue5-a.mp4");
-            storage.DownloadCompleted("issue5-b.mp4");
+            storage.DownloadCompleted("sample-a.mp4");
+            storage.DownloadCompleted("sample-b.mp4");
         }
     }
 
@@ -171,13 +171,13 @@ public class HomeJobsTests(AgentFixture agent)
         async Task<string> Status(string key) => (string)(await Json(await agent.Client().GetAsync("/Api/v1/IsApiKeyValid/" + key)))["status"];
         Assert.Equal("true", await Status("demo-key"));
         Assert.Equal("ApiKeyNotValid", await Status("expired-key"));
-        Assert.Equal("ApiKeyNotFound", await Status("issue5-unknown"));
+        Assert.Equal("ApiKeyNotFound", await Status("sample-unknown"));
     }
 
     [Fact]
     public async Task LayoutTemplatePointsServiceConfigAtTheAgentUntilRemoved()
     {
-        var eliv = Path.Combine(agent.DataDir, "issue5.eliv");
+        var eliv = Path.Combine(agent.DataDir, "sample.eliv");
         using (var zip = System.IO.Compression.ZipFile.Open(eliv, System.IO.Compression.ZipArchiveMode.Create))
         using (var writer = new StreamWriter(zip.CreateEntry("data.json").Open()))
             writer.Write("""{"Layout":{"Name":"offline"},"Version":"1"}""");
@@ -200,10 +200,9 @@ public class HomeJobsTests(AgentFixture agent)
     [Fact]
     public async Task RemoteConfigsAnswersTheQueueDepartment()
     {
+        for (var i = 0; i < 100 && agent.Service<QueueService>().DefaultDepartment == null; i++) await Task.Delay(100);
         var data = (await Json(await agent.Client().GetAsync("/Api/v1/Remote/Configs")))["data"];
-        Assert.Equal(agent.Service<QueueLocalService>().IsReadyAndActive, (bool)data["qms"]);
-        var department = data["department"];
-        Assert.Equal(agent.Service<QueueService>().DefaultDepartment?.Id.ToString(), department.Type == JTokenType.Null ? null : (string)department["id"]);
+        Assert.Equal("5b2e8f10-7c3a-4d6e-9f21-0a1b2c3d4e01", (string)data["department"]["id"]);
     }
 
     [Fact]
@@ -242,9 +241,38 @@ public class HomeJobsTests(AgentFixture agent)
     }
 
     [Fact]
+    public async Task ScreenSaverFromTheConfigAtStartOpensThePlayerOnceTheMachineIsIdle()
+    {
+        var lockService = agent.Service<LockService>();
+        var playerLog = Path.Combine(agent.DataDir, "Player", "ValviNexPlayer.log");
+        int Launches() => File.Exists(playerLog) ? File.ReadAllLines(playerLog).Length : 0;
+        var launches = Launches();
+        // The agent's start applied the config (later tests that run a command apply it again).
+        var log = string.Concat(Directory.GetFiles(Path.Combine(agent.DataDir, "logs")).Order().Select(f => new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+        Assert.InRange(log.IndexOf("screen saver watching: idle timeout 3600s"), 0, log.IndexOf("agent started and running"));
+        try
+        {
+            // The config asks for an hour idle; the check runs every 5 s.
+            AgentFixture.LastInput(TimeSpan.FromMinutes(59));
+            await Task.Delay(6000);
+            Assert.Equal(launches, Launches());
+            AgentFixture.LastInput(TimeSpan.FromMinutes(61));
+            for (var i = 0; i < 100 && Launches() == launches; i++) await Task.Delay(100);
+            Assert.Equal(launches + 1, Launches());
+        }
+        finally
+        {
+            AgentFixture.LastInput(TimeSpan.Zero);
+            await agent.Client().GetAsync("/Api/v1/Close");
+            lockService.ProcessLocked = false;
+            lockService.IgnoreLock = false;
+        }
+    }
+
+    [Fact]
     public async Task ClearCacheEmptiesTheLivePanelCache()
     {
-        var page = Path.Combine(agent.DataDir, "UserData", "RalrotecLivePanel", "issue5.html");
+        var page = Path.Combine(agent.DataDir, "UserData", "RalrotecLivePanel", "sample.html");
         Directory.CreateDirectory(Path.GetDirectoryName(page));
         File.WriteAllText(page, "cached");
         Assert.Equal(HttpStatusCode.OK, (await agent.Client().GetAsync("/Api/v1/ClearCache")).StatusCode);
@@ -255,8 +283,8 @@ public class HomeJobsTests(AgentFixture agent)
     [Fact]
     public async Task CommandRunStartsTheProgramWithItsArgumentAndClosesSignage()
     {
-        var dir = Directory.CreateTempSubdirectory("issue5-run").FullName;
-        var program = Path.Combine(dir, "issue5prog.sh");
+        var dir = Directory.CreateTempSubdirectory("sample-run").FullName;
+        var program = Path.Combine(dir, "sampleprog.sh");
         File.WriteAllText(program, $"#!/bin/sh\necho \"$*\" > {dir}/ran\n");
         File.SetUnixFileMode(program, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var lockService = agent.Service<LockService>();

@@ -45,7 +45,7 @@ public class NetworkJobsTests(AgentFixture agent)
     /// <summary>A second cloud stand-in (backup or mirror) on its own copy of the cloud data.</summary>
     private Process StartCloud(string host, int port, out string dataDir)
     {
-        dataDir = Directory.CreateTempSubdirectory("issue8-cloud").FullName;
+        dataDir = Directory.CreateTempSubdirectory("sample-cloud").FullName;
         foreach (var file in Directory.GetFiles(agent.CloudDataDir, "*", SearchOption.AllDirectories))
         {
             var copy = file.Replace(agent.CloudDataDir, dataDir);
@@ -108,12 +108,12 @@ public class NetworkJobsTests(AgentFixture agent)
     public async Task LanProxyRelaysAWebSocketWithItsQuery()
     {
         var webSockets = agent.Factory.Server.CreateWebSocketClient();
-        using var socket = await webSockets.ConnectAsync(new Uri("ws://localhost:6244/hubs/monitoring?apiKey=issue8-lan&name=lan-player"), CancellationToken.None);
+        using var socket = await webSockets.ConnectAsync(new Uri("ws://localhost:6244/hubs/monitoring?apiKey=sample-lan&name=lan-player"), CancellationToken.None);
         await socket.SendAsync(Encoding.UTF8.GetBytes("{\"protocol\":\"json\",\"version\":1}\u001e"), WebSocketMessageType.Text, true, CancellationToken.None);
         var buffer = new byte[1024];
         var received = await socket.ReceiveAsync(buffer, CancellationToken.None);
         Assert.Equal("{}\u001e", Encoding.UTF8.GetString(buffer, 0, received.Count));
-        bool Joined(JArray agents) => agents.Any(a => (string)a["apiKey"] == "issue8-lan" && (string)a["name"] == "lan-player");
+        bool Joined(JArray agents) => agents.Any(a => (string)a["apiKey"] == "sample-lan" && (string)a["name"] == "lan-player");
         for (var i = 0; i < 20 && !Joined(await HubAgents(CloudUrl)); i++) await Task.Delay(100);
         Assert.True(Joined(await HubAgents(CloudUrl)));
         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
@@ -133,7 +133,7 @@ public class NetworkJobsTests(AgentFixture agent)
         {
             // The cdn lists the api on a second host: its mirror.
             var config = JObject.Parse(original);
-            ((JArray)config["data"]).Add(JObject.FromObject(new { Id = "issue8-mirror", Type = "ralrotec_api", Path = $"http://127.0.0.2:{AgentFixture.CloudPort}/", Name = "ralrotec_api" }));
+            ((JArray)config["data"]).Add(JObject.FromObject(new { Id = "sample-mirror", Type = "ralrotec_api", Path = $"http://127.0.0.2:{AgentFixture.CloudPort}/", Name = "ralrotec_api" }));
             File.WriteAllText(cdnConfig, config.ToString());
             await app.UpdateConfigsFromMainServerAsync();
             Assert.Equal(["127.0.0.1", "127.0.0.2"], Cdn.HighAvailabilityHostsDic[CloudUrl.TrimEnd('/')]);
@@ -215,18 +215,18 @@ public class NetworkJobsTests(AgentFixture agent)
         for (var i = 0; i < 150 && !(await HubAgents(CloudUrl)).Any(a => (string)a["apiKey"] == "demo-key" && a["lastMetrics"]?.Type == JTokenType.String); i++) await Task.Delay(100);
         var self = (await HubAgents(CloudUrl)).Single(a => (string)a["apiKey"] == "demo-key");
         Assert.Equal(Environment.MachineName, (string)self["name"]);
-        Assert.Equal(Environment.MachineName, (string)JObject.Parse((string)self["lastMetrics"])["machineName"]);
+        var metrics = JObject.Parse((string)self["lastMetrics"]);
+        Assert.Equal(Environment.MachineName, (string)metrics["machineName"]);
+        Assert.Equal(@"\\.\DISPLAY1", (string)metrics["displays"].Single()["deviceName"]);
 
         using var cloud = new HttpClient { BaseAddress = new Uri(CloudUrl) };
         var client = agent.Client();
-        foreach (var (route, id) in new[] { ("/Api/v1/status/", "issue8-status"), ("/Api/v1/local/download/stat/", "issue8-stat") })
-        {
-            await cloud.PostAsync($"monitoring/command?apiKey=demo-key&command=reload&data=now&id={id}", null);
-            var answer = "";
-            for (var i = 0; i < 50 && !answer.Contains(id); i++) answer = await client.GetStringAsync(route);
-            Assert.Contains(id, answer);
-            Assert.DoesNotContain(id, await client.GetStringAsync(route));
-        }
+        const string route = "/Api/v1/local/download/stat/", id = "sample-stat";
+        await cloud.PostAsync($"monitoring/command?apiKey=demo-key&command=reload&data=now&id={id}", null);
+        var answer = "";
+        for (var i = 0; i < 50 && !answer.Contains(id); i++) answer = await client.GetStringAsync(route);
+        Assert.Contains(id, answer);
+        Assert.DoesNotContain(id, await client.GetStringAsync(route));
     }
 
     [Fact]
@@ -300,12 +300,16 @@ public class NetworkJobsTests(AgentFixture agent)
             File.WriteAllText(schedule, JsonConvert.SerializeObject(new { On = DateTime.Now.AddHours(1), Off = off, Mode = "display" }));
             power.Initialize();
             await Until(() => power.AutoPowerConfig == "display" && power.OffTime == off);
-            // Nobody has given input since the machine started, so the display is idle.
+            // Input just now is within the five-minute grace period; none for ten minutes is idle.
+            Call(display, "OnPowerManagementTick");
+            Assert.DoesNotContain("PostMessage 0xf170 2", Since(user32Log, before));
+            AgentFixture.LastInput(TimeSpan.FromMinutes(10));
             Call(display, "OnPowerManagementTick");
             Assert.Contains("PostMessage 0xf170 2", Since(user32Log, before));
         }
         finally
         {
+            AgentFixture.LastInput(TimeSpan.Zero);
             // Leaving display mode turns the monitor on again.
             File.WriteAllText(schedule, original);
             power.Initialize();

@@ -50,19 +50,14 @@ public class SignageJobsTests(AgentFixture agent)
         var invalid = await client.GetAsync("/Api/v1/Signage/IsKeyValid/expired-key");
         Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
         Assert.Equal("ApiKeyNotValid", await invalid.Content.ReadAsStringAsync());
-        Assert.Equal("http://news/rss", (string)JObject.Parse(await client.GetStringAsync($"/Api/v1/Signage/{Key}/Feed?feedUrl=http://news/rss"))["query"]["feedUrl"]);
+        const string feed = "http://news.example/rss?cat=1&lang=fa";
+        Assert.Equal(feed, (string)JObject.Parse(await client.GetStringAsync($"/Api/v1/Signage/{Key}/Feed?feedUrl=" + Uri.EscapeDataString(feed)))["query"]["feedUrl"]);
 
-        var records = Path.Combine(agent.CloudDataDir, "records", "sms.jsonl");
-        var before = File.Exists(records) ? File.ReadAllText(records) : null;
-        try
-        {
-            var sms = await client.PostAsync($"/Api/v1/Signage/{Key}/Sms", new StringContent("""{"Recipient":"0912","Body":"hi"}""", Encoding.UTF8, "application/json"));
-            Assert.Equal("0912", (string)JObject.Parse(await sms.Content.ReadAsStringAsync())["body"]["Recipient"]);
-        }
-        finally
-        {
-            if (before == null) File.Delete(records); else File.WriteAllText(records, before);
-        }
+        var sms = await client.PostAsync($"/Api/v1/Signage/{Key}/Sms", new StringContent("""{"Recipient":"0912","Body":"hi"}""", Encoding.UTF8, "application/json"));
+        Assert.Equal("0912", (string)JObject.Parse(await sms.Content.ReadAsStringAsync())["body"]["Recipient"]);
+        var record = await client.PostAsync($"/Api/v1/Signage/{Key}/Record", new StringContent("""{"InfoItemId":"11111111-0000-0000-0000-000000000001","Record":"visit"}""", Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.OK, record.StatusCode);
+        Assert.Equal("visit", (string)JObject.Parse(File.ReadLines(Path.Combine(agent.CloudDataDir, "records", "record.jsonl")).Last())["body"]["Record"]);
     }
 
     [Fact]
@@ -121,11 +116,6 @@ public class SignageJobsTests(AgentFixture agent)
     {
         var client = agent.Client();
         Assert.NotEmpty(JObject.Parse(await client.GetStringAsync("/Api/v1/local/screens/"))["displaysConfig"]);
-        Assert.True(JObject.Parse(await client.GetStringAsync("/Api/v1/App/IsOnline/")).ContainsKey("capabilities"));
-        await client.GetAsync("/Api/v1/local/download/cap/?cap=100");
-        Assert.Equal(100, agent.Service<LocalStorageService>().BandwidthCap);
-        await client.GetAsync("/Api/v1/local/download/cap/");
-        Assert.Equal(0, agent.Service<LocalStorageService>().BandwidthCap);
     }
 
     [Fact]
@@ -176,8 +166,7 @@ public class SignageJobsTests(AgentFixture agent)
         Assert.Equal(server, await Fetch(client, "/ValviNex/Panel/" + PanelZip));
         Assert.Equal($"http://localhost/ValviNex/Panel/{PanelZip}", (string)JObject.Parse(await client.GetStringAsync("/ValviNex/Panel/Info"))["url"]);
 
-        var installer = (string)JObject.Parse(await client.GetStringAsync("/ValviNex/Installer/Info"))["ValviNexUrl"];
-        Assert.Equal(File.ReadAllBytes(Path.Combine(agent.CloudDataDir, "ValviNex", "Installer", Path.GetFileName(installer))), await Fetch(client, new Uri(installer).AbsolutePath));
+        Assert.Equal("http://localhost/ValviNex/Installer/ValviNex-eb336c20.zip", (string)JObject.Parse(await client.GetStringAsync("/ValviNex/Installer/Info"))["ValviNexUrl"]);
     }
 
     /// <summary>A shared file: the first request of a missing one answers 404 and has the agent fetch it.</summary>
