@@ -1,7 +1,8 @@
 // Stand-in for the card terminals the agent pays through on the LAN (a device, not to be had here):
 // the Saman terminal behind the 002 library on 127.0.0.1:Common.AldeFenPort, and, with
-// --parsian-port N, a Parsian terminal on 127.0.0.1:N. --decline declines every sale; otherwise a
-// sale whose amount's whole part ends in 51 is declined (code 51) and any other is approved.
+// --parsian-port N, a Parsian terminal on 127.0.0.1:N. --decline declines every sale (and every
+// bill and charge at the Saman terminal); otherwise one whose amount's whole part ends in 51 is
+// declined (code 51) and any other is approved.
 // Runs until it is stopped (Ctrl+C or SIGTERM).
 using System;
 using System.Net;

@@ -4,35 +4,34 @@
 // answers as the terminal does, through the library's own HypercomPackager, each answer after the
 // seven bytes NetworkChannel skips (here a two-byte length and a five-byte TPDU). A request is
 // acknowledged, then (after a moment for the customer, unless the library cancels first) answered
-// with the result built from the request's own fields, and once the library acknowledges that,
-// closed with an end-of-transaction message. The sale is approved for the asked amount, or
-// declined with code 51 when the amount's whole part ends in 51 or when told to decline all.
+// in the order the library's state handling expects for that job (see TerminalJobs.cs), each next
+// answer once the library has acknowledged the one before.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using DALLEVO.PcPos.Infrastructure;
 using MessageEngine;
 
 namespace PosTerminal
 {
-    public sealed class TerminalServer : TerminalListener
+    public sealed partial class TerminalServer : TerminalListener
     {
         public const string TerminalId = "10000001";
         public const string CardNumberMask = "603799******0001";
         public const string DeclineCode = "51";
 
-        /// <summary>How long the customer takes at the terminal between acknowledge and result.</summary>
+        /// <summary>How long the customer takes at the terminal between acknowledge and answer.</summary>
         private const int CustomerMilliseconds = 2000;
+
+        /// <summary>The same for the jobs that the terminal answers without the customer.</summary>
+        private const int TerminalMilliseconds = 500;
 
         private static readonly byte[] Tpdu = { 0x60, 0x00, 0x00, 0x00, 0x00 };
 
         private readonly HypercomPackager _packager = new HypercomPackager();
-        private int _serial;
 
         /// <summary>Processing codes (field 3) of the library's messages, in the order they came.</summary>
         public ConcurrentQueue<string> Received { get; } = new ConcurrentQueue<string>();
@@ -48,7 +47,7 @@ namespace PosTerminal
             {
                 NetworkStream stream = client.GetStream();
                 var buffer = new List<byte>();
-                PcPosMsg awaitingAck = null;
+                var pending = new Queue<PcPosMsg>();
                 try
                 {
                     PcPosMsg msg;
@@ -58,27 +57,27 @@ namespace PosTerminal
                         Received.Enqueue(code);
                         if (!macValid)
                         {
-                            Send(stream, Answer(msg, Common.ALDEFENInvalidRes));
+                            Send(stream, Answer(code, Common.ALDEFENInvalidRes));
                         }
                         else if (code == Common.ALDEFENAck)
                         {
-                            if (awaitingAck != null)
-                                Send(stream, Answer(awaitingAck, Common.SSPEOTRes));
-                            awaitingAck = null;
+                            if (pending.Count > 0)
+                                Send(stream, pending.Dequeue());
                         }
                         else if (code == Common.ALDEFENNack || code == Common.ALDEFENCancle ||
                                  code == Common.ALDEFENTimeout || code == Common.ALDEFENInvalid)
                         {
-                            awaitingAck = null;
+                            pending.Clear();
                         }
                         else
                         {
-                            Send(stream, Answer(msg, Common.ALDEFENAckRes));
+                            Send(stream, Answer(code, Common.ALDEFENAckRes));
                             // Anything the library sends meanwhile (its cancel) comes first.
-                            if (buffer.Count > 0 || client.Client.Poll(CustomerMilliseconds * 1000, SelectMode.SelectRead))
+                            int pause = Array.IndexOf(TerminalOnly, code) >= 0 ? TerminalMilliseconds : CustomerMilliseconds;
+                            if (buffer.Count > 0 || client.Client.Poll(pause * 1000, SelectMode.SelectRead))
                                 continue;
-                            Send(stream, Result(msg));
-                            awaitingAck = msg;
+                            pending = new Queue<PcPosMsg>(Answers(msg));
+                            Send(stream, pending.Dequeue());
                         }
                     }
                 }
@@ -142,40 +141,14 @@ namespace PosTerminal
             stream.Write(frame, 0, frame.Length);
         }
 
-        private PcPosMsg Answer(PcPosMsg request, string responseCode)
+        private static PcPosMsg Answer(string code, string responseCode)
         {
             var msg = new PcPosMsg(Common.ALDEFENMti);
-            if (request.hasField(3))
-                msg.set(new ISOField(3, request.getString(3)));
+            msg.set(new ISOField(3, code));
             msg.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             msg.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             msg.set(new ISOField(39, responseCode));
             msg.set(new ISOField(41, TerminalId));
-            return msg;
-        }
-
-        private PcPosMsg Result(PcPosMsg request)
-        {
-            long amount = request.hasField(4) && request.getString(4).Length > 0 ? long.Parse(request.getString(4)) : 0;
-            bool decline = _declineAll || amount % 100 == 51;
-            int serial = Interlocked.Increment(ref _serial);
-            DateTime now = DateTime.Now;
-            var pc = new PersianCalendar();
-
-            PcPosMsg msg = Answer(request, decline ? DeclineCode : "00");
-            if (request.hasField(4))
-                msg.set(new ISOField(4, request.getString(4)));
-            msg.set(new ISOField(11, serial.ToString("000000")));
-            msg.set(new ISOField(37, now.ToString("yyMMdd") + serial.ToString("000000")));
-            msg.set(new ISOField(38, serial.ToString("000000")));
-            msg.set(new ISOField(46, string.Format(CultureInfo.InvariantCulture, "{0:0000}/{1:00}/{2:00} {3:HH:mm:ss}",
-                pc.GetYear(now), pc.GetMonth(now), pc.GetDayOfMonth(now), now)));
-            msg.set(new ISOField(54, amount.ToString(CultureInfo.InvariantCulture)));
-            if (!decline)
-            {
-                msg.set(new ISOField(6, amount.ToString(CultureInfo.InvariantCulture)));
-                msg.set(new ISOField(62, CardNumberMask));
-            }
             return msg;
         }
     }

@@ -55,6 +55,16 @@ namespace DALLEVO.PcPos.Infrastructure
         public const string ALDEFENReportResult = "910001";
         public const string ALDEFENAuthOpResult = "920001";
 
+        // Report results (ALDEFENReportResult): field 60 marks the last part, and each part's
+        // field 48 is one line of '*'-separated items, the first its type.
+        public const string ALDEFENReportLastPart = "100";
+        public const string ALDEFENReportPurchase = "0";
+        public const string ALDEFENReportBill = "1";
+        public const string ALDEFENReportPinCharge = "2";
+        public const string ALDEFENReportTopup = "3";
+        public const string ALDEFENReportSum = "4";
+        public const string ALDEFENReportPaymentService = "6";
+
         // Response codes (field 39), terminal to PC.
         public const string ALDEFENAckRes = "AK";
         public const string ALDEFENNackRes = "NK";
