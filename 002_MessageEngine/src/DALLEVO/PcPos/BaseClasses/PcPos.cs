@@ -1397,7 +1397,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 return null;
             if (this.ALDEFENMediaType == MediaType.Network && !this.Channel.isConnected())
                 this.Channel.connect();
-            this.ALDEFENMsgState = MsgState.End;
+            this.ALDEFENMsgState = MsgState.ResultReceived;
             PcPosMsg posMsg = this.CreateLastRecieptPrint();
             try
             {
