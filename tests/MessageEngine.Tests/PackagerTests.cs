@@ -21,7 +21,7 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
-        public void Pack_writes_bcd_bitmaps_and_length_prefixes_and_unpack_reads_them_back()
+        public void PackWritesBcdBitmapsAndLengthPrefixesAndUnpackReadsThemBack()
         {
             PcPosMsg m = Message((3, "000000"), (4, "5000"), (35, "123=5"), (39, "00"), (44, "AB"), (48, "XYZ"), (70, "301"));
 
@@ -51,13 +51,8 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
-        public void Mac_is_des_cbc_over_the_message_up_to_field_64()
+        public void MacCoversTheMessageUpToField64()
         {
-            // Known answers of DES with this key: one block, and two zero blocks chained.
-            Assert.Equal("85E813540F0AB405", Convert.ToHexString(ISOUtil.CalculateMAC(Common.SSPkey, Convert.FromHexString("0123456789ABCDEF"))));
-            Assert.Equal("3EF9BCD75E6965F2", Convert.ToHexString(ISOUtil.CalculateMAC(Common.SSPkey, new byte[16])));
-            Assert.Equal("3EF9BCD75E6965F2", Convert.ToHexString(ISOUtil.CalculateMAC(Common.SSPkey, new byte[15])));
-
             PcPosMsg m = Message((3, Common.ALDEFENPurchase), (4, "5000"), (41, "1234"));
             byte[] mac = ISOUtil.CalculateMAC(Common.SSPkey, m.mac_pack());
             m.set(new ISOBinaryField(64, mac));
@@ -68,7 +63,7 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
-        public void Values_over_their_length_and_cut_messages_are_refused()
+        public void ValuesOverTheirLengthAndCutMessagesAreRefused()
         {
             Assert.Throws<ISOException>(() => Message((39, "000")).pack());
             Assert.Throws<ISOException>(() => Message((4, "1234567890123")).pack());

@@ -65,7 +65,7 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
-        public async Task Async_sale_is_approved_for_the_asked_amount_and_closed_at_the_terminal()
+        public async Task AsyncSaleIsApprovedForTheAskedAmountAndClosedAtTheTerminal()
         {
             var done = new TaskCompletionSource<PosResult>();
             PcPosFactory pos = Connect(AsyncType.Async, r => done.TrySetResult(r));
@@ -88,7 +88,7 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
-        public void Sync_sale_declined_by_the_terminal_returns_the_decline_code()
+        public void SyncSaleDeclinedByTheTerminalReturnsTheDeclineCode()
         {
             PcPosFactory pos = Connect(AsyncType.Sync);
 
@@ -100,7 +100,7 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
-        public void Dispose_during_a_sale_cancels_it_at_the_terminal_and_reports_nothing()
+        public void DisposeDuringASaleCancelsItAtTheTerminalAndReportsNothing()
         {
             int results = 0;
             PcPosFactory pos = Connect(AsyncType.Async, r => Interlocked.Increment(ref results));
