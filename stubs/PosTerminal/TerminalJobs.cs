@@ -32,13 +32,6 @@ namespace PosTerminal
         /// <summary>Field 46 of a bill or phone-bill job that asks for the bill paid last.</summary>
         private const string RequestStep = "300";
 
-        /// <summary>The jobs the terminal answers without the customer, after TerminalMilliseconds.</summary>
-        private static readonly string[] TerminalOnly =
-        {
-            Common.ALDEFENTransactionIquery, Common.SSPQRInquery, Common.ALDEFENPrintLastReciept,
-            Common.ALDEFENReport, Common.ALDEFENAuthOp, Common.ALDEFENConnection, Common.ALDEFENGetTerminalID,
-        };
-
         private static readonly string CardHash =
             Convert.ToHexString(SHA256.HashData(Encoding.ASCII.GetBytes(CardNumberMask)));
 

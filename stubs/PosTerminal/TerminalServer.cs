@@ -23,11 +23,12 @@ namespace PosTerminal
         public const string CardNumberMask = "603799******0001";
         public const string DeclineCode = "51";
 
-        /// <summary>How long the customer takes at the terminal between acknowledge and answer.</summary>
+        /// <summary>
+        /// How long the customer (or the terminal itself) takes between acknowledge and answer; the
+        /// library reads each message in a read of its own, so the answer must not come with the
+        /// acknowledge.
+        /// </summary>
         private const int CustomerMilliseconds = 2000;
-
-        /// <summary>The same for the jobs that the terminal answers without the customer.</summary>
-        private const int TerminalMilliseconds = 500;
 
         private static readonly byte[] Tpdu = { 0x60, 0x00, 0x00, 0x00, 0x00 };
 
@@ -73,8 +74,7 @@ namespace PosTerminal
                         {
                             Send(stream, Answer(code, Common.ALDEFENAckRes));
                             // Anything the library sends meanwhile (its cancel) comes first.
-                            int pause = Array.IndexOf(TerminalOnly, code) >= 0 ? TerminalMilliseconds : CustomerMilliseconds;
-                            if (buffer.Count > 0 || client.Client.Poll(pause * 1000, SelectMode.SelectRead))
+                            if (buffer.Count > 0 || client.Client.Poll(CustomerMilliseconds * 1000, SelectMode.SelectRead))
                                 continue;
                             pending = new Queue<PcPosMsg>(Answers(msg));
                             Send(stream, pending.Dequeue());
