@@ -3249,7 +3249,6 @@ namespace DALLEVO.PcPos.BaseClasses
 
                 if (posMsg.hasField(3) && posMsg.getString(3) == Common.ALDEFENAuthOpResult)
                 {
-                    this.DataReceived = true;
                     this.ALDEFENPosResult.ResponseCode = "00";
                     this.ALDEFENPosResult.ResponseDescription = Common.GetResponseMessage(this._language, this.ALDEFENPosResult.ResponseCode);
 
@@ -3257,6 +3256,7 @@ namespace DALLEVO.PcPos.BaseClasses
                         this.ConvertAuthorizedOperations(posMsg.getString(48));
                     if (posMsg.hasField(57))
                         this.ALDEFENPosResult.POS_Version = posMsg.getString(57);
+                    this.DataReceived = true;
                     if (this.AsyncType == AsyncType.Async)
                         this.PosResultReceived(this.PcPosMsgResult, false);
                     return null;
