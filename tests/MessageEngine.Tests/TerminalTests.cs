@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Xml.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
@@ -31,7 +32,8 @@ namespace MessageEngine.Tests
     }
 
     /// <summary>
-    /// Sales through PcPosFactory over LAN, made as the agent's PosService makes them.
+    /// Jobs through PcPosFactory over LAN against the terminal stand-in; sales made as the agent's
+    /// PosService makes them.
     /// </summary>
     public class TerminalTests : IClassFixture<TerminalFixture>
     {
@@ -58,22 +60,36 @@ namespace MessageEngine.Tests
             return pos.PcStarterPurchase(amount, string.Empty, string.Empty, "1700000000", string.Empty, string.Empty, string.Empty, -1, string.Empty, -1);
         }
 
-        private void WaitForTerminal(int messages)
+        /// <summary>One job on a connection of its own, its result returned (Sync) or reported (Async).</summary>
+        private static async Task<PosResult> Job(AsyncType asyncType, Func<PcPosFactory, PosResult> job)
         {
-            for (int i = 0; i < 50 && _terminal.Received.Count < messages; i++)
+            var done = new TaskCompletionSource<PosResult>();
+            PcPosFactory pos = Connect(asyncType, r => done.TrySetResult(r));
+            PosResult returned = job(pos);
+            if (asyncType == AsyncType.Sync)
+                done.TrySetResult(returned);
+            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromSeconds(20))));
+            pos.Dispose();
+            return await done.Task;
+        }
+
+        /// <summary>
+        /// The codes the terminal received from this test's sale on, once there are as many as
+        /// expected (the connection of the test before may still be closing when this one starts).
+        /// </summary>
+        private string[] ReceivedFromTheSale(int messages)
+        {
+            string[] received = null;
+            for (int i = 0; i < 50 && (received = _terminal.Received.SkipWhile(c => c != Common.ALDEFENPurchase).ToArray()).Length < messages; i++)
                 Thread.Sleep(100);
+            return received;
         }
 
         [Fact]
         public async Task AsyncSaleIsApprovedForTheAskedAmountAndClosedAtTheTerminal()
         {
-            var done = new TaskCompletionSource<PosResult>();
-            PcPosFactory pos = Connect(AsyncType.Async, r => done.TrySetResult(r));
+            PosResult result = await Job(AsyncType.Async, p => Sale(p, "5000"));
 
-            Sale(pos, "5000");
-
-            Assert.Same(done.Task, await Task.WhenAny(done.Task, Task.Delay(TimeSpan.FromSeconds(20))));
-            PosResult result = await done.Task;
             Assert.Equal("00", result.ResponseCode);
             Assert.Equal(Common.GetResponseMessage(ResponseLanguage.Farsi, "00"), result.ResponseDescription);
             Assert.Equal("5000", result.ReqAmount);
@@ -81,22 +97,17 @@ namespace MessageEngine.Tests
             Assert.Equal(TerminalServer.CardNumberMask, result.CardNumberMask);
             Assert.False(string.IsNullOrEmpty(result.SerialId));
             Assert.False(string.IsNullOrEmpty(result.TraceNumber));
-            pos.Dispose();
             // The library acknowledged the result, then ended the transaction with its cancel.
-            WaitForTerminal(3);
-            Assert.Equal(new[] { Common.ALDEFENPurchase, Common.ALDEFENAck, Common.ALDEFENCancle }, _terminal.Received.ToArray());
+            Assert.Equal(new[] { Common.ALDEFENPurchase, Common.ALDEFENAck, Common.ALDEFENCancle }, ReceivedFromTheSale(3));
         }
 
         [Fact]
-        public void SyncSaleDeclinedByTheTerminalReturnsTheDeclineCode()
+        public async Task SyncSaleDeclinedByTheTerminalReturnsTheDeclineCode()
         {
-            PcPosFactory pos = Connect(AsyncType.Sync);
-
-            PosResult result = Sale(pos, "5051");
+            PosResult result = await Job(AsyncType.Sync, p => Sale(p, "5051"));
 
             Assert.Equal(TerminalServer.DeclineCode, result.ResponseCode);
             Assert.Null(result.CardNumberMask);
-            pos.Dispose();
         }
 
         [Fact]
@@ -108,10 +119,96 @@ namespace MessageEngine.Tests
             Sale(pos, "5000");
             pos.Dispose();
 
-            WaitForTerminal(2);
+            ReceivedFromTheSale(2);
             Thread.Sleep(1000);
-            Assert.Equal(new[] { Common.ALDEFENPurchase, Common.ALDEFENCancle }, _terminal.Received.ToArray());
+            Assert.Equal(new[] { Common.ALDEFENPurchase, Common.ALDEFENCancle }, ReceivedFromTheSale(2));
             Assert.Equal(0, results);
+        }
+
+        [Fact]
+        public async Task BillPaymentIsForTheAmountOfItsPaymentIdAndTheBillRequestAnswersWithIt()
+        {
+            // Bill 1234567890125 (electricity), payment id 1234 thousand rials, year 5, period 01.
+            PosResult paid = await Job(AsyncType.Sync, p => p.BillPayment("1234567890125", "123450115", string.Empty, string.Empty));
+            PosResult asked = await Job(AsyncType.Sync, p => p.BillRequest());
+
+            Assert.Equal("00", paid.ResponseCode);
+            Assert.Equal(Common.GetBillAmount("123450115"), paid.ReqAmount);
+            Assert.Equal((paid.RRN, paid.ReqAmount), (asked.RRN, asked.ReqAmount));
+        }
+
+        [Fact]
+        public async Task PhoneBillIsQuotedAndPaidForItsNumberAndTerm()
+        {
+            PosResult quoted = await Job(AsyncType.Async, p => p.MCIBillInquery("09121234567", PhoneBillType.MidTerm));
+            PosResult paid = await Job(AsyncType.Async, p => p.TCIBillPayment("02188776567", PhoneBillType.EndTerm, string.Empty, string.Empty));
+
+            // A thousand rials for each of the number's last three digits and one more, twice at the end of the term.
+            Assert.Equal("568000", quoted.ReqAmount);
+            Assert.Equal(("00", "1136000"), (paid.ResponseCode, paid.ReqAmount));
+        }
+
+        [Fact]
+        public async Task ChargesAreForTheAskedAmountAndTheTopUpForTheAskedNumber()
+        {
+            const string amount = "<Charge><Amount>20000</Amount></Charge>";
+            PosResult pin = await Job(AsyncType.Sync, p => p.PinCharge(amount, string.Empty));
+            PosResult topUp = await Job(AsyncType.Sync, p => p.TopupCharge("09351112233", amount, string.Empty));
+
+            Assert.Equal(("20000", pin.SerialId), (pin.ReqAmount, pin.ChargeSerial));
+            Assert.Equal(("20000", "09351112233"), (topUp.ReqAmount, topUp.ChargeEmergencyNumber));
+        }
+
+        [Fact]
+        public async Task BalanceFallsByTheAmountOfASale()
+        {
+            PosResult before = await Job(AsyncType.Sync, p => p.Balance());
+            await Job(AsyncType.Sync, p => Sale(p, "5000"));
+            PosResult after = await Job(AsyncType.Sync, p => p.Balance());
+
+            Assert.Equal(5000, long.Parse(before.ReqAmount) - long.Parse(after.ReqAmount));
+        }
+
+        [Fact]
+        public async Task ReportFromASalesSerialListsThatSaleAndSumsItsAmount()
+        {
+            PosResult sale = await Job(AsyncType.Sync, p => Sale(p, "6000"));
+            PosResult list = await Job(AsyncType.Async, p => p.GetReport(ReportAction.List, ReportFilterType.BySerial, null, null, sale.SerialId, null, null, null));
+            PosResult sum = await Job(AsyncType.Async, p => p.GetReport(ReportAction.Sum, ReportFilterType.BySerial, null, null, sale.SerialId, null, null, null));
+
+            XElement listed = Assert.Single(XDocument.Parse(list.ReportXml).Root.Elements());
+            Assert.Equal((sale.RRN, "6000"), ((string)listed.Element("RRN"), (string)listed.Element("Amount")));
+            XElement sums = XDocument.Parse(sum.ReportXml).Root;
+            Assert.Equal(("1", "6000"), ((string)sums.Element("BuyCount"), (string)sums.Element("BuySum")));
+        }
+
+        [Fact]
+        public async Task InquiryAnswersTheSaleWithTheAskedRrnAndNoTransactionForAnUnknownOne()
+        {
+            PosResult sale = await Job(AsyncType.Sync, p => Sale(p, "7000"));
+            PosResult found = await Job(AsyncType.Sync, p => p.Inquiry(sale.RRN));
+            PosResult unknown = await Job(AsyncType.Sync, p => p.Inquiry("000000000000"));
+
+            Assert.Equal((sale.RRN, sale.SerialId, "7000"), (found.RRN, found.SerialId, found.ReqAmount));
+            Assert.Equal("08", unknown.ResponseCode);
+        }
+
+        [Fact]
+        public async Task AuthorisedOperationsAreReadFromTheTerminalsAnswer()
+        {
+            PosResult result = await Job(AsyncType.Sync, p => p.GetAuthorizedOperations());
+
+            Assert.True(result.IsBillValidOperation && result.IsPurchaseValidOperation && result.IsPaymentServiceOperation);
+            Assert.Equal(typeof(TerminalServer).Assembly.GetName().Version.ToString(), result.POS_Version);
+        }
+
+        [Fact]
+        public async Task LastReceiptIsTheLastSale()
+        {
+            PosResult sale = await Job(AsyncType.Sync, p => Sale(p, "8000"));
+            PosResult receipt = await Job(AsyncType.Sync, p => p.PrintLastReciept());
+
+            Assert.Equal((sale.RRN, "8000"), (receipt.RRN, receipt.ReqAmount));
         }
     }
 }
