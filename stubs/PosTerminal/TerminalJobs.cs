@@ -22,7 +22,7 @@ namespace PosTerminal
     public sealed partial class TerminalServer
     {
         /// <summary>What the customer's card holds before this stand-in's first sale.</summary>
-        public const long OpeningBalance = 1_000_000_000;
+        private const long OpeningBalance = 1_000_000_000;
 
         private const string Approved = "00";
 
