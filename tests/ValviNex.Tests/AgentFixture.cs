@@ -53,6 +53,22 @@ public sealed class AgentFixture : IDisposable
     /// <summary>Tells the user32 stand-in that the last input was the given time ago.</summary>
     public static void LastInput(TimeSpan ago) => SetLastInputTime(GetTickCount() - (uint)ago.TotalMilliseconds);
 
+    /// <summary>How many times the player stand-in has been started (a line each in its log).</summary>
+    public int PlayerLaunches()
+    {
+        var playerLog = Path.Combine(DataDir, "Player", "ValviNexPlayer.log");
+        return File.Exists(playerLog) ? File.ReadAllLines(playerLog).Length : 0;
+    }
+
+    /// <summary>What was appended to a file since the given length.</summary>
+    public static string Since(string path, long length)
+    {
+        if (!File.Exists(path)) return "";
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        stream.Seek(Math.Min(length, stream.Length), SeekOrigin.Begin);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
     public T Service<T>() => Factory.Services.GetRequiredService<T>();
 
     /// <summary>A client of the agent; the LAN port a request is for is the port of its Host (as ProxyMiddleware reads it).</summary>

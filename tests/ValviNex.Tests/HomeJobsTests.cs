@@ -244,21 +244,19 @@ public class HomeJobsTests(AgentFixture agent)
     public async Task ScreenSaverFromTheConfigAtStartOpensThePlayerOnceTheMachineIsIdle()
     {
         var lockService = agent.Service<LockService>();
-        var playerLog = Path.Combine(agent.DataDir, "Player", "ValviNexPlayer.log");
-        int Launches() => File.Exists(playerLog) ? File.ReadAllLines(playerLog).Length : 0;
-        var launches = Launches();
+        var launches = agent.PlayerLaunches();
         // The agent's start applied the config (later tests that run a command apply it again).
-        var log = string.Concat(Directory.GetFiles(Path.Combine(agent.DataDir, "logs")).Order().Select(f => new StreamReader(new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
+        var log = string.Concat(Directory.GetFiles(Path.Combine(agent.DataDir, "logs")).Order().Select(f => AgentFixture.Since(f, 0)));
         Assert.InRange(log.IndexOf("screen saver watching: idle timeout 3600s"), 0, log.IndexOf("agent started and running"));
         try
         {
             // The config asks for an hour idle; the check runs every 5 s.
             AgentFixture.LastInput(TimeSpan.FromMinutes(59));
             await Task.Delay(6000);
-            Assert.Equal(launches, Launches());
+            Assert.Equal(launches, agent.PlayerLaunches());
             AgentFixture.LastInput(TimeSpan.FromMinutes(61));
-            for (var i = 0; i < 100 && Launches() == launches; i++) await Task.Delay(100);
-            Assert.Equal(launches + 1, Launches());
+            for (var i = 0; i < 100 && agent.PlayerLaunches() == launches; i++) await Task.Delay(100);
+            Assert.Equal(launches + 1, agent.PlayerLaunches());
         }
         finally
         {

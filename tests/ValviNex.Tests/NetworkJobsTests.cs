@@ -9,6 +9,7 @@ using Newtonsoft.Json.Linq;
 using ValviNex.Helpers;
 using ValviNex.Services;
 using Xunit;
+using static ValviNex.Tests.AgentFixture;
 
 namespace ValviNex.Tests;
 
@@ -28,15 +29,6 @@ public class NetworkJobsTests(AgentFixture agent)
     {
         for (var i = 0; i < seconds * 10 && !condition(); i++) await Task.Delay(100);
         Assert.True(condition());
-    }
-
-    /// <summary>What was appended to a file since the given length.</summary>
-    private static string Since(string path, long length)
-    {
-        if (!File.Exists(path)) return "";
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        stream.Seek(Math.Min(length, stream.Length), SeekOrigin.Begin);
-        return new StreamReader(stream).ReadToEnd();
     }
 
     private static long Length(string path) => File.Exists(path) ? new FileInfo(path).Length : 0;
@@ -344,8 +336,6 @@ public class NetworkJobsTests(AgentFixture agent)
     {
         var lockService = agent.Service<LockService>();
         var storage = agent.Service<LocalStorageService>();
-        var playerLog = Path.Combine(agent.DataDir, "Player", "ValviNexPlayer.log");
-        int Launches() => File.Exists(playerLog) ? File.ReadAllLines(playerLog).Length : 0;
         // The player's flag is the Windows path C:\ValviNex\Player\playing.flag; on Linux that
         // whole name is one file in the current directory.
         var playingFlag = Path.Combine(agent.DataDir, @"C:\ValviNex\Player\playing.flag");
@@ -354,15 +344,15 @@ public class NetworkJobsTests(AgentFixture agent)
         {
             await client.GetAsync("/Api/v1/OpenSignage");
             await Until(() => lockService.ProcessLocked);
-            var launches = Launches();
+            var launches = agent.PlayerLaunches();
             foreach (var player in Process.GetProcessesByName("ValviNexPlayer").Where(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(agent.DataDir))) player.Kill();
-            await Until(() => Launches() == launches + 1);
+            await Until(() => agent.PlayerLaunches() == launches + 1);
 
             // A running player that has not checked in for two minutes is restarted.
             File.WriteAllText(playingFlag, "");
             typeof(LocalStorageService).GetField("_lastPlayerCheckingIn", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(storage, DateTime.Now.AddMinutes(-3));
             Call(storage, "_playerHealthCheckTimer_Elapsed");
-            await Until(() => Launches() == launches + 2);
+            await Until(() => agent.PlayerLaunches() == launches + 2);
         }
         finally
         {
