@@ -208,7 +208,7 @@ namespace ValviNex.Controllers
         /// empty or the combined path resolves outside that folder. For example "..\x.zip" or an
         /// absolute path normalises to somewhere other than the base and is refused.
         /// </summary>
-        private static string ResolveSharedAssetPath(string basePath, string fileName)
+        internal static string ResolveSharedAssetPath(string basePath, string fileName)
         {
             if (string.IsNullOrEmpty(fileName)) return null;
             // An empty base path falls back to the process working directory.

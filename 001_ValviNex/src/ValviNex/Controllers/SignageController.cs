@@ -423,15 +423,16 @@ namespace ValviNex.Controllers
             if (_layoutTemplateService.LayoutTemplateData is null)
                 return await ClientFileBySignageDisplayApiKeyFromLocalStorage(filename, apiKey, width, height);
 
-            var filePath = Path.Combine(Directory.GetCurrentDirectory(), "UserData", "LayoutTemplate", "res", filename);
-            if (!System.IO.File.Exists(filePath))
+            var filePath = CdnController.ResolveSharedAssetPath(Path.Combine(Directory.GetCurrentDirectory(), "UserData", "LayoutTemplate", "res"), filename);
+            if (filePath == null || !System.IO.File.Exists(filePath))
             {
                 return NotFound();
             }
 
             var extension = Path.GetExtension(filename);
             var provider = new FileExtensionContentTypeProvider();
-            provider.TryGetContentType(filePath, out var contentType);
+            if (!provider.TryGetContentType(filePath, out var contentType))
+                contentType = "application/octet-stream";
 
             HttpContext.Response.Headers.Add("Cache-Control", "public, max-age=604800, immutable");
             return PhysicalFile(filePath, contentType, true);
@@ -446,8 +447,12 @@ namespace ValviNex.Controllers
                 await Task.Delay(100);
             }
 
-            var filePath = Path.Combine(Directory.GetCurrentDirectory(), "UserData", "Storage", filename);
-            var tmpFilePath = Path.Combine(Directory.GetCurrentDirectory(), "UserData", "Storage", filename + ".tmp");
+            var filePath = CdnController.ResolveSharedAssetPath(Path.Combine(Directory.GetCurrentDirectory(), "UserData", "Storage"), filename);
+            if (filePath == null)
+            {
+                return NotFound();
+            }
+            var tmpFilePath = filePath + ".tmp";
             if (System.IO.File.Exists(tmpFilePath))
             {
                 long tmpLength = new FileInfo(tmpFilePath).Length;
@@ -475,7 +480,8 @@ namespace ValviNex.Controllers
                 if (result)
                 {
                     var provider = new FileExtensionContentTypeProvider();
-                    provider.TryGetContentType(filePath, out var contentType);
+                    if (!provider.TryGetContentType(filePath, out var contentType))
+                        contentType = "application/octet-stream";
 
                     HttpContext.Response.Headers.Add("Cache-Control", "public, max-age=604800, immutable");
                     return PhysicalFile(filePath, contentType, true);
