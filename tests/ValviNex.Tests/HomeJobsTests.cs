@@ -288,13 +288,19 @@ public class HomeJobsTests(AgentFixture agent)
         var lockService = agent.Service<LockService>();
         try
         {
-            var response = await agent.Client().GetAsync($"/Api/v1/Command/Run?path={program}&argument=hello");
+            // Without this agent's API key nothing is started.
+            Assert.Equal(HttpStatusCode.Unauthorized, (await agent.Client().GetAsync($"/Api/v1/Command/Run?path={program}&argument=hello")).StatusCode);
+            Assert.Equal(HttpStatusCode.Unauthorized, (await agent.Client().GetAsync($"/Api/v1/Command/Run?path={program}&argument=hello&apiKey=other-key")).StatusCode);
+            await Task.Delay(1000);
+            Assert.False(File.Exists(Path.Combine(dir, "ran")));
+
+            var response = await agent.Client().GetAsync($"/Api/v1/Command/Run?path={program}&argument=hello&apiKey=demo-key");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             for (var i = 0; i < 30 && !File.Exists(Path.Combine(dir, "ran")); i++) await Task.Delay(100);
             Assert.Equal("hello", File.ReadAllText(Path.Combine(dir, "ran")).Trim());
             Assert.True(lockService.IgnoreLock);
 
-            var missing = await agent.Client().GetAsync($"/Api/v1/Command/Run?path={dir}/missing.sh");
+            var missing = await agent.Client().GetAsync($"/Api/v1/Command/Run?path={dir}/missing.sh&apiKey=demo-key");
             Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
         }
         finally

@@ -725,8 +725,13 @@ namespace ValviNex.Controllers
         }
 
         [HttpGet("/Api/v1/Command/Run")]
-        public async Task<IActionResult> Run([FromQuery] String path, String argument, [FromQuery] int timeout = 0)
+        public async Task<IActionResult> Run([FromQuery] String path, String argument, [FromQuery] int timeout = 0, [FromQuery] String apiKey = null)
         {
+            // Only a caller that holds this agent's API key may start a program.
+            if (String.IsNullOrEmpty(apiKey) || !_appStaticsService.AppStates.TryGetValue("apiKey", out var agentApiKey) || apiKey != agentApiKey)
+            {
+                return Unauthorized();
+            }
             if (System.IO.Path.IsPathRooted(System.IO.Path.GetFullPath(path)) && System.IO.File.Exists(path))
             {
                 try
