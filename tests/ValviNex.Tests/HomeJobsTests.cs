@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using ValviNex.Helpers;
 using ValviNex.Services;
@@ -163,6 +164,21 @@ public class HomeJobsTests(AgentFixture agent)
             Assert.Equal(CloudUrl, (string)c["value"]["path"]);
             Assert.Contains("Healthy", (string)c["value"]["health"]);
         });
+    }
+
+    [Fact]
+    public void EachAppletIsBoundOnAnAddressOfItsOwn()
+    {
+        Program.Applets["sample-a"] = new() { ["port"] = "7101", ["portSsl"] = "7102" };
+        Program.Applets["sample-b"] = new() { ["port"] = "7103", ["portSsl"] = "7104" };
+        try
+        {
+            using var host = Program.CreateHostBuilder([]).Build();
+            var urls = host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>()[Microsoft.AspNetCore.Hosting.WebHostDefaults.ServerUrlsKey].Split(';');
+            Assert.Contains("http://127.0.0.1:7101", urls);
+            Assert.Contains("http://127.0.0.1:7103", urls);
+        }
+        finally { Program.Applets.Clear(); }
     }
 
     [Fact]

@@ -393,6 +393,9 @@ namespace ValviNex
             }
             finally
             {
+                // Keeps the mutex reachable for the life of Main, so the collector cannot free and
+                // release it while the agent runs.
+                GC.KeepAlive(globalLock);
                 LogManager.Shutdown();
             }
         }
@@ -492,7 +495,7 @@ namespace ValviNex
                         "http://0.0.0.0:6242",
                         "http://0.0.0.0:6241",
                         "http://0.0.0.0:6240",
-                        string.Join(",", appletsHttpUrls), string.Join(",", appletsHttpsUrls));
+                        string.Join(";", appletsHttpUrls), string.Join(";", appletsHttpsUrls));
                         HasValidCertificate = true;
                     }
                     else
@@ -520,7 +523,7 @@ namespace ValviNex
                         "http://0.0.0.0:6242",
                         "http://0.0.0.0:6241",
                         "http://0.0.0.0:6240",
-                        string.Join(",", appletsHttpUrls));
+                        string.Join(";", appletsHttpUrls));
                     }
                 }
                 catch
