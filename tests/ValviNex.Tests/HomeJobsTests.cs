@@ -210,6 +210,16 @@ public class HomeJobsTests(AgentFixture agent)
         }
         finally { await client.GetAsync("/Api/v1/RemoveLayoutTemplate"); File.Delete(eliv); }
         Assert.Equal("false", (string)(await Json(await client.GetAsync("/Api/v1/HasLayoutTemplate")))["success"]);
+        // A data file that holds only null is no layout.
+        using (var zip = System.IO.Compression.ZipFile.Open(eliv, System.IO.Compression.ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("data.json").Open()))
+            writer.Write("null");
+        try
+        {
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/Api/v1/AddLayoutTemplate?path=" + eliv)).StatusCode);
+            Assert.Equal("false", (string)(await Json(await client.GetAsync("/Api/v1/HasLayoutTemplate")))["success"]);
+        }
+        finally { await client.GetAsync("/Api/v1/RemoveLayoutTemplate"); File.Delete(eliv); }
         Assert.Equal("http://localhost:6243/", await ServicePath("ralrotec_storage"));
     }
 

@@ -52,9 +52,8 @@ public class LayoutTemplateService
             return false;
         }
 
-        // DeserializeObject can return null for content such as "null", which would throw here
-        // rather than return false.
-        if (LayoutTemplateData.Layout == null)
+        // DeserializeObject returns null for content such as "null"; that also returns false.
+        if (LayoutTemplateData?.Layout == null)
         {
             return false;
         }
