@@ -152,6 +152,54 @@ public class SignageJobsTests(AgentFixture agent)
     }
 
     [Fact]
+    public async Task PanelUpdateInstallsOverACorruptInfoFileAndOnAFirstRun()
+    {
+        var service = agent.Service<SignagePanelUpdateService>();
+        var panel = Path.Combine(agent.DataDir, "SignagePanel");
+        var info = Path.Combine(panel, "info.json");
+        async Task Installed()
+        {
+            for (var i = 0; i < 200 && !(File.Exists(info) && File.ReadAllText(info).Contains(PanelZip) && File.Exists(Path.Combine(panel, "Active", "index.html"))); i++) await Task.Delay(100);
+            Assert.Contains(PanelZip, File.ReadAllText(info));
+            Assert.True(File.Exists(Path.Combine(panel, "Active", "index.html")));
+        }
+        await Installed();
+        File.WriteAllText(info, "{\"fileName\":");
+        service.Initialize();
+        await Installed();
+        // The first run: no SignagePanel folder yet.
+        Directory.Delete(panel, true);
+        service.Initialize();
+        await Installed();
+    }
+
+    [Fact]
+    public async Task ArchivedPanelPackageIsActivatedBeforeTheUpdateEnds()
+    {
+        var service = agent.Service<SignagePanelUpdateService>();
+        var flags = System.Reflection.BindingFlags.NonPublic;
+        var panelInfo = (Dictionary<string, string>)typeof(SignagePanelUpdateService).GetField("_panelInfoDic", flags | System.Reflection.BindingFlags.Instance).GetValue(service);
+        var infoFileLock = (SemaphoreSlim)typeof(SignagePanelUpdateService).GetField("InfoFileLock", flags | System.Reflection.BindingFlags.Static).GetValue(null);
+        for (var i = 0; i < 200 && (service.CheckingUpdate || Program.UpdateInProgress || panelInfo["fileName"] != PanelZip); i++) await Task.Delay(100);
+        File.Copy(Path.Combine(agent.CloudDataDir, "ValviNex", "Panel", PanelZip), Path.Combine(agent.DataDir, "SignagePanel", "Archive", PanelZip), true);
+        panelInfo["fileName"] = "";
+        // The activation's info file write waits while the test holds its lock; the update must wait for it.
+        await infoFileLock.WaitAsync();
+        Task check;
+        try
+        {
+            check = service.UpdateCheck();
+            for (var i = 0; i < 100 && panelInfo["fileName"] != PanelZip; i++) await Task.Delay(100);
+            await Task.Delay(300);
+            Assert.False(check.IsCompleted);
+        }
+        finally { infoFileLock.Release(); }
+        await check;
+        Assert.False(File.Exists(Path.Combine(agent.DataDir, "SignagePanel", "Archive", PanelZip)));
+        Assert.Contains(PanelZip, File.ReadAllText(Path.Combine(agent.DataDir, "SignagePanel", "info.json")));
+    }
+
+    [Fact]
     public async Task LanCdnServesThePanelAndInstallerFromThisAgent()
     {
         var client = agent.Client();

@@ -95,6 +95,8 @@ namespace ValviNex.Services
 
             if (!System.IO.File.Exists(_panelInfoPath))
             {
+                // On the first run the SignagePanel folder does not exist yet.
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_panelInfoPath));
                 _panelInfoDic["fileName"] = "";
                 await UpdateInfoFileAsync();
             }
@@ -119,6 +121,8 @@ namespace ValviNex.Services
             catch
             {
                 _logger.LogError("info.json deserialize error");
+                // As for an empty file: no package is known, so the next check installs the server's.
+                _panelInfoDic["fileName"] = "";
             }
 
             _panelUpdateCheck_Elapsed(null, null);
@@ -270,7 +274,7 @@ namespace ValviNex.Services
                 var checkFactorCorrect = await CheckFileHashAsync(filePath);
                 if (checkFactorCorrect)
                 {
-                    ActivateNewUpdateAsync(filePath, onlyUpdateProxySharedFolder);
+                    await ActivateNewUpdateAsync(filePath, onlyUpdateProxySharedFolder);
                     _isInitiatingNewUpdate = false;
                     Program.UpdateInProgress = false;
                     return;
@@ -367,7 +371,7 @@ namespace ValviNex.Services
                     client.DefaultRequestHeaders.Range = new System.Net.Http.Headers.RangeHeaderValue(ed, null);
 
                 // do the downloading
-                var response = await client.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+                using var response = await client.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
                 _localStorageService.AddDownload(filename, response.Content.Headers.ContentLength ?? 0);
                 var stream = await response.Content.ReadAsStreamAsync();
 
