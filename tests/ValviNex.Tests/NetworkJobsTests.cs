@@ -268,9 +268,19 @@ public class NetworkJobsTests(AgentFixture agent)
             Call(power, "_checkPowerScheduleTimer_Elapsed");
             Assert.Contains("SetWaitableTimer " + on.ToFileTimeUtc(), Since(kernel32Log, kernel32));
             Assert.Contains("SetSuspendState Hibernate False False", Since(formsLog, forms));
+
+            // A machine that cannot hibernate (the stand-in cannot write its log) keeps its schedule.
+            bool Running(string timer) => ((System.Timers.Timer)typeof(AutoPowerService).GetField(timer, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(power)!).Enabled;
+            await Fetch("hibernate", on, DateTime.Now.AddSeconds(-5));
+            await Until(() => Running("_updateTimesTimer"));
+            File.Delete(formsLog);
+            Directory.CreateDirectory(formsLog);
+            Call(power, "_checkPowerScheduleTimer_Elapsed");
+            Assert.True(Running("_updateTimesTimer") && Running("_checkPowerScheduleTimer"));
         }
         finally
         {
+            if (Directory.Exists(formsLog)) Directory.Delete(formsLog);
             File.WriteAllText(schedule, original);
             power.Initialize();
             await Until(() => power.AutoPowerConfig == "off");

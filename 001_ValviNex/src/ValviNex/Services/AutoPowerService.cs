@@ -223,6 +223,9 @@ public class AutoPowerService
         catch (Exception ee)
         {
             _logger.LogError(ee, "auto power: hibernating");
+            // Not hibernated, so the schedule goes on.
+            _updateTimesTimer.Start();
+            _checkPowerScheduleTimer.Start();
         }
     }
 
