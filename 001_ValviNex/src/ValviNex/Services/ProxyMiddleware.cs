@@ -95,18 +95,18 @@ namespace ValviNex.Services
                 {
                     context.Response.Headers["x-agent-proxy"] = url;
                     await ProxyRequestAsync(context, url, departmentMatch, displayMatch, announceMatch, announceFileMatch);
-
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "ProxyMiddleware: " + url);
+                }
+                finally
+                {
+                    // Only the lock this request took is released; another request may hold the others.
                     if (departmentMatch != null && departmentMatch.Success) DepartmentRequestLock.Release();
                     else if (displayMatch != null && displayMatch.Success) DisplayRequestLock.Release();
                     else if (announceFileMatch != null && announceFileMatch.Success) AnnounceFileRequestLock.Release();
                     else if (announceMatch != null && announceMatch.Success) AnnounceRequestLock.Release();
-                }
-                catch
-                {
-                    if (AnnounceFileRequestLock.CurrentCount < 1) AnnounceFileRequestLock.Release();
-                    if (AnnounceRequestLock.CurrentCount < 1) AnnounceRequestLock.Release();
-                    if (DisplayRequestLock.CurrentCount < 1) DisplayRequestLock.Release();
-                    if (DepartmentRequestLock.CurrentCount < 1) DepartmentRequestLock.Release();
                 }
             }
             else
@@ -289,10 +289,11 @@ namespace ValviNex.Services
                         {
                             await clientWebSocket.ConnectAsync(targetWsUri, context.RequestAborted);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
-                            context.Response.StatusCode = 500;
-                            try { await context.Response.WriteAsync("ProxyRequestAsync serverWebSocket.ConnectAsync: " + ex.Message); } catch { }
+                            // The client's socket is already accepted (status 101 sent), so it is
+                            // closed rather than answered with a status.
+                            try { await serverWebSocket.CloseAsync(System.Net.WebSockets.WebSocketCloseStatus.EndpointUnavailable, "ProxyRequestAsync serverWebSocket.ConnectAsync", CancellationToken.None); } catch { }
                             return;
                         }
 
@@ -319,7 +320,7 @@ namespace ValviNex.Services
 
             var url = Flurl.Url.Combine(proxyUrl, context.Request.Path, context.Request.QueryString.ToString());
 
-            var requestMessage = new HttpRequestMessage
+            using var requestMessage = new HttpRequestMessage
             {
                 Method = new HttpMethod(context.Request.Method),
                 RequestUri = new Uri(url),
@@ -402,6 +403,7 @@ namespace ValviNex.Services
                 return;
             }
 
+            using var responseMessage = response;
             context.Response.StatusCode = (int)response.StatusCode;
             foreach (var header in response.Headers)
                 context.Response.Headers[header.Key] = System.Linq.Enumerable.ToArray(header.Value);
