@@ -50,7 +50,8 @@ public class HighAvailabilityClient
 		// for. That is what reverting to 0 returns to.
 		if(!highAvailabilityHosts.Contains(request.RequestUri.Host))
 		{
-			highAvailabilityHosts.Insert(0, request.RequestUri.Host);
+			// A copy, as the list is shared by every call for this authority.
+			highAvailabilityHosts = highAvailabilityHosts.Prepend(request.RequestUri.Host).ToList();
 		}
 
 		// Get or initialize the server status for this host
@@ -103,7 +104,7 @@ public class HighAvailabilityClient
 			{
 				var retryPolicy = Policy
 					.Handle<HttpRequestException>()
-					.Or<TaskCanceledException>() // Request timeout
+					.Or<TaskCanceledException>(_ => !cancellationToken.IsCancellationRequested) // Request timeout, not the caller's cancellation
 					.Or<TimeoutException>()
 					.OrResult<HttpResponseMessage>(r => (int)r.StatusCode >= 500 || r.StatusCode == HttpStatusCode.RequestTimeout)
 					.WaitAndRetryAsync(
@@ -123,6 +124,7 @@ public class HighAvailabilityClient
 								_logger.LogWarning(
 									"Attempt {RetryCount} failed for server {ServerUrl} with status code {StatusCode}. Retrying after {Timespan}s",
 									retryCount, serverHost, outcome.Result?.StatusCode, timespan.TotalSeconds);
+								outcome.Result?.Dispose();
 							}
 						});
 
@@ -172,10 +174,11 @@ public class HighAvailabilityClient
 				}
 
 				// Store the response and continue to the next server
+				lastResponse?.Dispose();
 				lastResponse = response;
 				_logger.LogWarning("Request to server {ServerIndex}, {Server}, failed with status {StatusCode}. Moving to next server.",serverIndex, highAvailabilityHosts[serverIndex], response.StatusCode);
 			}
-			catch (Exception ex)
+			catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
 			{
 				lastException = ex;
 				_logger.LogError("Exception occurred when trying server {ServerIndex}, {Server}. Moving to next server.", serverIndex, highAvailabilityHosts[serverIndex]);
@@ -202,8 +205,7 @@ public class HighAvailabilityClient
 			_logger.LogError("All servers failed for {Host} with exceptions. Throwing last exception.",
 				request.RequestUri.Host);
 			// The rethrow discards the original stack trace. A cancellation by the caller's token
-			// is also caught per host, and that host is skipped rather than the call ending at
-			// once.
+			// is not caught per host: it ends the call at once.
 			throw lastException;
 		}
 
@@ -231,7 +233,7 @@ public class HighAvailabilityClient
 		// Primary retry policy for transient issues (if no alternative servers)
 		var primaryPolicy = Policy
 				.Handle<HttpRequestException>()
-				.Or<TaskCanceledException>() // Request timeout
+				.Or<TaskCanceledException>(_ => !cancellationToken.IsCancellationRequested) // Request timeout, not the caller's cancellation
 				.Or<TimeoutException>()
 				.OrResult<HttpResponseMessage>(r => (int)r.StatusCode >= 500 || r.StatusCode == HttpStatusCode.RequestTimeout)
 				.WaitAndRetryAsync(
@@ -251,6 +253,7 @@ public class HighAvailabilityClient
 							_logger.LogWarning(
 								"Attempt {RetryCount} failed with status code {StatusCode}. Retrying after {Timespan}s. {Url}",
 								retryCount, outcome.Result?.StatusCode, timespan.TotalSeconds, request.RequestUri);
+							outcome.Result?.Dispose();
 						}
 					});
 
