@@ -37,50 +37,56 @@ namespace ValviNex.Services
         private void Timer_Elapsed(object? sender, ElapsedEventArgs e)
         {
             // Stopped while working so that a slow OpenSignage cannot overlap the next tick; it is
-            // always restarted at the end.
+            // always restarted at the end, also when the work throws.
             _timer.Stop();
-            if (Process.GetProcessesByName("ValviNexPlayer").Length == 0 && Process.GetProcessesByName("ValviNexPlayer.scr").Length == 0)
+            try
             {
-                if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag")))
+                if (Process.GetProcessesByName("ValviNexPlayer").Length == 0 && Process.GetProcessesByName("ValviNexPlayer.scr").Length == 0)
                 {
-                    // A settings flag older than 10 minutes is treated as stale and deleted
-                    // without opening anything.
-                    if ((DateTime.Now - File.GetCreationTime(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag"))).TotalMinutes < 10)
+                    if (File.Exists(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag")))
                     {
-                        // While the system is locked, a fresh flag is kept and checked again on
-                        // later ticks.
-                        if (!Program.IsSystemLocked)
+                        // A settings flag older than 10 minutes is treated as stale and deleted
+                        // without opening anything.
+                        if ((DateTime.Now - File.GetCreationTime(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag"))).TotalMinutes < 10)
                         {
-                            try
+                            // While the system is locked, a fresh flag is kept and checked again on
+                            // later ticks.
+                            if (!Program.IsSystemLocked)
                             {
-                                // Deleted before opening so that settings are opened only once per
-                                // flag.
-                                File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag"));
-                                _logger.LogInformation("gotoagentsetting.flag found, about to open agent settings!");
-                                Helpers.Helpers.OpenSignage(_appStaticsService, null, _backupServerService, _layoutTemplateService, _queueService, _logger, true);
-                            }
-                            catch (Exception ex)
-                            {
-                                _logger.LogError(ex, "open agent settings by flag error!");
+                                try
+                                {
+                                    // Deleted before opening so that settings are opened only once per
+                                    // flag.
+                                    File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag"));
+                                    _logger.LogInformation("gotoagentsetting.flag found, about to open agent settings!");
+                                    Helpers.Helpers.OpenSignage(_appStaticsService, null, _backupServerService, _layoutTemplateService, _queueService, _logger, true);
+                                }
+                                catch (Exception ex)
+                                {
+                                    _logger.LogError(ex, "open agent settings by flag error!");
+                                }
                             }
                         }
+                        else
+                        {
+                            File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag"));
+                        }
                     }
-                    else
+                    else if (ProcessLocked && !IgnoreLock)
                     {
-                        File.Delete(Path.Combine(Directory.GetCurrentDirectory(), "gotoagentsetting.flag"));
+                        _logger.LogInformation("ValviNexPlayer Process NotFound");
+                        Helpers.Helpers.OpenSignage(_appStaticsService, null, _backupServerService, _layoutTemplateService, _queueService, _logger, false);
                     }
                 }
-                else if (ProcessLocked && !IgnoreLock)
+                else
                 {
-                    _logger.LogInformation("ValviNexPlayer Process NotFound");
-                    Helpers.Helpers.OpenSignage(_appStaticsService, null, _backupServerService, _layoutTemplateService, _queueService, _logger, false);
+                    ProcessLocked = true;
                 }
             }
-            else
+            finally
             {
-                ProcessLocked = true;
+                _timer.Start();
             }
-            _timer.Start();
         }
         public void Lock()
         {
