@@ -58,9 +58,9 @@ namespace ValviNex.Services {
                         foreach (ManagementObject printerInfo in printer)
                         {
                             var printerState = Convert.ToUInt32(printerInfo["PrinterState"]);
-                            // The JSON is built by hand, so quotes or backslashes in the name are
-                            // not escaped.
-                            _printerDefaultStatus = "{" + $"\"Name\": \"{printerInfo["Name"]}\", \"PrinterStatus\": \"{printerState.ToString()}\"" + "}";
+                            // The JSON is built by hand; the name is written as an escaped JSON
+                            // string, as network printer names hold backslashes.
+                            _printerDefaultStatus = "{" + $"\"Name\": {Newtonsoft.Json.JsonConvert.ToString(Convert.ToString(printerInfo["Name"]))}, \"PrinterStatus\": \"{printerState.ToString()}\"" + "}";
                         }
                     }
                 }
