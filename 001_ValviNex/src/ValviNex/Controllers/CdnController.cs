@@ -54,7 +54,7 @@ namespace ValviNex.Controllers
         [HttpGet("/Api/v1/Cdn/Activate")]
         public IActionResult Activate()
         {
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.FileName = Path.Combine(Directory.GetCurrentDirectory(), "cdn", "ValviNexCDNActivator.exe");
             process.StartInfo.UseShellExecute = true;
             process.StartInfo.Verb = "runas";

@@ -309,7 +309,7 @@ public static class HardwareInfo
             catch { }
         }
         // The fallback text returned when no BIOS language is available.
-        return "BIOS Maker: Unknown";
+        return "Current Language: Unknown";
     }
 
 

@@ -36,8 +36,8 @@ public class NfcService
         // Runs from the reader's insertion event; stays quiet when Initialize has not run or the
         // connection fails, leaving CardUid unchanged.
         if (_nfc is null || !_nfc.Connect()) return;
-        CardUid = _nfc.GetCardUID(0);
-        _nfc.Disconnect();
+        try { CardUid = _nfc.GetCardUID(0); }
+        finally { _nfc.Disconnect(); }
     }
 
     public string GetCardUID(int length = 0)
@@ -46,8 +46,8 @@ public class NfcService
         {
             if (_nfc is not null && _nfc.Connect())
             {
-                CardUid = _nfc.GetCardUID(length);
-                _nfc.Disconnect();
+                try { CardUid = _nfc.GetCardUID(length); }
+                finally { _nfc.Disconnect(); }
                 return CardUid;
             }
         }
@@ -74,8 +74,8 @@ public class NfcService
         {
             if (_nfc is not null && _nfc.Connect())
             {
-                CardAtr = _nfc.GetCardATR();
-                _nfc.Disconnect();
+                try { CardAtr = _nfc.GetCardATR(); }
+                finally { _nfc.Disconnect(); }
                 return CardAtr;
             }
         }

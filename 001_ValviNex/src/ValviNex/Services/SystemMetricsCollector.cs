@@ -229,7 +229,8 @@ namespace ValviNex.Services
         {
             var list = new List<ManagementBaseObject>();
             using var searcher = scope == null ? new ManagementObjectSearcher(wql) : new ManagementObjectSearcher(scope, wql);
-            foreach (ManagementBaseObject o in searcher.Get()) list.Add(o);
+            using var results = searcher.Get();
+            foreach (ManagementBaseObject o in results) list.Add(o);
             return list;
         }
 
