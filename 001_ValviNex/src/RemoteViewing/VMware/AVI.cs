@@ -14,7 +14,7 @@ namespace RemoteViewing.VMware
         IsInterleaved = 256,
         TrustChunkType = 2048,
         WasCaptureFile = 65536,
-        Copyrighted = 2097152,
+        Copyrighted = 131072,
     }
 
     internal enum FourCC

@@ -30,7 +30,7 @@ namespace RemoteViewing.Vnc.Server
         /// <summary>
         /// Signals a zlib stream reset.
         /// </summary>
-        ResetStream3 = 0x14,
+        ResetStream3 = 0x08,
 
         //
         // Stream use indicators.

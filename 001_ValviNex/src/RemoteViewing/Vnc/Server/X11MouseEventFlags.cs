@@ -26,11 +26,11 @@ namespace RemoteViewing.Vnc.Server
         /// <summary>
         /// Scroll down.
         /// </summary>
-        SCROLLDOWN = 0x08,
+        SCROLLDOWN = 0x10,
 
         /// <summary>
         /// Scroll up.
         /// </summary>
-        SCROLLUP = 0x10,
+        SCROLLUP = 0x08,
     }
 }
