@@ -63,32 +63,44 @@ namespace SolteNo
         private static bool ServiceExists(string serviceName)
         {
             ServiceController[] services = ServiceController.GetServices();
-            foreach (ServiceController service in services)
+            try
             {
-                if (service.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase))
+                foreach (ServiceController service in services)
                 {
-                    return true;
+                    if (service.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase))
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
+            finally
+            {
+                foreach (ServiceController service in services)
+                {
+                    service.Dispose();
                 }
             }
-            return false;
         }
 
         private static void StopService(string serviceName)
         {
-            ServiceController svc = new ServiceController(serviceName);
-            // Stop throws if the service is already stopped, so those states are only logged.
-            if (svc.Status != ServiceControllerStatus.Stopped && svc.Status != ServiceControllerStatus.StopPending)
+            using (ServiceController svc = new ServiceController(serviceName))
             {
-                Logger.Log(NLog.LogLevel.Info, $"Stopping service {serviceName}...");
-                svc.Stop();
-                // Throws System.ServiceProcess.TimeoutException after 30 seconds, which skips the
-                // removal and the relaunch through the catch in Init.
-                svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
-                Logger.Log(NLog.LogLevel.Info, $"Service {serviceName} stopped successfully.");
-            }
-            else
-            {
-                Logger.Log(NLog.LogLevel.Info, $"Service {serviceName} is already stopped or stopping.");
+                // Stop throws if the service is already stopped, so those states are only logged.
+                if (svc.Status != ServiceControllerStatus.Stopped && svc.Status != ServiceControllerStatus.StopPending)
+                {
+                    Logger.Log(NLog.LogLevel.Info, $"Stopping service {serviceName}...");
+                    svc.Stop();
+                    // Throws System.ServiceProcess.TimeoutException after 30 seconds, which skips the
+                    // removal and the relaunch through the catch in Init.
+                    svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    Logger.Log(NLog.LogLevel.Info, $"Service {serviceName} stopped successfully.");
+                }
+                else
+                {
+                    Logger.Log(NLog.LogLevel.Info, $"Service {serviceName} is already stopped or stopping.");
+                }
             }
         }
 
