@@ -1,7 +1,9 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using DALLEVO.PcPos.BaseClasses;
@@ -37,6 +39,9 @@ namespace MessageEngine.Tests
     /// </summary>
     public class TerminalTests : IClassFixture<TerminalFixture>
     {
+        /// <summary>A loopback address of the tests' own for a connection that is not the stand-in's.</summary>
+        private const string PeerIp = "127.0.0.3";
+
         private readonly TerminalServer _terminal;
 
         public TerminalTests(TerminalFixture fixture)
@@ -45,10 +50,10 @@ namespace MessageEngine.Tests
             _terminal.Received.Clear();
         }
 
-        private static PcPosFactory Connect(AsyncType asyncType, ALDEFENPosResultReceivedDelegate onResult = null)
+        private static PcPosFactory Connect(AsyncType asyncType, ALDEFENPosResultReceivedDelegate onResult = null, string ip = TerminalFixture.Ip)
         {
             var pos = new PcPosFactory();
-            pos.SetLan(TerminalFixture.Ip);
+            pos.SetLan(ip);
             if (onResult != null)
                 pos.PosResultReceived += onResult;
             pos.Initialization(ResponseLanguage.Farsi, 80, asyncType);
@@ -123,6 +128,86 @@ namespace MessageEngine.Tests
             Thread.Sleep(1000);
             Assert.Equal(new[] { Common.ALDEFENPurchase, Common.ALDEFENCancle }, ReceivedFromTheSale(2));
             Assert.Equal(0, results);
+        }
+
+        [Fact]
+        public void TerminalClosingTheConnectionDuringASaleHasTheLibraryCloseItsEndToo()
+        {
+            var peer = new TcpListener(IPAddress.Parse(PeerIp), Common.AldeFenPort);
+            peer.Start();
+            try
+            {
+                PcPosFactory pos = Connect(AsyncType.Async, ip: PeerIp);
+                Sale(pos, "5000");
+                using (Socket terminal = peer.AcceptSocket())
+                {
+                    terminal.ReceiveTimeout = 5000;
+                    byte[] buffer = new byte[4096];
+                    Assert.True(terminal.Receive(buffer) > 0);
+                    // The terminal ends its side of the connection; the library's end is closed in turn.
+                    terminal.Shutdown(SocketShutdown.Send);
+
+                    Assert.Equal(0, terminal.Receive(buffer));
+                }
+                pos.Dispose();
+            }
+            finally
+            {
+                peer.Stop();
+            }
+        }
+
+        [Fact]
+        public void SaleIsApprovedWhenTheTerminalsFirstFrameComesInTwoHalves()
+        {
+            var relay = new TcpListener(IPAddress.Parse(PeerIp), Common.AldeFenPort);
+            relay.Start();
+            try
+            {
+                var relayed = new Thread(() => RelayWithTheFirstFrameHalved(relay)) { IsBackground = true };
+                relayed.Start();
+                PcPosFactory pos = Connect(AsyncType.Sync, ip: PeerIp);
+                PosResult result = Sale(pos, "5000");
+                pos.Dispose();
+
+                Assert.Equal(("00", "5000"), (result.ResponseCode, result.ReqAmount));
+                Assert.True(relayed.Join(TimeSpan.FromSeconds(10)));
+            }
+            finally
+            {
+                relay.Stop();
+            }
+        }
+
+        /// <summary>
+        /// Carries one connection between the library and the terminal stand-in as a network may:
+        /// the terminal's first frame (its acknowledge) in two segments, half of it in each, the
+        /// second a second later (before the terminal's answer). On a thread of its own, as the
+        /// stand-in, so that it holds no thread-pool thread that the library's reads need.
+        /// </summary>
+        private static void RelayWithTheFirstFrameHalved(TcpListener relay)
+        {
+            try
+            {
+                using (Socket library = relay.AcceptSocket())
+                using (var terminal = new TcpClient(TerminalFixture.Ip, Common.AldeFenPort))
+                {
+                    Stream toTerminal = terminal.GetStream();
+                    Stream toLibrary = new NetworkStream(library);
+                    Task up = toLibrary.CopyToAsync(toTerminal).ContinueWith(_ => terminal.Client.Shutdown(SocketShutdown.Send));
+                    byte[] frame = new byte[4096];
+                    int n = toTerminal.Read(frame, 0, frame.Length);
+                    toLibrary.Write(frame, 0, n / 2);
+                    Thread.Sleep(1000);
+                    toLibrary.Write(frame, n / 2, n - n / 2);
+                    toTerminal.CopyTo(toLibrary);
+                    up.Wait();
+                }
+            }
+            catch (Exception e) when (e is IOException || e is SocketException)
+            {
+                // One side closed the connection (or the test stopped the relay).
+            }
         }
 
         [Fact]

@@ -337,6 +337,12 @@ namespace MessageEngine
                 Socket handler = (Socket)ar.AsyncState;
                 // Read data from the client socket.
                 bytesRead = handler.EndReceive(ar);
+                // A read of no bytes means the peer closed the connection, so this end is closed too.
+                if (bytesRead == 0)
+                {
+                    closeSocket();
+                    return;
+                }
                 // Frames shorter than seven bytes are ignored and the next read is started.
                 if (bytesRead < 7)
                 {
@@ -353,9 +359,17 @@ namespace MessageEngine
 
                 AcceptCallback();
             }
+            catch (SocketException)
+            {
+                // A failed read (the peer reset the connection) is handled as the peer's close.
+                closeSocket();
+            }
             catch (Exception)
             {
-
+                // A read that could not be decoded or handled leaves the connection as it was: the
+                // next read is started all the same.
+                if (bytesRead > 0)
+                    AcceptCallback();
             }
         }
         /// <summary>
