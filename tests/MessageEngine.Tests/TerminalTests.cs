@@ -211,6 +211,18 @@ namespace MessageEngine.Tests
         }
 
         [Fact]
+        public void SaleOnASerialPortThatIsNotThereFailsAtOnceWithTheReason()
+        {
+            var pos = new PcPosFactory();
+            pos.SetCom("COM9"); // no serial port is named so on Linux
+            pos.Initialization(ResponseLanguage.Farsi, 80, AsyncType.Sync);
+            PosResult result = Sale(pos, "5000");
+            pos.Dispose();
+
+            Assert.Equal("unconnected ISOChannel", result.ResponseDescription);
+        }
+
+        [Fact]
         public async Task BillPaymentIsForTheAmountOfItsPaymentIdAndTheBillRequestAnswersWithIt()
         {
             // Bill 1234567890125 (electricity), payment id 1234 thousand rials, year 5, period 01.

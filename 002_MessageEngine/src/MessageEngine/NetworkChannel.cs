@@ -274,8 +274,8 @@ namespace MessageEngine
                     usable = false;
                     evt.addMessage(e);
                     disconnect();
-                    // Socket errors are the only send failure that reaches the caller; ISO and IO
-                    // errors disconnect quietly and other errors are just logged.
+                    // Every send failure reaches the caller; socket, ISO and IO errors disconnect
+                    // first, other errors are logged.
                     throw e;
                 }
                 catch (ISOException ex)
@@ -283,16 +283,19 @@ namespace MessageEngine
                     usable = false;
                     evt.addMessage(ex);
                     disconnect();
+                    throw ex;
                 }
                 catch (IOException e)
                 {
                     usable = false;
                     evt.addMessage(e);
                     disconnect();
+                    throw e;
                 }
                 catch (Exception e)
                 {
                     evt.addMessage(e);
+                    throw e;
                 }
             }
             finally

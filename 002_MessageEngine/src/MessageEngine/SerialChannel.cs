@@ -131,7 +131,7 @@ namespace MessageEngine
             try
             {
                 // Unlike the TCP channel, an unconnected send raises here, and the ISO catch below
-                // then disconnects.
+                // then disconnects and passes it on.
                 if (!isConnected())
                     throw new ISOException("unconnected ISOChannel");
 
@@ -173,16 +173,19 @@ namespace MessageEngine
                 usable = false;
                 evt.addMessage(ex);
                 disconnect();
+                throw ex;
             }
             catch (IOException e)
             {
                 usable = false;
                 evt.addMessage(e);
                 disconnect();
+                throw e;
             }
             catch (Exception e)
             {
                 evt.addMessage(e);
+                throw e;
             }
             finally
             {

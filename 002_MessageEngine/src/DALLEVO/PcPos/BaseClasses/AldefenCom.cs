@@ -58,8 +58,9 @@ namespace DALLEVO.PcPos.BaseClasses
         }
 
         /// <summary>
-        /// Runs base.Dispose first, then sends the dispose message and disconnects. Any exception
-        /// from sending or disconnecting is swallowed, so this part never throws.
+        /// Runs base.Dispose first, then sends the dispose message and disconnects. The disconnect
+        /// runs even when the send fails; any exception from sending or disconnecting is
+        /// swallowed, so this part never throws.
         /// </summary>
         internal override void Dispose()
         {
@@ -70,7 +71,7 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (Channel != null)//چک کردن غیر نال بودن چنل
                 {
-                    Channel.send(PcPosMsgDispose);
+                    try { Channel.send(PcPosMsgDispose); } catch (Exception) { }
                     Channel.disconnect();//قطع کردن ارتباط با دستگاه پوز
                     // Clearing the channel lets the next Initialization build a fresh one.
                     Channel = null;

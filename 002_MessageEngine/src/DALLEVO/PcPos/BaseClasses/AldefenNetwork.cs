@@ -54,7 +54,8 @@ namespace DALLEVO.PcPos.BaseClasses
 
         /// <summary>
         /// Connects first if needed so the dispose message can be sent. The result of connect is
-        /// ignored and the send is attempted regardless. Exceptions are swallowed, and unlike
+        /// ignored and the send is attempted regardless; the disconnect runs even when the send
+        /// fails. Exceptions are swallowed, and unlike
         /// AldefenCom, base.Dispose runs last, after the channel is gone.
         /// </summary>
         internal override void Dispose()
@@ -67,7 +68,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     if (!Channel.isConnected())
                         if(Channel.connect()){}
-                    Channel.send(PcPosMsgDispose);
+                    try { Channel.send(PcPosMsgDispose); } catch (Exception) { }
                     Channel.disconnect();
                     Channel = null;
                     Port = 0;
