@@ -79,8 +79,9 @@ namespace MessageEngine
             // read, so zero-length frames never reach the caller.
             while (b == 0)
             {
-                int c = serverIn.Read(buf, 0, 4);
-                // A short read of the prefix is treated as a broken connection.
+                // The prefix may come in more than one segment; fewer than four bytes only when the
+                // stream ends, which is treated as a broken connection.
+                int c = serverIn.ReadAtLeast(buf, 4, false);
                 if (c != 4)
                     throw new SocketException();
                 try
@@ -174,7 +175,7 @@ namespace MessageEngine
         {
             LogEvent evt = new LogEvent(this, "disconnect");
             if (Socket != null)
-                evt.addMessage("local port " + ((IPEndPoint)Socket.LocalEndPoint).Address + " remote host " + ((IPEndPoint)Socket.LocalEndPoint).Port);
+                evt.addMessage("local port " + ((IPEndPoint)Socket.LocalEndPoint).Address + " remote host " + ((IPEndPoint)Socket.RemoteEndPoint).Port);
             else
                 evt.addMessage(host + ":" + port);
             try
@@ -538,8 +539,8 @@ namespace MessageEngine
                 else
                     Logger.log(evt);
             }
-            // Notifies with PosMsg, the last message from the asynchronous path, not the m
-            // returned here.
+            // As on the asynchronous path, the message just received becomes PosMsg and is notified.
+            PosMsg = m;
             OnALDEFENSerialDataReceived(PosMsg);
             return m;
         }

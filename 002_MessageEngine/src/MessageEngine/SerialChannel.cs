@@ -79,7 +79,9 @@ namespace MessageEngine
             // length arrives.
             while (msgLth == 0)
             {
-                int c = Port.Read(buf, 0, 4);
+                // The prefix may come in more than one read; fewer than four bytes only when the
+                // stream ends.
+                int c = Port.BaseStream.ReadAtLeast(buf, 4, false);
                 if (c != 4)
                     throw new Exception();
 
