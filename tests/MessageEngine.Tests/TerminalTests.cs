@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Xml.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -220,6 +221,22 @@ namespace MessageEngine.Tests
             pos.Dispose();
 
             Assert.Equal("unconnected ISOChannel", result.ResponseDescription);
+        }
+
+        [Fact]
+        public async Task SaleIsMadeInAProcessWithoutAnEntryAssembly()
+        {
+            // As under a native COM host, which has no managed entry assembly.
+            Assembly entry = Assembly.GetEntryAssembly();
+            Assembly.SetEntryAssembly(null);
+            try
+            {
+                Assert.Equal("00", (await Job(AsyncType.Sync, p => Sale(p, "5000"))).ResponseCode);
+            }
+            finally
+            {
+                Assembly.SetEntryAssembly(entry);
+            }
         }
 
         [Fact]

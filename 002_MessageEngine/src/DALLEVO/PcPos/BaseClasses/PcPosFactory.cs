@@ -17,7 +17,7 @@ namespace DALLEVO.PcPos.BaseClasses
     /// is kept at a time.
     /// </summary>
     [Guid("E34FF72F-040D-4EB7-BC9E-DE28ACF72EE8")]
-    [ClassInterface(ClassInterfaceType.None)]
+    [ClassInterface(ClassInterfaceType.AutoDispatch)]
     [ProgId("IXROVIK.PcPosFactory")]
     [ComSourceInterfaces(typeof(IPcPosFactoryEventBase), typeof(IPcPosFactory))]
     [ComVisible(true)]
@@ -30,11 +30,12 @@ namespace DALLEVO.PcPos.BaseClasses
         /// <summary>
         /// Configures log4net from log4net.config. That is a relative path, so it resolves against
         /// the process's current directory, not the library folder. Every factory instance
-        /// reconfigures the same entry-assembly repository.
+        /// reconfigures the same entry-assembly repository, or the library's own where the process
+        /// has no entry assembly (a native COM host).
         /// </summary>
         public PcPosFactory()
         {
-            ILoggerRepository Repository = LogManager.GetRepository(Assembly.GetEntryAssembly());
+            ILoggerRepository Repository = LogManager.GetRepository(Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly());
             XmlConfigurator.Configure(Repository, new System.IO.FileInfo("log4net.config"));
             log = LogManager.GetLogger("DALLEVO_LOG");
         }
