@@ -103,13 +103,15 @@ namespace DALLEVO.PcPos.BaseClasses
         }
 
         /// <summary>
-        /// Selects the network transport and drops the serial one without disposing it, so a later
-        /// Dispose acts only on the network side. Reusing an existing instance keeps its channel;
-        /// SetIpPort marks it for re-initialization only when the address differs. Returns true
-        /// whenever a transport exists.
+        /// Selects the network transport and drops the serial one (disposed first while its port is
+        /// open), so a later Dispose acts only on the network side. Reusing an existing instance keeps
+        /// its channel; SetIpPort marks it for re-initialization only when the address differs.
+        /// Returns true whenever a transport exists.
         /// </summary>
         public bool SetLan(string ip)
         {
+            if (_com?.Channel?.isConnected() == true)
+                _com.Dispose();
             _com = null;
             _mediaType = MediaType.Network;
             bool isFilled = false;
@@ -135,12 +137,14 @@ namespace DALLEVO.PcPos.BaseClasses
         }
 
         /// <summary>
-        /// Serial counterpart of SetLan: it drops the network transport without disposing it. The
-        /// baud rate is fixed at 19200, so only the port name varies.
+        /// Serial counterpart of SetLan: it drops the network transport (disposed first while it is
+        /// connected). The baud rate is fixed at 19200, so only the port name varies.
         /// </summary>
         public bool SetCom(string comPort)
         {
             int baudRate = 19200;
+            if (_network?.Channel?.isConnected() == true)
+                _network.Dispose();
             _network = null;
             _mediaType = MediaType.Com;
             bool isFilled = false;
@@ -497,7 +501,7 @@ namespace DALLEVO.PcPos.BaseClasses
         public void Dispose()
         {
             // Only the currently selected transport is disposed; one dropped by an earlier SetCom
-            // or SetLan is not reached here.
+            // or SetLan was disposed there if it still held its port or connection.
             if (_mediaType == MediaType.Com)
                 _com.Dispose();
             if (_mediaType == MediaType.Network)
