@@ -1847,7 +1847,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 return null;
             }
             //< Shebas >
-            if (amounts != null && ShebaRepository.Count > 0)
+            if (!string.IsNullOrEmpty(amounts) && ShebaRepository.Count > 0)
             {
                 try
                 {
@@ -2064,7 +2064,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 }
             }
             //< Shebas >
-            if (amounts != null && ShebaRepository.Count > 0)
+            if (!string.IsNullOrEmpty(amounts) && ShebaRepository.Count > 0)
             {
                 try
                 {
@@ -2769,7 +2769,7 @@ namespace DALLEVO.PcPos.BaseClasses
 
                             XmlElement TransationTypeNode = myXmlDocument.CreateElement(string.Empty, "TransationType", string.Empty);
                             string TransationType = string.Empty;
-                            switch (items[0])
+                            switch (items[l * itemPerTransCont])
                             {
                                 case "0": TransationType = "Purchase"; break;
                                 case "1": TransationType = "Bill"; break;
@@ -2864,7 +2864,7 @@ namespace DALLEVO.PcPos.BaseClasses
                                 AmountsNode.AppendChild(childText);
                                 childNode.AppendChild(AmountsNode);
                                 XmlElement TerminalIdNode1 = myXmlDocument.CreateElement(string.Empty, "TerminalId", string.Empty);
-                                if (items[9] == string.Empty)
+                                if (items[l * itemPerTransCont + 9] == string.Empty)
                                 {
                                     childText = myXmlDocument.CreateTextNode(items[l * itemPerTransCont + 10]);
                                 }
