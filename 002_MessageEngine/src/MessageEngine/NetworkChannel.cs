@@ -79,8 +79,9 @@ namespace MessageEngine
             // read, so zero-length frames never reach the caller.
             while (b == 0)
             {
-                int c = serverIn.Read(buf, 0, 4);
-                // A short read of the prefix is treated as a broken connection.
+                // The prefix may come in more than one segment; fewer than four bytes only when the
+                // stream ends, which is treated as a broken connection.
+                int c = serverIn.ReadAtLeast(buf, 4, false);
                 if (c != 4)
                     throw new SocketException();
                 try
@@ -174,7 +175,7 @@ namespace MessageEngine
         {
             LogEvent evt = new LogEvent(this, "disconnect");
             if (Socket != null)
-                evt.addMessage("local port " + ((IPEndPoint)Socket.LocalEndPoint).Address + " remote host " + ((IPEndPoint)Socket.LocalEndPoint).Port);
+                evt.addMessage("local port " + ((IPEndPoint)Socket.LocalEndPoint).Address + " remote host " + ((IPEndPoint)Socket.RemoteEndPoint).Port);
             else
                 evt.addMessage(host + ":" + port);
             try
@@ -274,8 +275,8 @@ namespace MessageEngine
                     usable = false;
                     evt.addMessage(e);
                     disconnect();
-                    // Socket errors are the only send failure that reaches the caller; ISO and IO
-                    // errors disconnect quietly and other errors are just logged.
+                    // Every send failure reaches the caller; socket, ISO and IO errors disconnect
+                    // first, other errors are logged.
                     throw e;
                 }
                 catch (ISOException ex)
@@ -283,16 +284,19 @@ namespace MessageEngine
                     usable = false;
                     evt.addMessage(ex);
                     disconnect();
+                    throw ex;
                 }
                 catch (IOException e)
                 {
                     usable = false;
                     evt.addMessage(e);
                     disconnect();
+                    throw e;
                 }
                 catch (Exception e)
                 {
                     evt.addMessage(e);
+                    throw e;
                 }
             }
             finally
@@ -337,6 +341,12 @@ namespace MessageEngine
                 Socket handler = (Socket)ar.AsyncState;
                 // Read data from the client socket.
                 bytesRead = handler.EndReceive(ar);
+                // A read of no bytes means the peer closed the connection, so this end is closed too.
+                if (bytesRead == 0)
+                {
+                    closeSocket();
+                    return;
+                }
                 // Frames shorter than seven bytes are ignored and the next read is started.
                 if (bytesRead < 7)
                 {
@@ -353,9 +363,17 @@ namespace MessageEngine
 
                 AcceptCallback();
             }
+            catch (SocketException)
+            {
+                // A failed read (the peer reset the connection) is handled as the peer's close.
+                closeSocket();
+            }
             catch (Exception)
             {
-
+                // A read that could not be decoded or handled leaves the connection as it was: the
+                // next read is started all the same.
+                if (bytesRead > 0)
+                    AcceptCallback();
             }
         }
         /// <summary>
@@ -521,8 +539,8 @@ namespace MessageEngine
                 else
                     Logger.log(evt);
             }
-            // Notifies with PosMsg, the last message from the asynchronous path, not the m
-            // returned here.
+            // As on the asynchronous path, the message just received becomes PosMsg and is notified.
+            PosMsg = m;
             OnALDEFENSerialDataReceived(PosMsg);
             return m;
         }

@@ -79,7 +79,9 @@ namespace MessageEngine
             // length arrives.
             while (msgLth == 0)
             {
-                int c = Port.Read(buf, 0, 4);
+                // The prefix may come in more than one read; fewer than four bytes only when the
+                // stream ends.
+                int c = Port.BaseStream.ReadAtLeast(buf, 4, false);
                 if (c != 4)
                     throw new Exception();
 
@@ -131,7 +133,7 @@ namespace MessageEngine
             try
             {
                 // Unlike the TCP channel, an unconnected send raises here, and the ISO catch below
-                // then disconnects.
+                // then disconnects and passes it on.
                 if (!isConnected())
                     throw new ISOException("unconnected ISOChannel");
 
@@ -173,16 +175,19 @@ namespace MessageEngine
                 usable = false;
                 evt.addMessage(ex);
                 disconnect();
+                throw ex;
             }
             catch (IOException e)
             {
                 usable = false;
                 evt.addMessage(e);
                 disconnect();
+                throw e;
             }
             catch (Exception e)
             {
                 evt.addMessage(e);
+                throw e;
             }
             finally
             {
