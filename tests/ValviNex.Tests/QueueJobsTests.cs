@@ -106,6 +106,24 @@ public class QueueJobsTests(AgentFixture agent)
     }
 
     [Fact]
+    public async Task TicketsIssuedAtTheSameTimeEachGetANumberOfTheirOwn()
+    {
+        var queue = await ActivateLocalQueueAsync();
+        try
+        {
+            // A few rounds, as the kiosks' requests only now and then meet in the same moment.
+            for (var round = 0; round < 10; round++)
+            {
+                await agent.Client().GetAsync("/Api/v1/Remote/Qms/Activate?state=reset");
+                var tickets = await Task.WhenAll(Enumerable.Range(0, 90).Select(_ => Task.Run(() => IssueAsync(queue, Queue1))));
+                Assert.Equal(Enumerable.Range(1, 90), tickets.Select(t => (int)t["ticketNumber"]).Order());
+                Assert.Equal(90, agent.Service<QueueLocalService>().QmsConfig.Tickets.Count);
+            }
+        }
+        finally { await DeactivateAsync(); }
+    }
+
+    [Fact]
     public async Task SummonAndRecallAnnounceNumberToCounterAsAPlayableMp3()
     {
         var queue = await ActivateLocalQueueAsync();

@@ -16,6 +16,12 @@ namespace TorlaVan.Controllers
         private readonly QueueService _queueService;
         private readonly QueueLocalService _queueLocalService;
 
+        /// <summary>
+        /// Controllers are made per request, so the lock is static: one issue at a time reads,
+        /// raises and saves a queue's last number and adds its ticket.
+        /// </summary>
+        private static readonly System.Threading.SemaphoreSlim IssueLock = new(1, 1);
+
         public TicketController(ILogger<TicketController> logger,
             AppStaticsService appStaticsService,
             QueueService queueService,
@@ -47,6 +53,7 @@ namespace TorlaVan.Controllers
                 return NotFound();
             }
 
+            await IssueLock.WaitAsync();
             int ticketNumber = queue.LastIssuedTicketNumber;
             if (ticketNumber <= 0)
             {
@@ -90,6 +97,7 @@ namespace TorlaVan.Controllers
             await _queueLocalService.UpdateLocalQmsConfigFileAsync();
 
             int queueLength = _queueLocalService.QmsConfig.Tickets.Count(t => t.QueueId == queueId && !t.IsRevoked && !t.IsSummoned);
+            IssueLock.Release();
             return Ok(new
             {
                 ResultData = new
@@ -227,13 +235,13 @@ namespace TorlaVan.Controllers
                     });
                 }
             }
-            ticket.CounterId = counter.Id;
-            ticket.Counter = counter;
-
             if (ticket.IsSummoned || ticket.IsRevoked)
             {
                 return BadRequest();
             }
+
+            ticket.CounterId = counter.Id;
+            ticket.Counter = counter;
 
             ticket.IsSummoned = true;
             ticket.SummonDate = DateTime.Now;
