@@ -124,6 +124,20 @@ public class QueueJobsTests(AgentFixture agent)
     }
 
     [Fact]
+    public async Task AQueueConfigCutShortIsPassedOverAndLaterSavesGoThrough()
+    {
+        var configPath = Path.Combine(agent.DataDir, "config-qms.json");
+        var saved = File.ReadAllText(configPath);
+        File.WriteAllText(configPath, saved[..(saved.Length / 2)]);
+        var load = (Task)typeof(QueueLocalService).GetMethod("LoadLocalQmsConfigFileAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(agent.Service<QueueLocalService>(), null)!;
+        await Task.WhenAny(load);
+
+        // Deactivating saves the config.
+        await DeactivateAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.NotNull(Newtonsoft.Json.JsonConvert.DeserializeObject<QmsConfig>(File.ReadAllText(configPath)));
+    }
+
+    [Fact]
     public async Task SummonAndRecallAnnounceNumberToCounterAsAPlayableMp3()
     {
         var queue = await ActivateLocalQueueAsync();

@@ -398,62 +398,71 @@ namespace ValviNex.Services
             var temFilePath = Path.Combine(Directory.GetCurrentDirectory(), "config-qms_tmp.json");
             var configFilePath = Path.Combine(Directory.GetCurrentDirectory(), "config-qms.json");
 
-            // With no config file, it restores from the backup first and from the temp file
-            // second. With neither, the in-memory default stays.
-            if (!File.Exists(configFilePath))
+            try
             {
-                if (File.Exists(backupFilePath))
+                // With no config file, it restores from the backup first and from the temp file
+                // second. With neither, the in-memory default stays.
+                if (!File.Exists(configFilePath))
                 {
-                    File.Copy(backupFilePath, configFilePath, true);
+                    if (File.Exists(backupFilePath))
+                    {
+                        File.Copy(backupFilePath, configFilePath, true);
+                    }
+                    else if (File.Exists(temFilePath))
+                    {
+                        File.Copy(temFilePath, configFilePath, true);
+                    }
+                    else
+                    {
+                        ConfigSaveLock.Release();
+                        return;
+                    }
+
                 }
-                else if (File.Exists(temFilePath))
+                var str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
+                // Content that is empty or not a JSON object is treated as corrupt and replaced by the
+                // backup or temp file, in that order.
+                if (string.IsNullOrWhiteSpace(str) || !str.StartsWith('{'))
                 {
-                    File.Copy(temFilePath, configFilePath, true);
+                    if (File.Exists(backupFilePath))
+                    {
+                        File.Copy(backupFilePath, configFilePath, true);
+                        str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
+                    }
+                    else if (File.Exists(temFilePath))
+                    {
+                        File.Copy(temFilePath, configFilePath, true);
+                        str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
+                    }
+                    else
+                    {
+                        ConfigSaveLock.Release();
+                        return;
+                    }
                 }
-                else
+
+                // If the fallback file is blank too, the state starts over from defaults.
+                if (string.IsNullOrWhiteSpace(str))
                 {
+                    QmsConfig = new QmsConfig();
                     ConfigSaveLock.Release();
                     return;
                 }
 
+                // A null result from deserializing falls back to a fresh default, so QmsConfig is
+                // never null after loading.
+                QmsConfig = JsonConvert.DeserializeObject<QmsConfig>(str);
+                if (QmsConfig == null)
+                {
+                    QmsConfig = new QmsConfig();
+                }
             }
-            var str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
-            // Content that is empty or not a JSON object is treated as corrupt and replaced by the
-            // backup or temp file, in that order.
-            if (string.IsNullOrWhiteSpace(str) || !str.StartsWith('{'))
+            catch (Exception exp)
             {
-                if (File.Exists(backupFilePath))
-                {
-                    File.Copy(backupFilePath, configFilePath, true);
-                    str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
-                }
-                else if (File.Exists(temFilePath))
-                {
-                    File.Copy(temFilePath, configFilePath, true);
-                    str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
-                }
-                else
-                {
-                    ConfigSaveLock.Release();
-                    return;
-                }
+                // A file that cannot be read or parsed leaves the config in memory as it was.
+                _logger.LogError(exp, "QMS Local loading config");
             }
 
-            // If the fallback file is blank too, the state starts over from defaults.
-            if (string.IsNullOrWhiteSpace(str))
-            {
-                QmsConfig = new QmsConfig();
-                ConfigSaveLock.Release();
-                return;
-            }
-
-            // A null result from deserializing falls back to a fresh default, so QmsConfig is
-            // never null after loading.
-            QmsConfig = JsonConvert.DeserializeObject<QmsConfig>(str);
-            if (QmsConfig == null)
-            {
-                QmsConfig = new QmsConfig();
-            }
             ConfigSaveLock.Release();
         }
 
@@ -673,7 +682,7 @@ namespace ValviNex.Services
             IEnumerable<AnnouncementItem> item;
             lock (_announceListLock)
             {
-                item = _announcementList.Where(f => f.TicketId == ticketId);
+                item = _announcementList.Where(f => f.TicketId == ticketId).ToList();
             }
             foreach (var a in item)
             {
