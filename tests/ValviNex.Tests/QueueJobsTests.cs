@@ -187,6 +187,22 @@ public class QueueJobsTests(AgentFixture agent)
     }
 
     [Fact]
+    public async Task AnAnnouncementDownloadBrokenOffIsNotKeptInTheCache()
+    {
+        var length = 3_000_000;
+        File.WriteAllBytes(Path.Combine(agent.CloudDataDir, "queue", "announce", "long.mp3"), new byte[length]);
+        var queue = QueueClient();
+        using (var response = await queue.GetAsync("Api/v1/Ticket/Announce/File/demo-key/long", HttpCompletionOption.ResponseHeadersRead))
+        {
+            // The display goes away after the first bytes.
+            await (await response.Content.ReadAsStreamAsync()).ReadAtLeastAsync(new byte[1000], 1000);
+        }
+
+        var again = await queue.GetAsync("Api/v1/Ticket/Announce/File/demo-key/long");
+        Assert.Equal(length, (await again.Content.ReadAsByteArrayAsync()).Length);
+    }
+
+    [Fact]
     public async Task BranchAgentsAskTheCloudForTheirBranchDepartment()
     {
         var states = agent.Service<AppStaticsService>().AppStates;

@@ -1025,10 +1025,12 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 }
 
                 // ذخیره فایل و ارسال همزمان
+                var cacheWriteFailed = false;
                 try
                 {
                     // Each chunk goes to the client first and the cache file second. A failed file
-                    // write is only logged, so the client still receives the whole file.
+                    // write is only logged, so the client still receives the whole file; the
+                    // incomplete cache file is then removed, as it is when the transfer fails.
                     using (var fileStream = new FileStream(cachedFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         byte[] buffer = new byte[81920];
@@ -1048,6 +1050,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                             catch (Exception ex)
                             {
                                 _logger.LogError(ex, "writing announcement file");
+                                cacheWriteFailed = true;
                             }
 
                             totalBytesRead += bytesRead;
@@ -1057,6 +1060,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "write stream announcement file");
+                    cacheWriteFailed = true;
+                }
+                if (cacheWriteFailed)
+                {
+                    try { File.Delete(cachedFilePath); } catch { }
                 }
 
                 // Returns true even after a logged failure, because part or all of the body has
