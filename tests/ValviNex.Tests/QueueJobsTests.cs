@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using Microsoft.Win32.SafeHandles;
 using NAudio.Wave;
 using Newtonsoft.Json.Linq;
 using ValviNex.Models.Queue;
@@ -265,6 +267,48 @@ public class QueueJobsTests(AgentFixture agent)
             tcp.Stop();
         }
     }
+
+    [Fact]
+    public async Task DotMatrixDisplaysOnASerialPortGetTheCall()
+    {
+        // The display's cable: a pseudo-terminal whose other end the agent opens by the name COM7.
+        var cable = posix_openpt(O_RDWR | O_NOCTTY);
+        grantpt(cable);
+        unlockpt(cable);
+        var comPath = Path.Combine(agent.DataDir, "COM7");
+        File.CreateSymbolicLink(comPath, Marshal.PtrToStringAnsi(ptsname(cable))!);
+        using var display = new FileStream(new SafeFileHandle(cable, true), FileAccess.Read);
+        var queueService = agent.Service<QueueService>();
+        var config = typeof(QueueService).GetProperty(nameof(QueueService.DotMatrixDisplayConfig))!;
+        try
+        {
+            // The port setting carries its baud rate after a colon.
+            config.SetValue(queueService, new DotMatrixDisplayConfig { Type = "behsam", Port = "COM7:9600" });
+            queueService.DotMatrixDispatcher(new AnnouncementItem { TicketNumber = 300, CounterNumber = 2 });
+            var frame = new byte[4];
+            await display.ReadAtLeastAsync(frame, frame.Length).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal("C205122C", Convert.ToHexString(frame));
+        }
+        finally
+        {
+            config.SetValue(queueService, null);
+            File.Delete(comPath);
+        }
+    }
+
+    private const int O_RDWR = 2, O_NOCTTY = 0x100;
+
+    [DllImport("libc")]
+    private static extern int posix_openpt(int flags);
+
+    [DllImport("libc")]
+    private static extern int grantpt(int fd);
+
+    [DllImport("libc")]
+    private static extern int unlockpt(int fd);
+
+    [DllImport("libc")]
+    private static extern IntPtr ptsname(int fd);
 
     /// <summary>A client on the queue's LAN port (ProxyMiddleware reads the port from the Host).</summary>
     private HttpClient QueueClient()

@@ -38,11 +38,10 @@ public static class DotMatrixProtocolHelper
         if (string.IsNullOrWhiteSpace(trimmed))
             return null;
 
+        // A value like "COM3:9600" names the port before its colon, so "COM3" is opened.
         if (trimmed.StartsWith("COM", System.StringComparison.OrdinalIgnoreCase))
-            return trimmed;
+            return trimmed.Split(':')[0].Trim();
 
-        // Handles values like "COM3:9600"; when the whole value starts with COM it is returned
-        // above before this split.
         var comPart = trimmed.Split(':')[0].Trim();
         if (comPart.StartsWith("COM", System.StringComparison.OrdinalIgnoreCase))
             return comPart;
@@ -238,8 +237,8 @@ public static class DotMatrixProtocolHelper
         var low = value & 0x7F;
 
         // High part is placed at bit 8, leaving bit 7 always zero; it never exceeds 15 after the
-        // clamp, so Min caps it at 7.
-        var combinedBits = (System.Math.Min(high, 7) << 8) | low;
+        // clamp, so it fits the first of the three hex digits, e.g. 2047 -> "F7F".
+        var combinedBits = (high << 8) | low;
         return combinedBits.ToString("X3").PadLeft(3, '0');
     }
 }
