@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
@@ -33,9 +34,9 @@ namespace ValviNex.Services
 
 
         /// <summary>
-        /// Each line is "start,end,label" in seconds. Lines with fewer than three fields or
-        /// unparsable times are skipped, and a repeated label keeps its last times. A read failure
-        /// is logged and yields an empty map.
+        /// Each line is "start,end,label" in seconds, with a dot for the decimal point whatever the
+        /// culture. Lines with fewer than three fields or unparsable times are skipped, and a
+        /// repeated label keeps its last times. A read failure is logged and yields an empty map.
         /// </summary>
         private Dictionary<string, (double Start, double End)> LoadAudioSegmentsFromFile(string filePath)
         {
@@ -51,8 +52,8 @@ namespace ValviNex.Services
                     // حذف فضای خالی اضافی و جداسازی با کاما
                     string[] parts = line.Trim().Split(',');
                     if (parts.Length >= 3 &&
-                        double.TryParse(parts[0], out double s) &&
-                        double.TryParse(parts[1], out double e))
+                        double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double s) &&
+                        double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double e))
                     {
                         string label = parts[2].Trim();
                         segments[label] = (s, e);
@@ -319,6 +320,10 @@ namespace ValviNex.Services
                         }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, nameof(PlayAudioFile));
             }
             finally
             {
