@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using DALLEVO.PcPos.Infrastructure;
 using ValviNex.Services;
@@ -69,27 +70,34 @@ public class SelfCheckoutJobsTests(AgentFixture agent)
     [Fact]
     public async Task CancelEndsAParsianSaleTheTerminalHasNotAnswered()
     {
-        // A terminal that takes the sale and waits for the customer's card.
-        var terminal = new TcpListener(IPAddress.Loopback, 0);
-        terminal.Start();
-        try
+        await WithWaitingParsianTerminal(async sell =>
         {
-            var port = ((IPEndPoint)terminal.LocalEndpoint).Port.ToString();
-            await WithPosConfig(new() { ["posType"] = "parsian", ["posIp"] = "127.0.0.1", ["posIpPort"] = port }, async () =>
-            {
-                await agent.Client().PostAsJsonAsync("/Api/v1/SelfCheckout/Pos/", new { requestId = Guid.NewGuid(), amount = 12000 });
-                using var sale = await terminal.AcceptTcpClientAsync();
-                await sale.GetStream().ReadAtLeastAsync(new byte[64], 1);
-                // The customer takes a while: the agent's reader thread is waiting on the terminal.
-                await Task.Delay(500);
-                await agent.Client().GetAsync("/Api/v1/SelfCheckout/Pos/Cancel");
-                Assert.Equal("error_pos_connection", (string)(await Follow())["posStatus"]);
-            });
-        }
-        finally
+            using var sale = await sell(12000);
+            // The customer takes a while: the agent's reader thread is waiting on the terminal.
+            await Task.Delay(500);
+            await agent.Client().GetAsync("/Api/v1/SelfCheckout/Pos/Cancel");
+            Assert.Equal("error_pos_connection", (string)(await Follow())["posStatus"]);
+        });
+    }
+
+    [Fact]
+    public async Task ASaleStartedWhileAnEarlierOneWaitsEndsInItsOwnAnswer()
+    {
+        await WithWaitingParsianTerminal(async sell =>
         {
-            terminal.Stop();
-        }
+            using var first = await sell(12000);
+            // The kiosk starts the sale again, for another amount.
+            using var second = await sell(13000);
+            // The customer takes a while; the first sale's connection is gone by now.
+            await Task.Delay(500);
+            Assert.Equal("inprogress", (string)(await Status())["posStatus"]);
+
+            var answer = "{\"resp\":\"0\",\"amount\":\"13000\",\"pan\":\"603799******0001\",\"terminal\":\"10000001\",\"serial\":\"000001\",\"rrn\":\"000001\"}";
+            await second.GetStream().WriteAsync(Encoding.ASCII.GetBytes(answer.Length.ToString("0000") + answer));
+            var status = await Follow();
+            Assert.Equal("success", (string)status["posStatus"]);
+            Assert.Equal(13000m, (decimal)status["posResponse"]["amount"]);
+        });
     }
 
     [Fact]
@@ -151,6 +159,31 @@ public class SelfCheckoutJobsTests(AgentFixture agent)
 
     private async Task<JsonNode> Status() =>
         JsonNode.Parse(await agent.Client().GetStringAsync("/Api/v1/SelfCheckout/Pos/Status"))["data"];
+
+    /// <summary>
+    /// Runs the body against a Parsian terminal that takes each sale and waits for the customer's
+    /// card; sell starts a sale through the kiosk's route and gives the terminal's end of it.
+    /// </summary>
+    private async Task WithWaitingParsianTerminal(Func<Func<decimal, Task<TcpClient>>, Task> body)
+    {
+        var terminal = new TcpListener(IPAddress.Loopback, 0);
+        terminal.Start();
+        try
+        {
+            var port = ((IPEndPoint)terminal.LocalEndpoint).Port.ToString();
+            await WithPosConfig(new() { ["posType"] = "parsian", ["posIp"] = "127.0.0.1", ["posIpPort"] = port }, () => body(async amount =>
+            {
+                await agent.Client().PostAsJsonAsync("/Api/v1/SelfCheckout/Pos/", new { requestId = Guid.NewGuid(), amount });
+                var sale = await terminal.AcceptTcpClientAsync();
+                await sale.GetStream().ReadAtLeastAsync(new byte[64], 1);
+                return sale;
+            }));
+        }
+        finally
+        {
+            terminal.Stop();
+        }
+    }
 
     /// <summary>
     /// Saves POS settings through the kiosk's own route, then puts the earlier ones back the same

@@ -97,8 +97,9 @@ public class PosService
     /// </summary>
     public bool SetPosASync(PosRequestApiDto posRequestApiDto)
     {
-        // Each call replaces the request object. Every bank handler reads the field, not a
-        // captured copy, so a late result from an earlier sale is written into the newest request.
+        // Each call replaces the request object. Every bank handler keeps the request it started
+        // with and drops its outcome once a later sale has replaced it, so a late result from an
+        // earlier sale is never written into the newest request nor releases its device.
         _posRequest = new PosRequest
         {
             RequestId = posRequestApiDto.RequestId,
@@ -154,6 +155,7 @@ public class PosService
 
     public async Task SamanAsync()
     {
+        var posRequest = _posRequest;
         try
         {
             DisposePos();
@@ -168,7 +170,7 @@ public class PosService
                 _posSaman.SetLan(_posIp);
             }
 
-            _posSaman.PosResultReceived += PosSamanPosResultReceived;
+            _posSaman.PosResultReceived += result => { if (posRequest == _posRequest) PosSamanPosResultReceived(result); };
 
             // AsyncType.Async is what makes the library report through the event instead of
             // returning the result.
@@ -179,6 +181,7 @@ public class PosService
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -242,6 +245,7 @@ public class PosService
 
     public async void MellatAsync(decimal amount = 0)
     {
+        var posRequest = _posRequest;
         try
         {
             DisposePos();
@@ -264,8 +268,10 @@ public class PosService
             this._posMellat = posMellat;
 
                         // A non-zero amount argument overrides the requested amount. SetPosASync
-                        // always passes none, so the requested amount is used.
-                        result = posMellat.Debits_Goods_And_Service("123", amount != 0 ? amount.ToString(CultureInfo.InvariantCulture) : _posRequest.Amount.ToString(CultureInfo.InvariantCulture), "", "", "");
+                        // always passes none, so the requested amount is used, without its fraction
+                        // as on the other terminals.
+                        result = posMellat.Debits_Goods_And_Service("123", amount != 0 ? amount.ToString(CultureInfo.InvariantCulture) : Math.Floor(_posRequest.Amount).ToString(CultureInfo.InvariantCulture), "", "", "");
+            if (posRequest != _posRequest) return;
 
             var response = new Dictionary<string, string>();
 
@@ -311,6 +317,7 @@ public class PosService
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -321,6 +328,7 @@ public class PosService
 
     public async void PasargadLanASync()
     {
+        var posRequest = _posRequest;
         try
         {
             DisposePos();
@@ -328,12 +336,17 @@ public class PosService
             _posPasargad = new PCPOS(Int32.Parse(_posIpPort), _posIp);
 
             var res = _posPasargad.SyncSale(Convert.ToInt64(_posRequest.Amount));
+            if (posRequest != _posRequest) return;
 
 
-            // Responses with TransactionType 7 are ignored. This returns without setting Completed
-            // or disposing, so the request stays "inprogress".
+            // A synchronous sale has no later answer to wait for, so a TransactionType 7 response
+            // ends the request as an error and releases the device.
             if (res.TransactionType == 7)
             {
+                _posRequest.PosStatus = "error";
+                _posRequest.HasError = true;
+                _posRequest.Completed = true;
+                DisposePos();
                 return;
             }
 
@@ -403,6 +416,7 @@ public class PosService
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -416,6 +430,7 @@ public class PosService
 
     public async void PasargadAsync()
     {
+        var posRequest = _posRequest;
         try
         {
             DisposePos();
@@ -438,6 +453,7 @@ public class PosService
                 // Unsubscribes before handling, so a second event cannot complete the
                 // TaskCompletionSource twice.
                 _posPasargad.DataRecieved -= dataHandler;
+                if (posRequest != _posRequest) return;
 
                 var response = new Dictionary<string, string>();
 
@@ -522,6 +538,7 @@ public class PosService
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -535,6 +552,7 @@ public class PosService
 
     public void ParsianLan()
     {
+        var posRequest = _posRequest;
         try
         {
             // Math.Floor drops any fractional part, so 5000.75 is sent as 5000.
@@ -566,13 +584,14 @@ public class PosService
             nwStream.Write(bytesToSend, 0, bytesToSend.Length);
             // The response is read on a background thread, so ParsianLan returns right after
             // sending and does not keep the process alive.
-            _parsianTReader = new Thread(() => ParsianReadLanResponse(nwStream));
+            _parsianTReader = new Thread(() => ParsianReadLanResponse(nwStream, posRequest));
             _parsianTReader.IsBackground = true;
             _parsianTReader.Start();
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -614,7 +633,7 @@ public class PosService
         }
     }
 
-    private void ParsianReadLanResponse(NetworkStream nwStream)
+    private void ParsianReadLanResponse(NetworkStream nwStream, PosRequest posRequest)
     {
         try
         {
@@ -639,6 +658,7 @@ public class PosService
                         break;
                     }
                 }
+                if (posRequest != _posRequest) return;
 
                 // The client is released before the body is parsed, and DisposePos is called again
                 // after the result is stored.
@@ -708,6 +728,7 @@ public class PosService
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -729,6 +750,7 @@ public class PosService
     /// </summary>
     public async void SadadAsync()
     {
+        var posRequest = _posRequest;
         try
         {
             DisposePos();
@@ -762,11 +784,14 @@ public class PosService
 
             // The sale runs synchronously, so any exception from parsing the result, such as a
             // non-numeric ResponseCode, lands in the catch below.
-            SadadPcPosSaleResult(null, _posSadad.SyncSaleTransaction());
+            var saleResult = _posSadad.SyncSaleTransaction();
+            if (posRequest != _posRequest) return;
+            SadadPcPosSaleResult(null, saleResult);
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
@@ -836,6 +861,7 @@ public class PosService
 
     public async void AsanPardakhtLanAsync()
     {
+        var posRequest = _posRequest;
         try
         {
             DisposePos();
@@ -854,9 +880,9 @@ public class PosService
             _posAsanPardakht.TimeOutPerTransaction = 60000;
 
             var res = _posAsanPardakht.DoSyncPayment(Math.Floor(_posRequest.Amount).ToString(CultureInfo.InvariantCulture), string.Empty, DateTime.Now.Ticks.ToString(), DateTime.Now);
+            if (posRequest != _posRequest) return;
 
-            // A null result leaves the request "inprogress", and the device is not disposed on
-            // this path.
+            // A null result leaves the request "inprogress".
             if (res != null)
             {
                 PosInterface.TransactionResult recivedData = res;
@@ -898,10 +924,13 @@ public class PosService
                     _posRequest.PosResponse.TrackingCode = response["SequenceNumber"];
                 }
             }
+
+            DisposePos();
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "set_pos");
+            if (posRequest != _posRequest) return;
 
             _posRequest.PosStatus = "error_pos_connection";
             _posRequest.HasError = true;
