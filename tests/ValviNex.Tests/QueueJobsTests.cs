@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
+using Microsoft.Win32.SafeHandles;
 using NAudio.Wave;
 using Newtonsoft.Json.Linq;
 using ValviNex.Models.Queue;
@@ -106,6 +108,38 @@ public class QueueJobsTests(AgentFixture agent)
     }
 
     [Fact]
+    public async Task TicketsIssuedAtTheSameTimeEachGetANumberOfTheirOwn()
+    {
+        var queue = await ActivateLocalQueueAsync();
+        try
+        {
+            // A few rounds, as the kiosks' requests only now and then meet in the same moment.
+            for (var round = 0; round < 10; round++)
+            {
+                await agent.Client().GetAsync("/Api/v1/Remote/Qms/Activate?state=reset");
+                var tickets = await Task.WhenAll(Enumerable.Range(0, 90).Select(_ => Task.Run(() => IssueAsync(queue, Queue1))));
+                Assert.Equal(Enumerable.Range(1, 90), tickets.Select(t => (int)t["ticketNumber"]).Order());
+                Assert.Equal(90, agent.Service<QueueLocalService>().QmsConfig.Tickets.Count);
+            }
+        }
+        finally { await DeactivateAsync(); }
+    }
+
+    [Fact]
+    public async Task AQueueConfigCutShortIsPassedOverAndLaterSavesGoThrough()
+    {
+        var configPath = Path.Combine(agent.DataDir, "config-qms.json");
+        var saved = File.ReadAllText(configPath);
+        File.WriteAllText(configPath, saved[..(saved.Length / 2)]);
+        var load = (Task)typeof(QueueLocalService).GetMethod("LoadLocalQmsConfigFileAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(agent.Service<QueueLocalService>(), null)!;
+        await Task.WhenAny(load);
+
+        // Deactivating saves the config.
+        await DeactivateAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.NotNull(Newtonsoft.Json.JsonConvert.DeserializeObject<QmsConfig>(File.ReadAllText(configPath)));
+    }
+
+    [Fact]
     public async Task SummonAndRecallAnnounceNumberToCounterAsAPlayableMp3()
     {
         var queue = await ActivateLocalQueueAsync();
@@ -152,6 +186,22 @@ public class QueueJobsTests(AgentFixture agent)
             Assert.InRange(Mp3Seconds(await built.Content.ReadAsByteArrayAsync()), seconds + 0.15, seconds + 0.35);
         }
         finally { agent.StartCloud(); }
+    }
+
+    [Fact]
+    public async Task AnAnnouncementDownloadBrokenOffIsNotKeptInTheCache()
+    {
+        var length = 3_000_000;
+        File.WriteAllBytes(Path.Combine(agent.CloudDataDir, "queue", "announce", "long.mp3"), new byte[length]);
+        var queue = QueueClient();
+        using (var response = await queue.GetAsync("Api/v1/Ticket/Announce/File/demo-key/long", HttpCompletionOption.ResponseHeadersRead))
+        {
+            // The display goes away after the first bytes.
+            await (await response.Content.ReadAsStreamAsync()).ReadAtLeastAsync(new byte[1000], 1000);
+        }
+
+        var again = await queue.GetAsync("Api/v1/Ticket/Announce/File/demo-key/long");
+        Assert.Equal(length, (await again.Content.ReadAsByteArrayAsync()).Length);
     }
 
     [Fact]
@@ -217,6 +267,48 @@ public class QueueJobsTests(AgentFixture agent)
             tcp.Stop();
         }
     }
+
+    [Fact]
+    public async Task DotMatrixDisplaysOnASerialPortGetTheCall()
+    {
+        // The display's cable: a pseudo-terminal whose other end the agent opens by the name COM7.
+        var cable = posix_openpt(O_RDWR | O_NOCTTY);
+        grantpt(cable);
+        unlockpt(cable);
+        var comPath = Path.Combine(agent.DataDir, "COM7");
+        File.CreateSymbolicLink(comPath, Marshal.PtrToStringAnsi(ptsname(cable))!);
+        using var display = new FileStream(new SafeFileHandle(cable, true), FileAccess.Read);
+        var queueService = agent.Service<QueueService>();
+        var config = typeof(QueueService).GetProperty(nameof(QueueService.DotMatrixDisplayConfig))!;
+        try
+        {
+            // The port setting carries its baud rate after a colon.
+            config.SetValue(queueService, new DotMatrixDisplayConfig { Type = "behsam", Port = "COM7:9600" });
+            queueService.DotMatrixDispatcher(new AnnouncementItem { TicketNumber = 300, CounterNumber = 2 });
+            var frame = new byte[4];
+            await display.ReadAtLeastAsync(frame, frame.Length).AsTask().WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal("C205122C", Convert.ToHexString(frame));
+        }
+        finally
+        {
+            config.SetValue(queueService, null);
+            File.Delete(comPath);
+        }
+    }
+
+    private const int O_RDWR = 2, O_NOCTTY = 0x100;
+
+    [DllImport("libc")]
+    private static extern int posix_openpt(int flags);
+
+    [DllImport("libc")]
+    private static extern int grantpt(int fd);
+
+    [DllImport("libc")]
+    private static extern int unlockpt(int fd);
+
+    [DllImport("libc")]
+    private static extern IntPtr ptsname(int fd);
 
     /// <summary>A client on the queue's LAN port (ProxyMiddleware reads the port from the Host).</summary>
     private HttpClient QueueClient()
