@@ -38,10 +38,10 @@ public static class DotMatrixProtocolHelper
         if (string.IsNullOrWhiteSpace(trimmed))
             return null;
 
-        // A value like "COM3:9600" names the port before its colon, so "COM3" is opened.
-        if (trimmed.StartsWith("COM", System.StringComparison.OrdinalIgnoreCase))
-            return trimmed.Split(':')[0].Trim();
+        if (trimmed.StartsWith("COM", System.StringComparison.OrdinalIgnoreCase) && !trimmed.Contains(':'))
+            return trimmed;
 
+        // Handles values like "COM3:9600": the port is the part before the colon, "COM3".
         var comPart = trimmed.Split(':')[0].Trim();
         if (comPart.StartsWith("COM", System.StringComparison.OrdinalIgnoreCase))
             return comPart;
