@@ -58,8 +58,8 @@ namespace AllaFen
             string glyph;
             switch (MsgImage)
             {
-                case SweetAlertImage.Error: glyph = "✕"; glyphColor = Color.FromRgb(0xFF, 0xFF, 0xFF); break;
-                case SweetAlertImage.Warning: glyph = "!"; glyphColor = Color.FromRgb(0xFF, 0xFF, 0xFF); break;
+                case SweetAlertImage.Error: glyph = "✕"; glyphColor = Colors.White; break;
+                case SweetAlertImage.Warning: glyph = "!"; glyphColor = Colors.White; break;
                 default: glyph = "i"; glyphColor = Colors.White; break;
             }
 
@@ -98,11 +98,11 @@ namespace AllaFen
             Button okButton = null;
             // Captures result, win and okButton, so each button closes this dialog with its own
             // result; the primary button becomes IsDefault, so Enter triggers it.
-            Action<string, SweetAlertResult, bool> addButton = (text0, res, primary) =>
+            Action<string, SweetAlertResult, bool> addButton = (buttonText, res, primary) =>
             {
                 var b = new Button
                 {
-                    Content = text0, MinWidth = 84, Height = 30,
+                    Content = buttonText, MinWidth = 84, Height = 30,
                     Margin = new Thickness(8, 0, 0, 0), Padding = new Thickness(14, 0, 14, 0),
                     FontSize = 13, Cursor = Cursors.Hand, IsDefault = primary,
                     Template = BuildButtonTemplate(primary, accent)
@@ -186,12 +186,12 @@ namespace AllaFen
             border.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
             border.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             border.SetValue(Border.BorderBrushProperty, new SolidColorBrush(Color.FromArgb(0x99, 0xFF, 0xFF, 0xFF)));
-            border.SetValue(Border.BackgroundProperty, primary ? Brushes.White : (Brush)Brushes.Transparent);
+            border.SetValue(Border.BackgroundProperty, primary ? Brushes.White : Brushes.Transparent);
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
             content.SetValue(TextElement.ForegroundProperty,
-                primary ? (Brush)new SolidColorBrush(accent) : Brushes.White);
+                primary ? new SolidColorBrush(accent) : Brushes.White);
             content.SetValue(TextElement.FontWeightProperty, FontWeights.SemiBold);
             border.AppendChild(content);
 
@@ -202,8 +202,8 @@ namespace AllaFen
             // method must stay in step with it.
             hover.Setters.Add(new Setter(Border.BackgroundProperty,
                 primary
-                    ? (Brush)new SolidColorBrush(Color.FromRgb(0xE8, 0xF4, 0xFF))
-                    : (Brush)new SolidColorBrush(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF)), "Bd"));
+                    ? new SolidColorBrush(Color.FromRgb(0xE8, 0xF4, 0xFF))
+                    : new SolidColorBrush(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF)), "Bd"));
             template.Triggers.Add(hover);
             return template;
         }
