@@ -139,20 +139,20 @@ namespace SolteNo
         {
             var list = sensors.ToList();
             // An empty set gives null rather than letting Max throw on no elements.
-            return list.Count == 0 ? (double?)null : (double?)list.Max(s => s.Value.Value);
+            return list.Count == 0 ? (double?)null : list.Max(s => s.Value.Value);
         }
 
         private static double? Avg(IEnumerable<ISensor> sensors)
         {
             var list = sensors.ToList();
-            return list.Count == 0 ? (double?)null : (double?)list.Average(s => s.Value.Value);
+            return list.Count == 0 ? (double?)null : list.Average(s => s.Value.Value);
         }
 
         private static Dictionary<string, object> Collect()
         {
             var all = UpdatedHardware();
 
-            var result = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 ["schemaVersion"] = 1,
                 ["timestampUtc"] = DateTime.UtcNow.ToString("o"),
@@ -165,8 +165,6 @@ namespace SolteNo
                 ["fans"] = Fans(all),
                 ["battery"] = Battery(all),
             };
-
-            return result;
         }
 
         private static object Cpu(List<IHardware> all)
@@ -273,7 +271,7 @@ namespace SolteNo
                 var used = Val(d, SensorType.Level, "Percentage Used");
                 // Health prefers remaining life, then 100 minus percentage used (e.g. 7 % used
                 // gives 93), then available spare as a last resort.
-                var health = lifeRemaining ?? (used.HasValue ? (double?)(100 - used.Value) : avail);
+                var health = lifeRemaining ?? (used.HasValue ? 100 - used.Value : avail);
 
                 // Only critical-warning sensors with a value above zero are listed, so a drive
                 // with no warnings yields an empty list rather than null.
@@ -341,7 +339,7 @@ namespace SolteNo
                 ["name"] = s.Name,
                 ["source"] = h.Name,
                 ["rpm"] = Math.Round(s.Value.Value, 0),
-            })).ToList<Dictionary<string, object>>();
+            })).ToList();
         }
 
         private static object Battery(List<IHardware> all)
