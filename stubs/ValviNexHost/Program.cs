@@ -26,10 +26,10 @@ if (string.IsNullOrWhiteSpace(fileContent))
     Console.Error.WriteLine("config.json is empty.");
     return 1;
 }
-var obj = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
-if (obj.ContainsKey("port"))
+var config = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
+if (config.ContainsKey("port"))
 {
-    ValviNex.Program.Port = int.Parse(obj["port"]);
+    ValviNex.Program.Port = int.Parse(config["port"]);
 }
 
 ValviNex.Program.CreateHostBuilder(args.Skip(1).ToArray()).Build().Run();

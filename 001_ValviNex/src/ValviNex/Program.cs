@@ -268,11 +268,11 @@ namespace ValviNex
         static extern IntPtr FindWindow(string? lpClassName, string? lpWindowName);
         public static void Main(string[] args)
         {
-            // The named mutex is created owned; only the first process gets isAppAlreadyRunning
+            // The named mutex is created owned; only the first process gets isFirstInstance
             // true (createdNew), every later launch returns here. The Global\ prefix makes the
             // check span all sessions on the machine.
-            Mutex globalLock = new Mutex(true, @"Global\ValviNex", out bool isAppAlreadyRunning);
-            if (isAppAlreadyRunning == false)
+            Mutex globalLock = new Mutex(true, @"Global\ValviNex", out bool isFirstInstance);
+            if (isFirstInstance == false)
             {
                 // app running
                 return;
@@ -346,15 +346,15 @@ namespace ValviNex
 
                 AppStaticsService.LoadConfigFileAsync().Wait();
                 string fileContent = AppStaticsService.ConfigFileContent;
-                var obj = new Dictionary<string, string>();
+                var config = new Dictionary<string, string>();
                 if (!String.IsNullOrWhiteSpace(fileContent))
                 {
                     // A config without a "port" key keeps the default 5005; a non-numeric port
                     // throws and is logged by the outer catch, ending the program.
-                    obj = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
-                    if (obj.ContainsKey("port"))
+                    config = JsonConvert.DeserializeObject<Dictionary<string, string>>(fileContent);
+                    if (config.ContainsKey("port"))
                     {
-                        Port = int.Parse(obj["port"]);
+                        Port = int.Parse(config["port"]);
                     }
                 }
                 else
@@ -539,9 +539,9 @@ namespace ValviNex
 
         public static bool UserInteractive()
         {
-            IntPtr ntPtr = IntPtr.Zero;
-            ntPtr = FindWindow("Shell_TrayWnd", null);
-            if (ntPtr == IntPtr.Zero)
+            IntPtr taskbarWindow = IntPtr.Zero;
+            taskbarWindow = FindWindow("Shell_TrayWnd", null);
+            if (taskbarWindow == IntPtr.Zero)
             {
                 return false;
             }
