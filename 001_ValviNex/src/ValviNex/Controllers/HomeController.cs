@@ -49,7 +49,7 @@ namespace ValviNex.Controllers
 
         private readonly String _playingFlagPath = @"C:\ValviNex\Player\playing.flag";
 
-        public HomeController(ILogger<HomeController> logger, AppStaticsService appStaticsService, MonitoringClientService monitoringClientService, LockService lockService, BackupServerService backupServerService, LayoutTemplateService layoutTemplateService, AutoPowerService autoPowerService, LocalStorageService localStorageService, SignagePanelUpdateService signagePanelUpdateService, ReportManager reportManager, QueueLocalService queueLocalService, QueueService queueService, IHttpClientFactory httpClientFactory, ScreenSaverService sceSaverService, PrinterService printerService, DisplayService displayService, ConfigUpdateService configUpdateService)
+        public HomeController(ILogger<HomeController> logger, AppStaticsService appStaticsService, MonitoringClientService monitoringClientService, LockService lockService, BackupServerService backupServerService, LayoutTemplateService layoutTemplateService, AutoPowerService autoPowerService, LocalStorageService localStorageService, SignagePanelUpdateService signagePanelUpdateService, ReportManager reportManager, QueueLocalService queueLocalService, QueueService queueService, IHttpClientFactory httpClientFactory, ScreenSaverService screenSaverService, PrinterService printerService, DisplayService displayService, ConfigUpdateService configUpdateService)
         {
             _logger = logger;
             _appStaticsService = appStaticsService;
@@ -64,7 +64,7 @@ namespace ValviNex.Controllers
             _queueLocalService = queueLocalService;
             _queueService = queueService;
             _httpClientFactory = httpClientFactory;
-            _screenSaverService = sceSaverService;
+            _screenSaverService = screenSaverService;
             _printerService = printerService;
             _configUpdateService = configUpdateService;
             _displayService = displayService;
@@ -229,8 +229,7 @@ namespace ValviNex.Controllers
             {
                 if (config.Key == "screenSaverMode" || config.Key == "screenSaverIdleTimeout")
                 {
-                    var value = config.Value;
-                    _appStaticsService.AppStates[config.Key] = value;
+                    _appStaticsService.AppStates[config.Key] = config.Value;
                 }
             }
             var isSaved = await _appStaticsService.SaveAppStates(log: false);
@@ -269,13 +268,13 @@ namespace ValviNex.Controllers
         public IActionResult GetCdnServices(String id)
         {
             var port = int.Parse(_appStaticsService.AppStates["port"]);
-            var hPath = Program.HasValidCertificate ? "https://127.0.0.1:" + (port + 1) : "http://127.0.0.1:" + port;
+            var agentPath = Program.HasValidCertificate ? "https://127.0.0.1:" + (port + 1) : "http://127.0.0.1:" + port;
             var cdnServices = Cdn.GetElpyAgentProxyServices(HttpContext);
             if (_layoutTemplateService.LayoutTemplateData != null)
             {
                 if (cdnServices.FirstOrDefault(f => f.Type == "ralrotec_storage") != null)
                 {
-                    cdnServices.First(f => f.Type == "ralrotec_storage").Path = hPath;
+                    cdnServices.First(f => f.Type == "ralrotec_storage").Path = agentPath;
                 }
                 else
                 {
@@ -283,13 +282,13 @@ namespace ValviNex.Controllers
                     {
                         Id = "0143778f-c2ad-42ae-a6d9-1489da3716f4",
                         Type = "ralrotec_storage",
-                        Path = hPath,
+                        Path = agentPath,
                         Name = "ralrotec_storage"
                     });
                 }
                 if (cdnServices.FirstOrDefault(f => f.Type == "ralrotec_api") != null)
                 {
-                    cdnServices.First(f => f.Type == "ralrotec_api").Path = hPath;
+                    cdnServices.First(f => f.Type == "ralrotec_api").Path = agentPath;
                 }
                 else
                 {
@@ -297,7 +296,7 @@ namespace ValviNex.Controllers
                     {
                         Id = "6374b0fd-f837-483a-9b5a-afdfcf7014df",
                         Type = "ralrotec_api",
-                        Path = hPath,
+                        Path = agentPath,
                         Name = "ralrotec_api"
                     });
                 }
@@ -569,8 +568,7 @@ namespace ValviNex.Controllers
             {
                 try
                 {
-                    var byesterdayAgentLog = await System.IO.File.ReadAllTextAsync(agentLogPathYesterday);
-                    agentLogYesterday = byesterdayAgentLog;
+                    agentLogYesterday = await System.IO.File.ReadAllTextAsync(agentLogPathYesterday);
                 }
                 catch (Exception ex)
                 {
@@ -581,8 +579,7 @@ namespace ValviNex.Controllers
             {
                 try
                 {
-                    var byesterdayAgentLog = await System.IO.File.ReadAllTextAsync(agentLogPathYesterdayAlt);
-                    agentLogYesterday = byesterdayAgentLog;
+                    agentLogYesterday = await System.IO.File.ReadAllTextAsync(agentLogPathYesterdayAlt);
                 }
                 catch (Exception ex)
                 {
@@ -623,18 +620,15 @@ namespace ValviNex.Controllers
             var status = false;
             if (state == "activate")
             {
-                var result = await _queueLocalService.ActivateAsync(true);
-                status = result;
+                status = await _queueLocalService.ActivateAsync(true);
             }
             if (state == "deactivate")
             {
-                var result = await _queueLocalService.DeactivateAsync();
-                status = result;
+                status = await _queueLocalService.DeactivateAsync();
             }
             if (state == "reset")
             {
-                var result = await _queueLocalService.ActivateAsync(true);
-                status = result;
+                status = await _queueLocalService.ActivateAsync(true);
             }
             return Ok(new
             {
@@ -805,8 +799,7 @@ namespace ValviNex.Controllers
                     var response = await client.GetAsync($"Api/v1/telemetry/healthcheckout");
                     if (response.IsSuccessStatusCode)
                     {
-                        var data = await response.Content.ReadAsStringAsync();
-                        return data;
+                        return await response.Content.ReadAsStringAsync();
                     }
                 }
                 catch { }
