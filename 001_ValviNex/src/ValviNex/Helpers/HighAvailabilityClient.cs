@@ -143,8 +143,7 @@ public class HighAvailabilityClient
 					}
 
 					// Create a new request with the current server's base URL
-					var uri = cloneRequest.RequestUri;
-					var uriBuilder = new UriBuilder(uri)
+					var uriBuilder = new UriBuilder(cloneRequest.RequestUri)
 					{
 						Host = serverHost
 					};
@@ -262,16 +261,16 @@ public class HighAvailabilityClient
 		return await primaryPolicy.ExecuteAsync(async () =>
 		{
 			// First attempt or retry with fresh request
-			var originalRequest = request;
+			var attemptRequest = request;
 
 			// Only clone for retries, not the first attempt
 			if (retrys != 0)
 			{
 				// Clone the request for retry
-				originalRequest = await CloneHttpRequestMessageAsync(request);
+				attemptRequest = await CloneHttpRequestMessageAsync(request);
 			}
 
-			return await client.SendAsync(originalRequest, completionOption, cancellationToken);
+			return await client.SendAsync(attemptRequest, completionOption, cancellationToken);
 		});
 	}
 
