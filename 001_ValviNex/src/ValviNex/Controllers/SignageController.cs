@@ -91,8 +91,7 @@ namespace ValviNex.Controllers
         [HttpGet("/Api/v1/Signage/{apiKey}/Authorized")]
         public async Task<IActionResult> SignageSchedulesAuthorized(string apiKey)
         {
-            var actionResult = await SignageSchedules(apiKey);
-            return actionResult;
+            return await SignageSchedules(apiKey);
         }
 
         [HttpGet("/Api/v1/Signage/CurrentSchedule/{id}")]
@@ -511,10 +510,8 @@ namespace ValviNex.Controllers
                 downloadTryCount++;
                 _logger.LogInformation($"DownloadSignageFileAsync: downloadTryCount {downloadTryCount} {filename}");
 
-                (bool succeeded, string? contentType) = await DownloadSignageFileAsync(filename, apiKey, tmpFilePath, filePath);
+                (downloadSucceeded, downloadContentType) = await DownloadSignageFileAsync(filename, apiKey, tmpFilePath, filePath);
 
-                downloadSucceeded = succeeded;
-                downloadContentType = contentType;
                 if (downloadSucceeded)
                 {
                     break;
@@ -575,7 +572,7 @@ namespace ValviNex.Controllers
 					client.Timeout = TimeSpan.FromMilliseconds(60000);
 				}
 
-				var pUrl = "Api/v1/Resource/Signage/" + apiKey + "/" + filename;
+				var resourceUrl = "Api/v1/Resource/Signage/" + apiKey + "/" + filename;
 
 				client.DefaultRequestHeaders.Remove("accept-encoding");
 				client.DefaultRequestHeaders.TryAddWithoutValidation("accept-encoding", "identity");
@@ -585,7 +582,7 @@ namespace ValviNex.Controllers
                     client.DefaultRequestHeaders.Range = new RangeHeaderValue(fileLength, null);
                 }
 
-                var haRequestMessage = new HttpRequestMessage(HttpMethod.Get, new Uri(client.BaseAddress, pUrl));
+                var haRequestMessage = new HttpRequestMessage(HttpMethod.Get, new Uri(client.BaseAddress, resourceUrl));
                 foreach (KeyValuePair<string, IEnumerable<string>> h in client.DefaultRequestHeaders)
                     haRequestMessage.Headers.TryAddWithoutValidation(h.Key, h.Value);
                 if (fileLength != 0)
@@ -599,7 +596,7 @@ namespace ValviNex.Controllers
                 }
 				else
                 {
-                    response = await client.GetAsync(pUrl, HttpCompletionOption.ResponseHeadersRead);
+                    response = await client.GetAsync(resourceUrl, HttpCompletionOption.ResponseHeadersRead);
                 }
 
                 _localStorageService.AddDownload(filename, response.Content.Headers.ContentLength ?? 0);
@@ -777,14 +774,14 @@ namespace ValviNex.Controllers
         [HttpGet("/Api/v1/local/download/stat/")]
         public IActionResult GetDownloadStatAsync()
         {
-            var (downloadingCount, callerDownloadedSize, totalDownloadedSize) = _localStorageService.GetDownloadingStat();
+            var (downloadingCount, downloadingSize, failedCount) = _localStorageService.GetDownloadingStat();
             var (sasLastSignageCommand, sasReceivedSignageCommandCount, sasLastSignageScreenshot, sasLastSignageStatus) = _monitoringClientService.GetAndResetLiveSignageCommand();
 
             return Ok(new
             {
                 downloadingCount = downloadingCount,
-                callerDownloadedSize = totalDownloadedSize,
-                totalDownloadedSize = callerDownloadedSize,
+                callerDownloadedSize = failedCount,
+                totalDownloadedSize = downloadingSize,
                 freeStorage = _localStorageService.FreeStorageStatus,
 				sasLastSignageCommand,
 				sasReceivedSignageCommandCount,
@@ -817,9 +814,7 @@ namespace ValviNex.Controllers
         [HttpGet("/Api/v1/App/IsOnline/")]
         public IActionResult IsOnlineAsync()
         {
-            string sasLastSignageScreenshotClient = "";
-            string capabilities = "";
-            return Ok(new { sasLastSignageScreenshot = sasLastSignageScreenshotClient, capabilities = capabilities });
+            return Ok(new { sasLastSignageScreenshot = "", capabilities = "" });
         }
 
         public async Task<IActionResult> RalrotecLivePanel()
