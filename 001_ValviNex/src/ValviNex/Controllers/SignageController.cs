@@ -851,7 +851,7 @@ namespace ValviNex.Controllers
 
                 try
                 {
-                    var webClient = new MyWebClient();
+                    var webClient = new DecompressingWebClient();
                     var ralrotecLiveUrl = _appStaticsService.AppStates["frontEndUrl"];
                     if (!ralrotecLiveUrl.EndsWith("/"))
                     {

@@ -3,7 +3,7 @@ using System.Net;
 
 namespace ValviNex.Controllers;
 
-class MyWebClient : WebClient
+class DecompressingWebClient : WebClient
 {
     protected override System.Net.WebRequest GetWebRequest(Uri address)
     {
