@@ -17,7 +17,7 @@ public class TestController : Controller
     {
         // The literal is parsed on every call, so each response gets its own object. A malformed
         // literal would throw here at request time.
-        dynamic examResponseData = Newtonsoft.Json.JsonConvert.DeserializeObject("""
+        dynamic settingsResponse = Newtonsoft.Json.JsonConvert.DeserializeObject("""
 
                    {
                       "success": true,
@@ -85,7 +85,7 @@ public class TestController : Controller
                       }
                     }
             """);
-        return Ok(examResponseData);
+        return Ok(settingsResponse);
     }
     [HttpPost("/Api/v1/Test/Qanoon/sell")]
     public async Task<IActionResult> Sell()
