@@ -851,7 +851,7 @@ namespace ValviNex.Controllers
 
                 try
                 {
-                    var webClient = new DecompressingWebClient();
+                    var webClient = new MyWebClient();
                     var ralrotecLiveUrl = _appStaticsService.AppStates["frontEndUrl"];
                     if (!ralrotecLiveUrl.EndsWith("/"))
                     {

@@ -3,7 +3,7 @@ using System.Net;
 
 namespace ValviNex.Controllers;
 
-class DecompressingWebClient : WebClient
+class MyWebClient : WebClient
 {
     protected override System.Net.WebRequest GetWebRequest(Uri address)
     {
