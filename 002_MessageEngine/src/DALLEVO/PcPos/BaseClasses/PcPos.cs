@@ -121,11 +121,11 @@ namespace DALLEVO.PcPos.BaseClasses
             ShebaRepository = new Dictionary<int, string>();
             int shebaCount = 0;
             string[] decShebaSettings = null;
-            foreach (var key1 in System.Configuration.ConfigurationManager.AppSettings)
+            foreach (var settingKey in System.Configuration.ConfigurationManager.AppSettings)
             {
-                if (key1.ToString().ToLower().StartsWith("shebasetting"))
+                if (settingKey.ToString().ToLower().StartsWith("shebasetting"))
                 {
-                    var encSheba = System.Configuration.ConfigurationManager.AppSettings[key1.ToString()];
+                    var encSheba = System.Configuration.ConfigurationManager.AppSettings[settingKey.ToString()];
                     var shebaBytes = encSheba.Split('-');
                     byte[] shebaByteSplitted = shebaBytes.Select(s => Convert.ToByte(s)).ToArray();
                     var shebaRawString = Encoding.ASCII.GetString(Common.Decryption(shebaByteSplitted, key));
@@ -135,11 +135,11 @@ namespace DALLEVO.PcPos.BaseClasses
 
                     int.TryParse(decShebaSettings[0], out shebaCount);
                 }
-                else if (key1.ToString().ToLower().StartsWith("sheba_"))
+                else if (settingKey.ToString().ToLower().StartsWith("sheba_"))
                 {
                     try
                     {
-                        var encSheba = System.Configuration.ConfigurationManager.AppSettings[key1.ToString()];
+                        var encSheba = System.Configuration.ConfigurationManager.AppSettings[settingKey.ToString()];
                         var shebaBytes = encSheba.Split('-');
 
                         byte[] shebaByteSplitted = shebaBytes.Select(s => Convert.ToByte(s)).ToArray();
@@ -1202,10 +1202,10 @@ namespace DALLEVO.PcPos.BaseClasses
                 aldefenPosResult.ResponseDescription = Common.GetResponseMessage(this._language, aldefenPosResult.ResponseCode);
                 return aldefenPosResult;
             }
-            string str1 = Common.GetBillType(billIds);
-            string str2 = Common.GetBillAmount(paymentIds);
-            aldefenPosResult.BillAmount = str2;
-            aldefenPosResult.BillType = str1;
+            string billType = Common.GetBillType(billIds);
+            string billAmount = Common.GetBillAmount(paymentIds);
+            aldefenPosResult.BillAmount = billAmount;
+            aldefenPosResult.BillType = billType;
             return aldefenPosResult;
         }
 
@@ -1859,19 +1859,19 @@ namespace DALLEVO.PcPos.BaseClasses
                     string[] amntList = new string[ShebaRepository.Count];
                     for (int u = 0; u < amntList.Length; u++)
                         amntList[u] = "0";
-                    for (int i1 = 0; i1 < amountsList.Length; i1 += 2)
+                    for (int itemIndex = 0; itemIndex < amountsList.Length; itemIndex += 2)
                     {
 
-                        var itemKVP = ShebaRepository.Where(x => x.Value.CompareTo(amountsList[i1]) == 0).SingleOrDefault();
+                        var itemKVP = ShebaRepository.Where(x => x.Value.CompareTo(amountsList[itemIndex]) == 0).SingleOrDefault();
                         if (itemKVP.Value == null || itemKVP.Value == string.Empty)
                         {
                             this.ALDEFENRaiseError("73");
                             return null;
                         }
 
-                        amountItems += long.Parse(amountsList[i1 + 1]);
+                        amountItems += long.Parse(amountsList[itemIndex + 1]);
 
-                        amntList[itemKVP.Key] = amountsList[i1 + 1];
+                        amntList[itemKVP.Key] = amountsList[itemIndex + 1];
                     }
                     amounts = string.Join(",", amntList);
                     if (amountItems != amountTotal)
@@ -2351,12 +2351,11 @@ namespace DALLEVO.PcPos.BaseClasses
                 try
                 {
                     PersianCalendar pc = new PersianCalendar();
-                    PersianCalendar pc1 = new PersianCalendar();
-                    var fdate = pc.ToDateTime(int.Parse(reportFromDate.Substring(0, 4)), int.Parse(reportFromDate.Substring(5, 2)),
+                    var fromDate = pc.ToDateTime(int.Parse(reportFromDate.Substring(0, 4)), int.Parse(reportFromDate.Substring(5, 2)),
                          int.Parse(reportFromDate.Substring(8, 2)), 0, 0, 0, 0);
-                    var sdate = pc1.ToDateTime(int.Parse(reportToDate.Substring(0, 4)), int.Parse(reportToDate.Substring(5, 2)),
+                    var toDate = pc.ToDateTime(int.Parse(reportToDate.Substring(0, 4)), int.Parse(reportToDate.Substring(5, 2)),
                                int.Parse(reportToDate.Substring(8, 2)), 0, 0, 0, 0);
-                    if (fdate > sdate)
+                    if (fromDate > toDate)
                     {
                         return this.ALDEFENRaiseError("04");
                     }
