@@ -3054,10 +3054,9 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (this.Pack == null)
                     return null;
-                Dictionary<string, string> s = new Dictionary<string, string>();
-                s = this.ALDEFENPosResult.PurchaseTypesDictionary;
+                Dictionary<string, string> purchaseTypes = this.ALDEFENPosResult.PurchaseTypesDictionary;
                 this.ALDEFENPosResult = this.Pack.ConvertValidatedPosResult(posMsg, this._language);
-                this.ALDEFENPosResult.PurchaseTypesDictionary = s;
+                this.ALDEFENPosResult.PurchaseTypesDictionary = purchaseTypes;
                 if (this.ALDEFENCardSwiped != null)
                     this.ALDEFENCardSwiped(this.ALDEFENPosResult);
                 return this.ALDEFENPosResult;
