@@ -821,7 +821,7 @@ namespace DALLEVO.PcPos.BaseClasses
             result.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             result.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             result.set(new ISOField(25, "14"));
-            result.set(new ISOField(46, "100"));
+            result.set(new ISOField(46, Common.ALDEFENStep1));
             result.set(new ISOField(49, Common.ALDEFENCurrency));
             result.setPackager(this.Pack);
             byte[] input = result.mac_pack();
@@ -2688,7 +2688,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     return;
                 }
-                if (type == "4")
+                if (type == Common.ALDEFENReportSum)
                 {
                     //summery report
                     string[] items = this.ALDEFENPosResult.ReportList[0].Split('*');
@@ -2770,11 +2770,11 @@ namespace DALLEVO.PcPos.BaseClasses
                             string TransationType = string.Empty;
                             switch (items[l * itemPerTransCont])
                             {
-                                case "0": TransationType = "Purchase"; break;
-                                case "1": TransationType = "Bill"; break;
-                                case "2": TransationType = "PinCharge"; break;
-                                case "3": TransationType = "TopupCarge"; break;
-                                case "6": TransationType = "PaymentService"; break;
+                                case Common.ALDEFENReportPurchase: TransationType = "Purchase"; break;
+                                case Common.ALDEFENReportBill: TransationType = "Bill"; break;
+                                case Common.ALDEFENReportPinCharge: TransationType = "PinCharge"; break;
+                                case Common.ALDEFENReportTopup: TransationType = "TopupCarge"; break;
+                                case Common.ALDEFENReportPaymentService: TransationType = "PaymentService"; break;
                             }
                             XmlText childText = myXmlDocument.CreateTextNode(TransationType);
                             TransationTypeNode.AppendChild(childText);
@@ -3207,7 +3207,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 if (posMsg.hasField(3) && posMsg.getString(3) == Common.ALDEFENReportResult)
                 {
                     if (
-                        posMsg.hasField(60) && posMsg.getString(60) == "100")
+                        posMsg.hasField(60) && posMsg.getString(60) == Common.ALDEFENReportLastPart)
                     {
                         this.DataReceived = true;
                         this.ALDEFENPosResult.ResponseCode = "00";
