@@ -2693,77 +2693,77 @@ namespace DALLEVO.PcPos.BaseClasses
                     //summery report
                     string[] items = this.ALDEFENPosResult.ReportList[0].Split('*');
                     XmlElement childBillCountNode = myXmlDocument.CreateElement(string.Empty, "BillCount", string.Empty);
-                    XmlText childBillCountText = myXmlDocument.CreateTextNode(items[1]);
-                    childBillCountNode.AppendChild(childBillCountText);
+                    XmlText childText = myXmlDocument.CreateTextNode(items[1]);
+                    childBillCountNode.AppendChild(childText);
                     parentNode.AppendChild(childBillCountNode);
 
                     XmlElement childBillSumNode = myXmlDocument.CreateElement(string.Empty, "BillSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[2]);
-                    childBillSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[2]);
+                    childBillSumNode.AppendChild(childText);
                     parentNode.AppendChild(childBillSumNode);
 
                     XmlElement childChargeCountNode = myXmlDocument.CreateElement(string.Empty, "ChargeCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[3]);
-                    childChargeCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[3]);
+                    childChargeCountNode.AppendChild(childText);
                     parentNode.AppendChild(childChargeCountNode);
 
                     XmlElement childChargeSumNode = myXmlDocument.CreateElement(string.Empty, "ChargeSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[4]);
-                    childChargeSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[4]);
+                    childChargeSumNode.AppendChild(childText);
                     parentNode.AppendChild(childChargeSumNode);
 
                     XmlElement childTopupChargeCountNode = myXmlDocument.CreateElement(string.Empty, "TopupChargeCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[5]);
-                    childTopupChargeCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[5]);
+                    childTopupChargeCountNode.AppendChild(childText);
                     parentNode.AppendChild(childTopupChargeCountNode);
 
                     XmlElement childTopupChargeSumNode = myXmlDocument.CreateElement(string.Empty, "TopupChargeSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[6]);
-                    childTopupChargeSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[6]);
+                    childTopupChargeSumNode.AppendChild(childText);
                     parentNode.AppendChild(childTopupChargeSumNode);
 
                     XmlElement childBuyCountNode = myXmlDocument.CreateElement(string.Empty, "BuyCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[7]);
-                    childBuyCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[7]);
+                    childBuyCountNode.AppendChild(childText);
                     parentNode.AppendChild(childBuyCountNode);
 
                     XmlElement childBuySumNode = myXmlDocument.CreateElement(string.Empty, "BuySum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[8]);
-                    childBuySumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[8]);
+                    childBuySumNode.AppendChild(childText);
                     parentNode.AppendChild(childBuySumNode);
 
                     XmlElement childMultiChargeCountNode = myXmlDocument.CreateElement(string.Empty, "MultiChargeCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[9]);
-                    childMultiChargeCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[9]);
+                    childMultiChargeCountNode.AppendChild(childText);
                     parentNode.AppendChild(childMultiChargeCountNode);
 
                     XmlElement childMultiChargeSumNode = myXmlDocument.CreateElement(string.Empty, "MultiChargeSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[10]);
-                    childMultiChargeSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[10]);
+                    childMultiChargeSumNode.AppendChild(childText);
                     parentNode.AppendChild(childMultiChargeSumNode);
 
                     XmlElement childPaymentServiceCountNode = myXmlDocument.CreateElement(string.Empty, "PaymentServiceCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[11]);
-                    childPaymentServiceCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[11]);
+                    childPaymentServiceCountNode.AppendChild(childText);
                     parentNode.AppendChild(childPaymentServiceCountNode);
                     XmlElement childPaymentServiceSumNode = myXmlDocument.CreateElement(string.Empty, "PaymentServiceSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[12]);
-                    childPaymentServiceSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[12]);
+                    childPaymentServiceSumNode.AppendChild(childText);
                     parentNode.AppendChild(childPaymentServiceSumNode);
                 }
                 else
                 {
                     //detail report
-                    int transContent = 1;
+                    int transactionNumber = 1;
                     int andOffset = 0;
                     int itemPerTransCont = 10;
-                    foreach (var s in this.ALDEFENPosResult.ReportList)
+                    foreach (var reportLine in this.ALDEFENPosResult.ReportList)
                     {
-                        string[] items = s.Split('*');
+                        string[] items = reportLine.Split('*');
 
                         for (int l = 0; l < items.Length / itemPerTransCont; l++)
                         {
-                            XmlElement childNode = myXmlDocument.CreateElement(string.Empty, "Transation" + transContent, string.Empty);
+                            XmlElement childNode = myXmlDocument.CreateElement(string.Empty, "Transation" + transactionNumber, string.Empty);
                             parentNode.AppendChild(childNode);
 
                             XmlElement TransationTypeNode = myXmlDocument.CreateElement(string.Empty, "TransationType", string.Empty);
@@ -2825,16 +2825,16 @@ namespace DALLEVO.PcPos.BaseClasses
                             {
                                 try
                                 {
-                                    string[] h = items[l * itemPerTransCont + 8].Split('=');
-                                    childText = myXmlDocument.CreateTextNode(h[0]);
+                                    string[] hashPanParts = items[l * itemPerTransCont + 8].Split('=');
+                                    childText = myXmlDocument.CreateTextNode(hashPanParts[0]);
                                     HashPanNode.AppendChild(childText);
                                     childNode.AppendChild(HashPanNode);
                                     XmlElement BillIdNode = myXmlDocument.CreateElement(string.Empty, "BillId", string.Empty);
-                                    childText = myXmlDocument.CreateTextNode(h[1]);
+                                    childText = myXmlDocument.CreateTextNode(hashPanParts[1]);
                                     BillIdNode.AppendChild(childText);
                                     childNode.AppendChild(BillIdNode);
                                     XmlElement PayIdNode = myXmlDocument.CreateElement(string.Empty, "PayId", string.Empty);
-                                    childText = myXmlDocument.CreateTextNode(h[2]);
+                                    childText = myXmlDocument.CreateTextNode(hashPanParts[2]);
                                     PayIdNode.AppendChild(childText);
                                     childNode.AppendChild(PayIdNode);
                                     XmlElement TerminalIdNode1 = myXmlDocument.CreateElement(string.Empty, "TerminalId", string.Empty);
@@ -2849,13 +2849,13 @@ namespace DALLEVO.PcPos.BaseClasses
                             else if (TransationType == "PaymentService")
                             {
 
-                                string[] h = items[l * itemPerTransCont + 8].Split('=');
+                                string[] hashPanParts = items[l * itemPerTransCont + 8].Split('=');
                                 XmlElement HashPANNode = myXmlDocument.CreateElement(string.Empty, "HashPAN", string.Empty);
-                                childText = myXmlDocument.CreateTextNode(h[0]);
+                                childText = myXmlDocument.CreateTextNode(hashPanParts[0]);
                                 HashPANNode.AppendChild(childText);
                                 childNode.AppendChild(HashPANNode);
                                 XmlElement ItemsNode = myXmlDocument.CreateElement(string.Empty, "Items", string.Empty);
-                                childText = myXmlDocument.CreateTextNode(h[1]);
+                                childText = myXmlDocument.CreateTextNode(hashPanParts[1]);
                                 ItemsNode.AppendChild(childText);
                                 childNode.AppendChild(ItemsNode);
                                 XmlElement AmountsNode = myXmlDocument.CreateElement(string.Empty, "Amounts", string.Empty);
@@ -2894,7 +2894,7 @@ namespace DALLEVO.PcPos.BaseClasses
                                 TerminalIdNode1.AppendChild(childText);
                                 childNode.AppendChild(TerminalIdNode1);
                             }
-                            transContent++;
+                            transactionNumber++;
                         }
                     }
                 }
