@@ -1483,8 +1483,8 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     this.SSPpurchaseType = MultiPurchaseID.MultiPurchadeMID;
                     string[] itemStr = PurchaseID.Split(';');
-                    int c = itemStr.Count();
-                    if (c - 1 < 1)
+                    int purchaseIdCount = itemStr.Count();
+                    if (purchaseIdCount - 1 < 1)
                     {
                         return ALDEFENRaiseError("12");
                     }
@@ -1549,12 +1549,12 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             if (!string.IsNullOrEmpty(Amount_Iban))
             {
-                int val = -1;
-                val = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
-                if (val != 0)
+                int responseCode = -1;
+                responseCode = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
+                if (responseCode != 0)
                 {
                     log.Error("Amount_Iban is wrong in PosStarterPurchase");
-                    this.ALDEFENRaiseError(val.ToString());
+                    this.ALDEFENRaiseError(responseCode.ToString());
                     return null;
                 }
             }
@@ -1721,13 +1721,13 @@ namespace DALLEVO.PcPos.BaseClasses
         private int amountIBanValidityCheck(string AmountIBan, long totalAmount, ref string field63)
         {
             string amounts = string.Empty;
-            int val = 0;
+            int checkResult = 0;
 
-            val = CheckAmountIban(AmountIBan, ref amounts, ref field63);
+            checkResult = CheckAmountIban(AmountIBan, ref amounts, ref field63);
 
           
             {
-                switch (val)
+                switch (checkResult)
                 {
                     case -1:
                         return 100;
@@ -1745,11 +1745,11 @@ namespace DALLEVO.PcPos.BaseClasses
            
 
             {
-                int resParse = 0;
-                long resLong = calcSum(amounts, 2, ref resParse);
-                if (resParse != 0)
+                int sumValidity = 0;
+                long amountsSum = calcSum(amounts, 2, ref sumValidity);
+                if (sumValidity != 0)
                 {
-                    switch (resParse)
+                    switch (sumValidity)
                     {
                         case -1:
                             return 103;
@@ -1757,7 +1757,7 @@ namespace DALLEVO.PcPos.BaseClasses
                             return 102;
                     }
                 }
-                if (resLong != totalAmount)
+                if (amountsSum != totalAmount)
                 {
 
                     return 104;
@@ -1784,8 +1784,8 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     this.SSPpurchaseType = MultiPurchaseID.MultiPurchadeMID;
                     string[] itemStr = PurchaseID.Split(';');
-                    int c = itemStr.Count();
-                    if (c - 1 < 1)
+                    int purchaseIdCount = itemStr.Count();
+                    if (purchaseIdCount - 1 < 1)
                     {
                         return ALDEFENRaiseError("12");
                     }
@@ -1896,12 +1896,12 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             if (!string.IsNullOrEmpty(Amount_Iban))
             {
-                int val = -1;
-                val = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
-                if (val != 0)
+                int responseCode = -1;
+                responseCode = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
+                if (responseCode != 0)
                 {
                     log.Error("Amount_Iban is wrong in PcStarterPurchase");
-                    this.ALDEFENRaiseError(val.ToString());
+                    this.ALDEFENRaiseError(responseCode.ToString());
                     return null;
                 }
 
