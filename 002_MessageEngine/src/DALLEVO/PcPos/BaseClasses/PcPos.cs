@@ -3044,8 +3044,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 return null;
             if (referenceData.Length > 150)
                 return null;
-            string result = referenceData.Replace('@', ' ').Replace('=', ' ');
-            return result;
+            return referenceData.Replace('@', ' ').Replace('=', ' ');
         }
 
         internal PosResult CardSwipedReceived(PcPosMsg posMsg)
