@@ -183,33 +183,27 @@ namespace MessageEngine
             }
             else if (pcPosMsg.getMTI() == DALLEVO.PcPos.Infrastructure.Common.ALDEFENMti && (pcPosMsg.getString(3) != null && pcPosMsg.getString(3).EndsWith("0003")))
             {
-                DALLEVO.PcPos.Infrastructure.PosResult r = ConvertMsgToResult(pcPosMsg, language);
-                return r;
+                return ConvertMsgToResult(pcPosMsg, language);
             }
             else if (pcPosMsg.getMTI() == DALLEVO.PcPos.Infrastructure.Common.ALDEFENMti && pcPosMsg.getString(39) == DALLEVO.PcPos.Infrastructure.Common.ALDEFENAckRes)
             {
-                DALLEVO.PcPos.Infrastructure.PosResult r = ConvertMsgToResult(pcPosMsg, language);
-                return r;
+                return ConvertMsgToResult(pcPosMsg, language);
             }
             else if (pcPosMsg.getMTI() == DALLEVO.PcPos.Infrastructure.Common.ALDEFENMti && pcPosMsg.getString(39) == DALLEVO.PcPos.Infrastructure.Common.ALDEFENNackRes)
             {
-                DALLEVO.PcPos.Infrastructure.PosResult r = ConvertMsgToResult(pcPosMsg, language);
-                return r;
+                return ConvertMsgToResult(pcPosMsg, language);
             }
             else if (pcPosMsg.getMTI() == DALLEVO.PcPos.Infrastructure.Common.ALDEFENMti && pcPosMsg.getString(39) == DALLEVO.PcPos.Infrastructure.Common.ALDEFENInvalidRes)
             {
-                DALLEVO.PcPos.Infrastructure.PosResult r = ConvertMsgToResult(pcPosMsg, language);
-                return r;
+                return ConvertMsgToResult(pcPosMsg, language);
             }
             else if (pcPosMsg.getMTI() == DALLEVO.PcPos.Infrastructure.Common.ALDEFENMti && pcPosMsg.getString(39) == DALLEVO.PcPos.Infrastructure.Common.ALDEFENAccessRes)
             {
-                DALLEVO.PcPos.Infrastructure.PosResult r = ConvertMsgToResult(pcPosMsg, language);
-                return r;
+                return ConvertMsgToResult(pcPosMsg, language);
             }
             else if (pcPosMsg.getMTI() == DALLEVO.PcPos.Infrastructure.Common.ALDEFENMti && pcPosMsg.getString(39) == DALLEVO.PcPos.Infrastructure.Common.ALDEFENNoTransactionRes)
             {
-                DALLEVO.PcPos.Infrastructure.PosResult r = ConvertMsgToResult(pcPosMsg, language);
-                return r;
+                return ConvertMsgToResult(pcPosMsg, language);
             }
             // if message doesn't have proccessing code then error occured
             else if (!pcPosMsg.hasField(3))
