@@ -230,12 +230,12 @@ namespace MessageEngine
         /// </summary>
         public override void send(PcPosMsg m)
         {
-            string mti = null;
+            string terminalId = null;
             if (m != null)
             {
                 if (m.hasField(41))
                 {
-                    mti = m.getString(41);
+                    terminalId = m.getString(41);
                 }
             }
             LogEvent evt = new LogEvent(this, "send");
@@ -302,8 +302,8 @@ namespace MessageEngine
             finally
             {
                 // Field 41, when present and non-empty, is passed to the logger with the event.
-                if (mti != null && mti != "")
-                    Logger.log(evt, mti);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }
@@ -383,7 +383,7 @@ namespace MessageEngine
         {
             byte[] b = null;
             byte[] h = null;
-            string seq = null;
+            string terminalId = null;
             LogEvent evt = new LogEvent(this, "receive");
             PcPosMsg m = createMsg();
             m.setSource(this);
@@ -444,7 +444,7 @@ namespace MessageEngine
                     {
                         if (m.hasField(41))
                         {
-                            seq = m.getString(41);
+                            terminalId = m.getString(41);
                         }
                     }
                     m.setDirection(1);
@@ -534,8 +534,8 @@ namespace MessageEngine
             }
             finally
             {
-                if (seq != null && seq != "")
-                    Logger.log(evt, seq);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }
@@ -571,7 +571,7 @@ namespace MessageEngine
         private PcPosMsg ReceiveData(byte[] b)
         {
             byte[] h = null;
-            string seq = null;
+            string terminalId = null;
             LogEvent evt = new LogEvent(this, "receive");
             PcPosMsg m = createMsg();
             m.setSource(this);
@@ -588,7 +588,7 @@ namespace MessageEngine
                     {
                         if (m.hasField(41))
                         {
-                            seq = m.getString(41);
+                            terminalId = m.getString(41);
                         }
                     }
                     m.setDirection(1);
@@ -659,8 +659,8 @@ namespace MessageEngine
             }
             finally
             {
-                if (seq != null && seq != "")
-                    Logger.log(evt, seq);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }

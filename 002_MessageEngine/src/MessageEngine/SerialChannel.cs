@@ -120,12 +120,12 @@ namespace MessageEngine
         /// </summary>
         public override void send(PcPosMsg m)
         {
-            string seq = null;
+            string terminalId = null;
             if (m != null)
             {
                 if (m.hasField(41))
                 {
-                    seq = m.getString(41);
+                    terminalId = m.getString(41);
                 }
             }
             LogEvent evt = new LogEvent(this, "send");
@@ -192,8 +192,8 @@ namespace MessageEngine
             finally
             {
                 
-                if (seq != null && seq != "")
-                    Logger.log(evt, seq);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }
@@ -359,7 +359,7 @@ namespace MessageEngine
         private PcPosMsg ReceiveData(byte[] b)
         {
             byte[] h = null;
-            string seq = null;
+            string terminalId = null;
             LogEvent evt = new LogEvent(this, "receive");
             PcPosMsg m = createMsg();
             m.setSource(this);
@@ -377,7 +377,7 @@ namespace MessageEngine
                 {
                     if (m.hasField(41))
                     {
-                        seq = m.getString(41);
+                        terminalId = m.getString(41);
                     }
                 }
                 m.setDirection(1);
@@ -448,8 +448,8 @@ namespace MessageEngine
             }
             finally
             {
-                if (seq != null && seq != "")
-                    Logger.log(evt, seq);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }
