@@ -73,22 +73,22 @@ namespace MessageEngine
          */
         protected override int getMessageLength()
         {
-            int b = 0;
+            int msgLength = 0;
             byte[] buf = new byte[4];
             // A prefix of "0000" is echoed straight back to the peer and the next four bytes are
             // read, so zero-length frames never reach the caller.
-            while (b == 0)
+            while (msgLength == 0)
             {
                 // The prefix may come in more than one segment; fewer than four bytes only when the
                 // stream ends, which is treated as a broken connection.
-                int c = serverIn.ReadAtLeast(buf, 4, false);
-                if (c != 4)
+                int bytesRead = serverIn.ReadAtLeast(buf, 4, false);
+                if (bytesRead != 4)
                     throw new SocketException();
                 try
                 {
-                    string bb = Encoding.ASCII.GetString(buf);
-                    b = int.Parse(bb);
-                    if (b == 0)
+                    string prefix = Encoding.ASCII.GetString(buf);
+                    msgLength = int.Parse(prefix);
+                    if (msgLength == 0)
                     {
                         serverOut.Write(buf, 0, buf.Length);
                         serverOut.Flush();
@@ -101,7 +101,7 @@ namespace MessageEngine
                     throw new SocketException();
                 }
             }
-            return b;
+            return msgLength;
         }
         protected override void sendMessageHeader(PcPosMsg m, int len)
         {

@@ -73,23 +73,23 @@ namespace MessageEngine
          */
         protected override int getMessageLength()
         {
-            int msgLth = 0;
+            int msgLength = 0;
             byte[] buf = new byte[4];
             // As on TCP, a "0000" prefix is echoed back and reading continues until a non-zero
             // length arrives.
-            while (msgLth == 0)
+            while (msgLength == 0)
             {
                 // The prefix may come in more than one read; fewer than four bytes only when the
                 // stream ends.
-                int c = Port.BaseStream.ReadAtLeast(buf, 4, false);
-                if (c != 4)
+                int bytesRead = Port.BaseStream.ReadAtLeast(buf, 4, false);
+                if (bytesRead != 4)
                     throw new Exception();
 
                 try
                 {
-                    string bb = Encoding.ASCII.GetString(buf);
-                    msgLth = int.Parse(bb);
-                    if (msgLth == 0)
+                    string prefix = Encoding.ASCII.GetString(buf);
+                    msgLength = int.Parse(prefix);
+                    if (msgLength == 0)
                     {
                         Port.Write(buf, 0, buf.Length);
                     }
@@ -99,7 +99,7 @@ namespace MessageEngine
                     throw new Exception();
                 }
             }
-            return msgLth;
+            return msgLength;
         }
 
         protected override void sendMessageHeader(PcPosMsg m, int len)
