@@ -52,7 +52,7 @@ namespace DALLEVO.PcPos.BaseClasses
             // and it takes the ReInitialization value at that moment.
             if (Channel == null)
             {
-                Channel = new SerialChannel(ReInitialization, PortName, BaudRate, (ISOPackager)Pack, this.SepTimer);
+                Channel = new SerialChannel(ReInitialization, PortName, BaudRate, Pack, this.SepTimer);
                 Channel.ALDEFENSerialDataReceived += new BaseChannel.ALDEFENSerialDataReceivedDelegate(ALDEFENSerialResultReceived);
             }
         }

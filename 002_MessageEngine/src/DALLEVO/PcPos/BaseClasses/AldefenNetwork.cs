@@ -47,7 +47,7 @@ namespace DALLEVO.PcPos.BaseClasses
             base.Initialization(language, timeout, asyncType);
             if (Channel == null)
             {
-                Channel = new NetworkChannel(ReInitialization, Ip, Port, (ISOPackager)Pack, this.SepTimer);
+                Channel = new NetworkChannel(ReInitialization, Ip, Port, Pack, this.SepTimer);
                 Channel.ALDEFENSerialDataReceived += new BaseChannel.ALDEFENSerialDataReceivedDelegate(this.ALDEFENSerialResultReceived);
             }
         }
