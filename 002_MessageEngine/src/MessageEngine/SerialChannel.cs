@@ -55,11 +55,11 @@ namespace MessageEngine
             if (len > 9999)
                 throw new IOException("len exceeded");
 
-            byte[] bb = Encoding.ASCII.GetBytes(ISOUtil.zeropad(len.ToString(), 4));
+            byte[] prefix = Encoding.ASCII.GetBytes(ISOUtil.zeropad(len.ToString(), 4));
 
             try
             {
-                Port.Write(bb, 0, 4);
+                Port.Write(prefix, 0, 4);
             }
             catch (ISOException)
             {
@@ -154,7 +154,7 @@ namespace MessageEngine
                 lock (Port)
                 {
                     int lenOfMsg = (b.Length + getHeaderLength(m));
-                    byte[] bb = Encoding.ASCII.GetBytes(ISOUtil.zeropad(lenOfMsg.ToString(), 4));
+                    byte[] prefix = Encoding.ASCII.GetBytes(ISOUtil.zeropad(lenOfMsg.ToString(), 4));
 
 
                     sendMessageHeader(m, b.Length);
