@@ -1629,16 +1629,16 @@ namespace DALLEVO.PcPos.BaseClasses
             return this.ALDEFENPosResult;
         }
 
-        private long calcSum(string amns, int type, ref int validity)
+        private long calcSum(string amounts, int type, ref int validity)
         {
             try
             {
                 char[] delSDigit = { ',' };
-                char[] prm = { ',' };
+                char[] separator = { ',' };
 
-                string[] itemStr = amns.Split(delSDigit, StringSplitOptions.RemoveEmptyEntries);
+                string[] itemStr = amounts.Split(delSDigit, StringSplitOptions.RemoveEmptyEntries);
 
-                string[] outputStr = amns.Split(prm);
+                string[] outputStr = amounts.Split(separator);
 
                 string s = null;
                 long sum4Valid = 0;
@@ -1648,8 +1648,8 @@ namespace DALLEVO.PcPos.BaseClasses
                     s = outputStr[j];
 
                     long longVal;
-                    bool b = long.TryParse(s, out longVal);
-                    if (b)
+                    bool isNumber = long.TryParse(s, out longVal);
+                    if (isNumber)
                     {
                         if (i > 8)
                         {
