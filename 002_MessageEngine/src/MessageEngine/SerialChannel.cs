@@ -55,11 +55,11 @@ namespace MessageEngine
             if (len > 9999)
                 throw new IOException("len exceeded");
 
-            byte[] bb = Encoding.ASCII.GetBytes(ISOUtil.zeropad(len.ToString(), 4));
+            byte[] prefix = Encoding.ASCII.GetBytes(ISOUtil.zeropad(len.ToString(), 4));
 
             try
             {
-                Port.Write(bb, 0, 4);
+                Port.Write(prefix, 0, 4);
             }
             catch (ISOException)
             {
@@ -73,23 +73,23 @@ namespace MessageEngine
          */
         protected override int getMessageLength()
         {
-            int msgLth = 0;
+            int msgLength = 0;
             byte[] buf = new byte[4];
             // As on TCP, a "0000" prefix is echoed back and reading continues until a non-zero
             // length arrives.
-            while (msgLth == 0)
+            while (msgLength == 0)
             {
                 // The prefix may come in more than one read; fewer than four bytes only when the
                 // stream ends.
-                int c = Port.BaseStream.ReadAtLeast(buf, 4, false);
-                if (c != 4)
+                int bytesRead = Port.BaseStream.ReadAtLeast(buf, 4, false);
+                if (bytesRead != 4)
                     throw new Exception();
 
                 try
                 {
-                    string bb = Encoding.ASCII.GetString(buf);
-                    msgLth = int.Parse(bb);
-                    if (msgLth == 0)
+                    string prefix = Encoding.ASCII.GetString(buf);
+                    msgLength = int.Parse(prefix);
+                    if (msgLength == 0)
                     {
                         Port.Write(buf, 0, buf.Length);
                     }
@@ -99,7 +99,7 @@ namespace MessageEngine
                     throw new Exception();
                 }
             }
-            return msgLth;
+            return msgLength;
         }
 
         protected override void sendMessageHeader(PcPosMsg m, int len)
@@ -120,12 +120,12 @@ namespace MessageEngine
         /// </summary>
         public override void send(PcPosMsg m)
         {
-            string seq = null;
+            string terminalId = null;
             if (m != null)
             {
                 if (m.hasField(41))
                 {
-                    seq = m.getString(41);
+                    terminalId = m.getString(41);
                 }
             }
             LogEvent evt = new LogEvent(this, "send");
@@ -154,7 +154,7 @@ namespace MessageEngine
                 lock (Port)
                 {
                     int lenOfMsg = (b.Length + getHeaderLength(m));
-                    byte[] bb = Encoding.ASCII.GetBytes(ISOUtil.zeropad(lenOfMsg.ToString(), 4));
+                    byte[] prefix = Encoding.ASCII.GetBytes(ISOUtil.zeropad(lenOfMsg.ToString(), 4));
 
 
                     sendMessageHeader(m, b.Length);
@@ -192,8 +192,8 @@ namespace MessageEngine
             finally
             {
                 
-                if (seq != null && seq != "")
-                    Logger.log(evt, seq);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }
@@ -359,7 +359,7 @@ namespace MessageEngine
         private PcPosMsg ReceiveData(byte[] b)
         {
             byte[] h = null;
-            string seq = null;
+            string terminalId = null;
             LogEvent evt = new LogEvent(this, "receive");
             PcPosMsg m = createMsg();
             m.setSource(this);
@@ -377,7 +377,7 @@ namespace MessageEngine
                 {
                     if (m.hasField(41))
                     {
-                        seq = m.getString(41);
+                        terminalId = m.getString(41);
                     }
                 }
                 m.setDirection(1);
@@ -448,8 +448,8 @@ namespace MessageEngine
             }
             finally
             {
-                if (seq != null && seq != "")
-                    Logger.log(evt, seq);
+                if (terminalId != null && terminalId != "")
+                    Logger.log(evt, terminalId);
                 else
                     Logger.log(evt);
             }

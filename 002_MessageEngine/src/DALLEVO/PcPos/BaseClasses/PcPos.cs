@@ -121,11 +121,11 @@ namespace DALLEVO.PcPos.BaseClasses
             ShebaRepository = new Dictionary<int, string>();
             int shebaCount = 0;
             string[] decShebaSettings = null;
-            foreach (var key1 in System.Configuration.ConfigurationManager.AppSettings)
+            foreach (var settingKey in System.Configuration.ConfigurationManager.AppSettings)
             {
-                if (key1.ToString().ToLower().StartsWith("shebasetting"))
+                if (settingKey.ToString().ToLower().StartsWith("shebasetting"))
                 {
-                    var encSheba = System.Configuration.ConfigurationManager.AppSettings[key1.ToString()];
+                    var encSheba = System.Configuration.ConfigurationManager.AppSettings[settingKey.ToString()];
                     var shebaBytes = encSheba.Split('-');
                     byte[] shebaByteSplitted = shebaBytes.Select(s => Convert.ToByte(s)).ToArray();
                     var shebaRawString = Encoding.ASCII.GetString(Common.Decryption(shebaByteSplitted, key));
@@ -135,11 +135,11 @@ namespace DALLEVO.PcPos.BaseClasses
 
                     int.TryParse(decShebaSettings[0], out shebaCount);
                 }
-                else if (key1.ToString().ToLower().StartsWith("sheba_"))
+                else if (settingKey.ToString().ToLower().StartsWith("sheba_"))
                 {
                     try
                     {
-                        var encSheba = System.Configuration.ConfigurationManager.AppSettings[key1.ToString()];
+                        var encSheba = System.Configuration.ConfigurationManager.AppSettings[settingKey.ToString()];
                         var shebaBytes = encSheba.Split('-');
 
                         byte[] shebaByteSplitted = shebaBytes.Select(s => Convert.ToByte(s)).ToArray();
@@ -821,7 +821,7 @@ namespace DALLEVO.PcPos.BaseClasses
             result.set(new ISOField(12, DateTime.Now.ToString("HHmmss")));
             result.set(new ISOField(13, DateTime.Now.ToString("MMdd")));
             result.set(new ISOField(25, "14"));
-            result.set(new ISOField(46, "100"));
+            result.set(new ISOField(46, Common.ALDEFENStep1));
             result.set(new ISOField(49, Common.ALDEFENCurrency));
             result.setPackager(this.Pack);
             byte[] input = result.mac_pack();
@@ -1202,10 +1202,10 @@ namespace DALLEVO.PcPos.BaseClasses
                 aldefenPosResult.ResponseDescription = Common.GetResponseMessage(this._language, aldefenPosResult.ResponseCode);
                 return aldefenPosResult;
             }
-            string str1 = Common.GetBillType(billIds);
-            string str2 = Common.GetBillAmount(paymentIds);
-            aldefenPosResult.BillAmount = str2;
-            aldefenPosResult.BillType = str1;
+            string billType = Common.GetBillType(billIds);
+            string billAmount = Common.GetBillAmount(paymentIds);
+            aldefenPosResult.BillAmount = billAmount;
+            aldefenPosResult.BillType = billType;
             return aldefenPosResult;
         }
 
@@ -1483,8 +1483,8 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     this.SSPpurchaseType = MultiPurchaseID.MultiPurchadeMID;
                     string[] itemStr = PurchaseID.Split(';');
-                    int c = itemStr.Count();
-                    if (c - 1 < 1)
+                    int purchaseIdCount = itemStr.Count();
+                    if (purchaseIdCount - 1 < 1)
                     {
                         return ALDEFENRaiseError("12");
                     }
@@ -1549,12 +1549,12 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             if (!string.IsNullOrEmpty(Amount_Iban))
             {
-                int val = -1;
-                val = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
-                if (val != 0)
+                int responseCode = -1;
+                responseCode = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
+                if (responseCode != 0)
                 {
                     log.Error("Amount_Iban is wrong in PosStarterPurchase");
-                    this.ALDEFENRaiseError(val.ToString());
+                    this.ALDEFENRaiseError(responseCode.ToString());
                     return null;
                 }
             }
@@ -1629,16 +1629,16 @@ namespace DALLEVO.PcPos.BaseClasses
             return this.ALDEFENPosResult;
         }
 
-        private long calcSum(string amns, int type, ref int validity)
+        private long calcSum(string amounts, int type, ref int validity)
         {
             try
             {
                 char[] delSDigit = { ',' };
-                char[] prm = { ',' };
+                char[] separator = { ',' };
 
-                string[] itemStr = amns.Split(delSDigit, StringSplitOptions.RemoveEmptyEntries);
+                string[] itemStr = amounts.Split(delSDigit, StringSplitOptions.RemoveEmptyEntries);
 
-                string[] outputStr = amns.Split(prm);
+                string[] outputStr = amounts.Split(separator);
 
                 string s = null;
                 long sum4Valid = 0;
@@ -1648,8 +1648,8 @@ namespace DALLEVO.PcPos.BaseClasses
                     s = outputStr[j];
 
                     long longVal;
-                    bool b = long.TryParse(s, out longVal);
-                    if (b)
+                    bool isNumber = long.TryParse(s, out longVal);
+                    if (isNumber)
                     {
                         if (i > 8)
                         {
@@ -1721,13 +1721,13 @@ namespace DALLEVO.PcPos.BaseClasses
         private int amountIBanValidityCheck(string AmountIBan, long totalAmount, ref string field63)
         {
             string amounts = string.Empty;
-            int val = 0;
+            int checkResult = 0;
 
-            val = CheckAmountIban(AmountIBan, ref amounts, ref field63);
+            checkResult = CheckAmountIban(AmountIBan, ref amounts, ref field63);
 
           
             {
-                switch (val)
+                switch (checkResult)
                 {
                     case -1:
                         return 100;
@@ -1745,11 +1745,11 @@ namespace DALLEVO.PcPos.BaseClasses
            
 
             {
-                int resParse = 0;
-                long resLong = calcSum(amounts, 2, ref resParse);
-                if (resParse != 0)
+                int sumValidity = 0;
+                long amountsSum = calcSum(amounts, 2, ref sumValidity);
+                if (sumValidity != 0)
                 {
-                    switch (resParse)
+                    switch (sumValidity)
                     {
                         case -1:
                             return 103;
@@ -1757,7 +1757,7 @@ namespace DALLEVO.PcPos.BaseClasses
                             return 102;
                     }
                 }
-                if (resLong != totalAmount)
+                if (amountsSum != totalAmount)
                 {
 
                     return 104;
@@ -1784,8 +1784,8 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     this.SSPpurchaseType = MultiPurchaseID.MultiPurchadeMID;
                     string[] itemStr = PurchaseID.Split(';');
-                    int c = itemStr.Count();
-                    if (c - 1 < 1)
+                    int purchaseIdCount = itemStr.Count();
+                    if (purchaseIdCount - 1 < 1)
                     {
                         return ALDEFENRaiseError("12");
                     }
@@ -1859,19 +1859,19 @@ namespace DALLEVO.PcPos.BaseClasses
                     string[] amntList = new string[ShebaRepository.Count];
                     for (int u = 0; u < amntList.Length; u++)
                         amntList[u] = "0";
-                    for (int i1 = 0; i1 < amountsList.Length; i1 += 2)
+                    for (int itemIndex = 0; itemIndex < amountsList.Length; itemIndex += 2)
                     {
 
-                        var itemKVP = ShebaRepository.Where(x => x.Value.CompareTo(amountsList[i1]) == 0).SingleOrDefault();
+                        var itemKVP = ShebaRepository.Where(x => x.Value.CompareTo(amountsList[itemIndex]) == 0).SingleOrDefault();
                         if (itemKVP.Value == null || itemKVP.Value == string.Empty)
                         {
                             this.ALDEFENRaiseError("73");
                             return null;
                         }
 
-                        amountItems += long.Parse(amountsList[i1 + 1]);
+                        amountItems += long.Parse(amountsList[itemIndex + 1]);
 
-                        amntList[itemKVP.Key] = amountsList[i1 + 1];
+                        amntList[itemKVP.Key] = amountsList[itemIndex + 1];
                     }
                     amounts = string.Join(",", amntList);
                     if (amountItems != amountTotal)
@@ -1896,12 +1896,12 @@ namespace DALLEVO.PcPos.BaseClasses
             }
             if (!string.IsNullOrEmpty(Amount_Iban))
             {
-                int val = -1;
-                val = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
-                if (val != 0)
+                int responseCode = -1;
+                responseCode = amountIBanValidityCheck(Amount_Iban, totalAmount, ref field63);
+                if (responseCode != 0)
                 {
                     log.Error("Amount_Iban is wrong in PcStarterPurchase");
-                    this.ALDEFENRaiseError(val.ToString());
+                    this.ALDEFENRaiseError(responseCode.ToString());
                     return null;
                 }
 
@@ -2351,12 +2351,11 @@ namespace DALLEVO.PcPos.BaseClasses
                 try
                 {
                     PersianCalendar pc = new PersianCalendar();
-                    PersianCalendar pc1 = new PersianCalendar();
-                    var fdate = pc.ToDateTime(int.Parse(reportFromDate.Substring(0, 4)), int.Parse(reportFromDate.Substring(5, 2)),
+                    var fromDate = pc.ToDateTime(int.Parse(reportFromDate.Substring(0, 4)), int.Parse(reportFromDate.Substring(5, 2)),
                          int.Parse(reportFromDate.Substring(8, 2)), 0, 0, 0, 0);
-                    var sdate = pc1.ToDateTime(int.Parse(reportToDate.Substring(0, 4)), int.Parse(reportToDate.Substring(5, 2)),
+                    var toDate = pc.ToDateTime(int.Parse(reportToDate.Substring(0, 4)), int.Parse(reportToDate.Substring(5, 2)),
                                int.Parse(reportToDate.Substring(8, 2)), 0, 0, 0, 0);
-                    if (fdate > sdate)
+                    if (fromDate > toDate)
                     {
                         return this.ALDEFENRaiseError("04");
                     }
@@ -2689,93 +2688,93 @@ namespace DALLEVO.PcPos.BaseClasses
                 {
                     return;
                 }
-                if (type == "4")
+                if (type == Common.ALDEFENReportSum)
                 {
                     //summery report
                     string[] items = this.ALDEFENPosResult.ReportList[0].Split('*');
                     XmlElement childBillCountNode = myXmlDocument.CreateElement(string.Empty, "BillCount", string.Empty);
-                    XmlText childBillCountText = myXmlDocument.CreateTextNode(items[1]);
-                    childBillCountNode.AppendChild(childBillCountText);
+                    XmlText childText = myXmlDocument.CreateTextNode(items[1]);
+                    childBillCountNode.AppendChild(childText);
                     parentNode.AppendChild(childBillCountNode);
 
                     XmlElement childBillSumNode = myXmlDocument.CreateElement(string.Empty, "BillSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[2]);
-                    childBillSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[2]);
+                    childBillSumNode.AppendChild(childText);
                     parentNode.AppendChild(childBillSumNode);
 
                     XmlElement childChargeCountNode = myXmlDocument.CreateElement(string.Empty, "ChargeCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[3]);
-                    childChargeCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[3]);
+                    childChargeCountNode.AppendChild(childText);
                     parentNode.AppendChild(childChargeCountNode);
 
                     XmlElement childChargeSumNode = myXmlDocument.CreateElement(string.Empty, "ChargeSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[4]);
-                    childChargeSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[4]);
+                    childChargeSumNode.AppendChild(childText);
                     parentNode.AppendChild(childChargeSumNode);
 
                     XmlElement childTopupChargeCountNode = myXmlDocument.CreateElement(string.Empty, "TopupChargeCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[5]);
-                    childTopupChargeCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[5]);
+                    childTopupChargeCountNode.AppendChild(childText);
                     parentNode.AppendChild(childTopupChargeCountNode);
 
                     XmlElement childTopupChargeSumNode = myXmlDocument.CreateElement(string.Empty, "TopupChargeSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[6]);
-                    childTopupChargeSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[6]);
+                    childTopupChargeSumNode.AppendChild(childText);
                     parentNode.AppendChild(childTopupChargeSumNode);
 
                     XmlElement childBuyCountNode = myXmlDocument.CreateElement(string.Empty, "BuyCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[7]);
-                    childBuyCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[7]);
+                    childBuyCountNode.AppendChild(childText);
                     parentNode.AppendChild(childBuyCountNode);
 
                     XmlElement childBuySumNode = myXmlDocument.CreateElement(string.Empty, "BuySum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[8]);
-                    childBuySumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[8]);
+                    childBuySumNode.AppendChild(childText);
                     parentNode.AppendChild(childBuySumNode);
 
                     XmlElement childMultiChargeCountNode = myXmlDocument.CreateElement(string.Empty, "MultiChargeCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[9]);
-                    childMultiChargeCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[9]);
+                    childMultiChargeCountNode.AppendChild(childText);
                     parentNode.AppendChild(childMultiChargeCountNode);
 
                     XmlElement childMultiChargeSumNode = myXmlDocument.CreateElement(string.Empty, "MultiChargeSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[10]);
-                    childMultiChargeSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[10]);
+                    childMultiChargeSumNode.AppendChild(childText);
                     parentNode.AppendChild(childMultiChargeSumNode);
 
                     XmlElement childPaymentServiceCountNode = myXmlDocument.CreateElement(string.Empty, "PaymentServiceCount", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[11]);
-                    childPaymentServiceCountNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[11]);
+                    childPaymentServiceCountNode.AppendChild(childText);
                     parentNode.AppendChild(childPaymentServiceCountNode);
                     XmlElement childPaymentServiceSumNode = myXmlDocument.CreateElement(string.Empty, "PaymentServiceSum", string.Empty);
-                    childBillCountText = myXmlDocument.CreateTextNode(items[12]);
-                    childPaymentServiceSumNode.AppendChild(childBillCountText);
+                    childText = myXmlDocument.CreateTextNode(items[12]);
+                    childPaymentServiceSumNode.AppendChild(childText);
                     parentNode.AppendChild(childPaymentServiceSumNode);
                 }
                 else
                 {
                     //detail report
-                    int transContent = 1;
+                    int transactionNumber = 1;
                     int andOffset = 0;
                     int itemPerTransCont = 10;
-                    foreach (var s in this.ALDEFENPosResult.ReportList)
+                    foreach (var reportLine in this.ALDEFENPosResult.ReportList)
                     {
-                        string[] items = s.Split('*');
+                        string[] items = reportLine.Split('*');
 
                         for (int l = 0; l < items.Length / itemPerTransCont; l++)
                         {
-                            XmlElement childNode = myXmlDocument.CreateElement(string.Empty, "Transation" + transContent, string.Empty);
+                            XmlElement childNode = myXmlDocument.CreateElement(string.Empty, "Transation" + transactionNumber, string.Empty);
                             parentNode.AppendChild(childNode);
 
                             XmlElement TransationTypeNode = myXmlDocument.CreateElement(string.Empty, "TransationType", string.Empty);
                             string TransationType = string.Empty;
                             switch (items[l * itemPerTransCont])
                             {
-                                case "0": TransationType = "Purchase"; break;
-                                case "1": TransationType = "Bill"; break;
-                                case "2": TransationType = "PinCharge"; break;
-                                case "3": TransationType = "TopupCarge"; break;
-                                case "6": TransationType = "PaymentService"; break;
+                                case Common.ALDEFENReportPurchase: TransationType = "Purchase"; break;
+                                case Common.ALDEFENReportBill: TransationType = "Bill"; break;
+                                case Common.ALDEFENReportPinCharge: TransationType = "PinCharge"; break;
+                                case Common.ALDEFENReportTopup: TransationType = "TopupCarge"; break;
+                                case Common.ALDEFENReportPaymentService: TransationType = "PaymentService"; break;
                             }
                             XmlText childText = myXmlDocument.CreateTextNode(TransationType);
                             TransationTypeNode.AppendChild(childText);
@@ -2826,16 +2825,16 @@ namespace DALLEVO.PcPos.BaseClasses
                             {
                                 try
                                 {
-                                    string[] h = items[l * itemPerTransCont + 8].Split('=');
-                                    childText = myXmlDocument.CreateTextNode(h[0]);
+                                    string[] hashPanParts = items[l * itemPerTransCont + 8].Split('=');
+                                    childText = myXmlDocument.CreateTextNode(hashPanParts[0]);
                                     HashPanNode.AppendChild(childText);
                                     childNode.AppendChild(HashPanNode);
                                     XmlElement BillIdNode = myXmlDocument.CreateElement(string.Empty, "BillId", string.Empty);
-                                    childText = myXmlDocument.CreateTextNode(h[1]);
+                                    childText = myXmlDocument.CreateTextNode(hashPanParts[1]);
                                     BillIdNode.AppendChild(childText);
                                     childNode.AppendChild(BillIdNode);
                                     XmlElement PayIdNode = myXmlDocument.CreateElement(string.Empty, "PayId", string.Empty);
-                                    childText = myXmlDocument.CreateTextNode(h[2]);
+                                    childText = myXmlDocument.CreateTextNode(hashPanParts[2]);
                                     PayIdNode.AppendChild(childText);
                                     childNode.AppendChild(PayIdNode);
                                     XmlElement TerminalIdNode1 = myXmlDocument.CreateElement(string.Empty, "TerminalId", string.Empty);
@@ -2850,13 +2849,13 @@ namespace DALLEVO.PcPos.BaseClasses
                             else if (TransationType == "PaymentService")
                             {
 
-                                string[] h = items[l * itemPerTransCont + 8].Split('=');
+                                string[] hashPanParts = items[l * itemPerTransCont + 8].Split('=');
                                 XmlElement HashPANNode = myXmlDocument.CreateElement(string.Empty, "HashPAN", string.Empty);
-                                childText = myXmlDocument.CreateTextNode(h[0]);
+                                childText = myXmlDocument.CreateTextNode(hashPanParts[0]);
                                 HashPANNode.AppendChild(childText);
                                 childNode.AppendChild(HashPANNode);
                                 XmlElement ItemsNode = myXmlDocument.CreateElement(string.Empty, "Items", string.Empty);
-                                childText = myXmlDocument.CreateTextNode(h[1]);
+                                childText = myXmlDocument.CreateTextNode(hashPanParts[1]);
                                 ItemsNode.AppendChild(childText);
                                 childNode.AppendChild(ItemsNode);
                                 XmlElement AmountsNode = myXmlDocument.CreateElement(string.Empty, "Amounts", string.Empty);
@@ -2895,7 +2894,7 @@ namespace DALLEVO.PcPos.BaseClasses
                                 TerminalIdNode1.AppendChild(childText);
                                 childNode.AppendChild(TerminalIdNode1);
                             }
-                            transContent++;
+                            transactionNumber++;
                         }
                     }
                 }
@@ -3045,8 +3044,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 return null;
             if (referenceData.Length > 150)
                 return null;
-            string result = referenceData.Replace('@', ' ').Replace('=', ' ');
-            return result;
+            return referenceData.Replace('@', ' ').Replace('=', ' ');
         }
 
         internal PosResult CardSwipedReceived(PcPosMsg posMsg)
@@ -3055,10 +3053,9 @@ namespace DALLEVO.PcPos.BaseClasses
             {
                 if (this.Pack == null)
                     return null;
-                Dictionary<string, string> s = new Dictionary<string, string>();
-                s = this.ALDEFENPosResult.PurchaseTypesDictionary;
+                Dictionary<string, string> purchaseTypes = this.ALDEFENPosResult.PurchaseTypesDictionary;
                 this.ALDEFENPosResult = this.Pack.ConvertValidatedPosResult(posMsg, this._language);
-                this.ALDEFENPosResult.PurchaseTypesDictionary = s;
+                this.ALDEFENPosResult.PurchaseTypesDictionary = purchaseTypes;
                 if (this.ALDEFENCardSwiped != null)
                     this.ALDEFENCardSwiped(this.ALDEFENPosResult);
                 return this.ALDEFENPosResult;
@@ -3209,7 +3206,7 @@ namespace DALLEVO.PcPos.BaseClasses
                 if (posMsg.hasField(3) && posMsg.getString(3) == Common.ALDEFENReportResult)
                 {
                     if (
-                        posMsg.hasField(60) && posMsg.getString(60) == "100")
+                        posMsg.hasField(60) && posMsg.getString(60) == Common.ALDEFENReportLastPart)
                     {
                         this.DataReceived = true;
                         this.ALDEFENPosResult.ResponseCode = "00";
