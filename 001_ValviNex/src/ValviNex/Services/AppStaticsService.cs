@@ -139,10 +139,10 @@ namespace ValviNex.Services
 		}
 		public string GetAppSetting(string key)
 		{
-			var configArray = _configuration.GetSection(key);
-			if (ConfigurationExtensions.Exists(configArray))
+			var section = _configuration.GetSection(key);
+			if (ConfigurationExtensions.Exists(section))
 			{
-				return configArray.Value;
+				return section.Value;
 			}
 			return null;
 		}
@@ -356,8 +356,8 @@ namespace ValviNex.Services
 					// Time sync is on unless timeSync is exactly "false", ignoring case. The date
 					// header is read before the status check, so it is sent even from an error
 					// response.
-					if (!(AppStates.TryGetValue("timeSync", out var disableSyncTimeValue) &&
-						  string.Equals(disableSyncTimeValue, "false", StringComparison.OrdinalIgnoreCase)))
+					if (!(AppStates.TryGetValue("timeSync", out var timeSyncValue) &&
+						  string.Equals(timeSyncValue, "false", StringComparison.OrdinalIgnoreCase)))
 					{
 						// Non-blocking read: try-get then background Task.Run for pipe writing
 						if (response.Headers.TryGetValues("x-server-date", out var dateValues))
@@ -474,8 +474,8 @@ namespace ValviNex.Services
 						if (!saved)
 						{
 							Task.Delay(1000).Wait();
-							bool saved2 = await SaveAppStates(false);
-							if (!saved2)
+							bool savedOnRetry = await SaveAppStates(false);
+							if (!savedOnRetry)
 							{
 								Task.Delay(3000).Wait();
 								await SaveAppStates(false);
@@ -627,8 +627,8 @@ namespace ValviNex.Services
 						if (!saved)
 						{
 							Task.Delay(1000).Wait();
-							bool saved2 = await SaveAppStates(false);
-							if (!saved2)
+							bool savedOnRetry = await SaveAppStates(false);
+							if (!savedOnRetry)
 							{
 								Task.Delay(3000).Wait();
 								await SaveAppStates(false);
