@@ -34,10 +34,10 @@ public class BackupServerService
         if (!ServerUrl.EndsWith("/"))
             ServerUrl = ServerUrl + '/';
 
-        UpdateBackupUrlAsync();
+        UpdateBackupUrls();
     }
 
-    private void UpdateBackupUrlAsync()
+    private void UpdateBackupUrls()
     {
         BackupServerUrl = _appStaticsService.AppStates.ContainsKey("backupServerUrl") ? _appStaticsService.AppStates["backupServerUrl"] : "";
         BackupFrontEndUrl = _appStaticsService.AppStates.ContainsKey("backupFrontEndUrl") ? _appStaticsService.AppStates["backupFrontEndUrl"] : "";
