@@ -483,7 +483,7 @@ namespace ValviNex.Services
         {
             // "primary" and "secondary" both become extend. An unknown mode gives a flag of 0, and
             // nothing is applied.
-            var flag = mode?.ToLowerInvariant() switch
+            var topologyFlag = mode?.ToLowerInvariant() switch
             {
                 "primary" => SDC_TOPOLOGY_EXTEND | SDC_APPLY,
                 "secondary" => SDC_TOPOLOGY_EXTEND | SDC_APPLY,
@@ -494,12 +494,12 @@ namespace ValviNex.Services
                 _ => 0u,
             };
 
-            if (flag == 0)
+            if (topologyFlag == 0)
                 return;
 
             try
             {
-                var result = SetDisplayConfig(0, IntPtr.Zero, 0, IntPtr.Zero, flag);
+                SetDisplayConfig(0, IntPtr.Zero, 0, IntPtr.Zero, topologyFlag);
             }
             catch (Exception ex)
             {
