@@ -318,12 +318,12 @@ public static class HardwareInfo
     {
         //Get Operating system information.
 
-        var oPSVersion = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
-        var os = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture;
+        var frameworkDescription = System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
+        var architecture = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture;
         var oSDescription = System.Runtime.InteropServices.RuntimeInformation.OSDescription;
 
         // Architecture is lowercased, e.g. "..., x64".
-        return oSDescription + ", " + os.ToString().ToLower();
+        return oSDescription + ", " + architecture.ToString().ToLower();
     }
 
     // vraca informacije o procesoru
@@ -335,11 +335,11 @@ public static class HardwareInfo
 
         foreach (ManagementObject mo in moc)
         {
-            var t = (string)mo["Name"];
+            var processorName = (string)mo["Name"];
             // Marks such as "(R)" become symbols and runs of spaces are shortened; with several
             // processors the last one's name is kept.
-            t = t.Replace("(TM)", "™").Replace("(tm)", "™").Replace("(R)", "®").Replace("(r)", "®").Replace("(C)", "©").Replace("(c)", "©").Replace("    ", " ").Replace("  ", " ");
-            cpuInfo = t;
+            processorName = processorName.Replace("(TM)", "™").Replace("(tm)", "™").Replace("(R)", "®").Replace("(r)", "®").Replace("(C)", "©").Replace("(c)", "©").Replace("    ", " ").Replace("  ", " ");
+            cpuInfo = processorName;
         }
         return cpuInfo;
     }
