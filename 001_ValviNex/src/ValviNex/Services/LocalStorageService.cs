@@ -278,7 +278,7 @@ namespace ValviNex.Services
         {
             // Inaccessible files and directories count as 0, so the result can be lower than the
             // real size but never throws for those cases.
-            long size = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -309,7 +309,6 @@ namespace ValviNex.Services
                     return 0L; // Handle directory deletion mid-process
                 }
             });
-            return size;
         }
 
     }
