@@ -358,8 +358,8 @@ namespace ValviNex.Services
                         requestMessage.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value.ToArray());
             }
 
-            var newUri = new Uri(proxyUrl);
-            requestMessage.Headers.Host = newUri.IsDefaultPort ? newUri.Host : $"{newUri.Host}:{newUri.Port}";
+            var proxyUri = new Uri(proxyUrl);
+            requestMessage.Headers.Host = proxyUri.IsDefaultPort ? proxyUri.Host : $"{proxyUri.Host}:{proxyUri.Port}";
 
             HttpResponseMessage response = null;
             try
@@ -514,8 +514,7 @@ namespace ValviNex.Services
 
         public static int GetRequestPortFromContext(HttpContext context)
         {
-            int? port = context.Request.Host.Port;
-            return port ?? (context.Request.IsHttps ? 443 : 80);
+            return context.Request.Host.Port ?? (context.Request.IsHttps ? 443 : 80);
         }
     }
 }
