@@ -91,8 +91,8 @@ namespace ValviNex.Services
             {
                 // Clearing first means only one panel package is ever kept; if clearing fails
                 // nothing is copied.
-                var ret = await ClearSharedPanelUpdateAsync();
-                if (!ret)
+                var cleared = await ClearSharedPanelUpdateAsync();
+                if (!cleared)
                 {
                     return false;
                 }
@@ -164,8 +164,8 @@ namespace ValviNex.Services
         {
             try
             {
-                var ret = await ClearSharedAgentUpdateAsync();
-                if (!ret)
+                var cleared = await ClearSharedAgentUpdateAsync();
+                if (!cleared)
                 {
                     return false;
                 }
