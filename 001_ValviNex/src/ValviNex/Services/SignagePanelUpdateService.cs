@@ -166,21 +166,21 @@ namespace ValviNex.Services
                     return;
                 }
 
-                var dic = JsonConvert.DeserializeObject<Dictionary<string, string>>(await response.Content.ReadAsStringAsync());
-                if (!(dic.ContainsKey("url") && dic.ContainsKey("fileName")))
+                var serverPanelInfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(await response.Content.ReadAsStringAsync());
+                if (!(serverPanelInfo.ContainsKey("url") && serverPanelInfo.ContainsKey("fileName")))
                 {
                     _logger.LogError("panel.ralrotec.live.json not valid");
                     CheckingUpdate = false;
                     return;
                 }
 
-                if (_panelInfoDic["fileName"] == dic["fileName"] && !onlyUpdateProxySharedFolder)
+                if (_panelInfoDic["fileName"] == serverPanelInfo["fileName"] && !onlyUpdateProxySharedFolder)
                 {
                     CheckingUpdate = false;
                     return;
                 }
 
-                await InitiateNewUpdateAsync(dic["url"], dic["fileName"], onlyUpdateProxySharedFolder);
+                await InitiateNewUpdateAsync(serverPanelInfo["url"], serverPanelInfo["fileName"], onlyUpdateProxySharedFolder);
             }
             catch (Exception ex)
             {
@@ -271,8 +271,8 @@ namespace ValviNex.Services
             // check if exist and crc correct
             if (System.IO.File.Exists(filePath))
             {
-                var checkFactorCorrect = await CheckFileHashAsync(filePath);
-                if (checkFactorCorrect)
+                var hashMatches = await CheckFileHashAsync(filePath);
+                if (hashMatches)
                 {
                     await ActivateNewUpdateAsync(filePath, onlyUpdateProxySharedFolder);
                     _isInitiatingNewUpdate = false;
@@ -345,13 +345,13 @@ namespace ValviNex.Services
 
         private async Task<Tuple<bool, string>> DownloadFileAsync(string url, string filename, string tmpFilePath, string filePath)
         {
-            long ed = 0;
+            long existingLength = 0;
             if (System.IO.File.Exists(tmpFilePath))
             {
-                ed = new System.IO.FileInfo(tmpFilePath).Length;
+                existingLength = new System.IO.FileInfo(tmpFilePath).Length;
                 try
                 {
-                    if (ed == 0)
+                    if (existingLength == 0)
                     {
                         System.IO.File.Delete(tmpFilePath);
                         _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath zero length deleted");
@@ -367,8 +367,8 @@ namespace ValviNex.Services
                 client.Timeout = TimeSpan.FromMilliseconds(60000);
                 client.DefaultRequestHeaders.Remove("accept-encoding");
                 client.DefaultRequestHeaders.TryAddWithoutValidation("accept-encoding", "identity");
-                if (ed is not 0)
-                    client.DefaultRequestHeaders.Range = new System.Net.Http.Headers.RangeHeaderValue(ed, null);
+                if (existingLength is not 0)
+                    client.DefaultRequestHeaders.Range = new System.Net.Http.Headers.RangeHeaderValue(existingLength, null);
 
                 // do the downloading
                 using var response = await client.GetAsync(url, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
@@ -392,37 +392,37 @@ namespace ValviNex.Services
 
                     if (System.IO.File.Exists(tmpFilePath))
                     {
-                        var l = new System.IO.FileInfo(tmpFilePath).Length;
+                        var tmpLength = new System.IO.FileInfo(tmpFilePath).Length;
                         // if new range is not 0-
                         if (response.Content.Headers.ContentRange is not null && response.Content.Headers.ContentRange.HasRange && response.Content.Headers.ContentRange.From != 0 && response.Content.Headers.ContentRange.From is not null && response.Content.Headers.ContentRange.HasLength)
                         {
-                            if (l == response.Content.Headers.ContentRange.Length)
+                            if (tmpLength == response.Content.Headers.ContentRange.Length)
                             {
                                 System.IO.File.Copy(tmpFilePath, filePath, true);
                                 System.IO.File.Delete(tmpFilePath);
-                                _logger.LogInformation($"DownloadSignagePanelFileAsync: range download success {l} {response.Content.Headers.ContentRange.Length}");
+                                _logger.LogInformation($"DownloadSignagePanelFileAsync: range download success {tmpLength} {response.Content.Headers.ContentRange.Length}");
                             }
                             else
                             {
-                                if (l > response.Content.Headers.ContentRange.Length)
+                                if (tmpLength > response.Content.Headers.ContentRange.Length)
                                 {
                                     System.IO.File.Delete(tmpFilePath);
-                                    _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length > response.Content.Headers.ContentRange.Length {l} {response.Content.Headers.ContentRange.Length}");
+                                    _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length > response.Content.Headers.ContentRange.Length {tmpLength} {response.Content.Headers.ContentRange.Length}");
                                 }
-                                _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length < response.Content.Headers.ContentRange.Length {l} {response.Content.Headers.ContentRange.Length}");
+                                _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length < response.Content.Headers.ContentRange.Length {tmpLength} {response.Content.Headers.ContentRange.Length}");
                                 return new Tuple<bool, string>(false, null);
                             }
                         }
                         else
                         {
-                            if (l != response.Content.Headers.ContentLength)
+                            if (tmpLength != response.Content.Headers.ContentLength)
                             {
-                                if (l > response.Content.Headers.ContentLength)
+                                if (tmpLength > response.Content.Headers.ContentLength)
                                 {
                                     System.IO.File.Delete(tmpFilePath);
-                                    _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length > response.Content.Headers.ContentLength {l} {response.Content.Headers.ContentLength}");
+                                    _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length > response.Content.Headers.ContentLength {tmpLength} {response.Content.Headers.ContentLength}");
                                 }
-                                _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length < response.Content.Headers.ContentLength {l} {response.Content.Headers.ContentLength}");
+                                _logger.LogError($"DownloadSignagePanelFileAsync: tmpFilePath length < response.Content.Headers.ContentLength {tmpLength} {response.Content.Headers.ContentLength}");
                                 return new Tuple<bool, string>(false, null);
                             }
 
@@ -441,8 +441,8 @@ namespace ValviNex.Services
                     {
                         contentType = response.Content.Headers.ContentType.ToString();
                     }
-                    var checkFactorCorrect = await CheckFileHashAsync(filePath);
-                    if (!checkFactorCorrect)
+                    var hashMatches = await CheckFileHashAsync(filePath);
+                    if (!hashMatches)
                     {
                         _logger.LogError($"crc doesn't match");
                         return new Tuple<bool, string>(false, contentType);
@@ -586,7 +586,7 @@ namespace ValviNex.Services
             await InfoFileLock.WaitAsync();
             var backupFilePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "SignagePanel", "info_bck.json");
             var temFilePath = System.IO.Path.Combine(System.IO.Directory.GetCurrentDirectory(), "SignagePanel", "info_tmp.json");
-            var configFilePath = System.IO.Path.Combine(_panelInfoPath);
+            var infoFilePath = System.IO.Path.Combine(_panelInfoPath);
 
             try
             {
@@ -626,10 +626,10 @@ namespace ValviNex.Services
                         System.IO.File.Delete(backupFilePath);
 
                     // Make regular file to backup file if exist
-                    if (System.IO.File.Exists(configFilePath))
-                        System.IO.File.Replace(temFilePath, configFilePath, backupFilePath);
+                    if (System.IO.File.Exists(infoFilePath))
+                        System.IO.File.Replace(temFilePath, infoFilePath, backupFilePath);
                     else
-                        System.IO.File.Copy(temFilePath, configFilePath, true);
+                        System.IO.File.Copy(temFilePath, infoFilePath, true);
                 }
                 else
                 {
