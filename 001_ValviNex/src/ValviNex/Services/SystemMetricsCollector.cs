@@ -59,10 +59,10 @@ namespace ValviNex.Services
 
         private static JToken? LibreValue(JObject? libre, string path)
         {
-            var t = libre?.SelectToken(path);
+            var token = libre?.SelectToken(path);
             // An explicit JSON null is collapsed to C# null so the nullable casts and ?? fallbacks
             // below treat "present but null" like "absent".
-            return t == null || t.Type == JTokenType.Null ? null : t;
+            return token == null || token.Type == JTokenType.Null ? null : token;
         }
 
         // ===================================================================
@@ -308,10 +308,10 @@ namespace ValviNex.Services
             try
             {
                 var temps = new List<double>();
-                var queryTask =
+                var thermalZones =
                             Query("SELECT CurrentTemperature FROM MSAcpi_ThermalZoneTemperature", @"root\WMI");
                 
-                foreach (ManagementBaseObject o in queryTask)
+                foreach (ManagementBaseObject o in thermalZones)
                 {
                     // ACPI thermal zones report tenths of a kelvin, e.g. 3132 becomes 313.2 K and
                     // then 40.05 °C. The hottest zone is taken as the CPU reading.
