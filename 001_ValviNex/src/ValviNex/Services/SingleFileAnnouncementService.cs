@@ -52,11 +52,11 @@ namespace ValviNex.Services
                     // حذف فضای خالی اضافی و جداسازی با کاما
                     string[] parts = line.Trim().Split(',');
                     if (parts.Length >= 3 &&
-                        double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double s) &&
-                        double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double e))
+                        double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double start) &&
+                        double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double end))
                     {
                         string label = parts[2].Trim();
-                        segments[label] = (s, e);
+                        segments[label] = (start, end);
                     }
                 }
             }
@@ -72,19 +72,19 @@ namespace ValviNex.Services
         /// With an output path the call blocks until the MP3 is written. Without one it returns at
         /// once, and errors reach only the log.
         /// </summary>
-        public void CreateNumberCounterAudio(int n1, int n2, string outputPath = null)
+        public void CreateNumberCounterAudio(int ticketNumber, int counterNumber, string outputPath = null)
         {
             if (!string.IsNullOrWhiteSpace(outputPath))
             {
-                CreateNumberCounterAudioAsync(n1, n2, outputPath).GetAwaiter().GetResult();
+                CreateNumberCounterAudioAsync(ticketNumber, counterNumber, outputPath).GetAwaiter().GetResult();
                 return;
             }
 
             //fire and forget usine c# pattern
-            CreateNumberCounterAudioAsync(n1, n2, outputPath);
+            CreateNumberCounterAudioAsync(ticketNumber, counterNumber, outputPath);
         }
 
-        private async Task CreateNumberCounterAudioAsync(int n1, int n2, string outputPath)
+        private async Task CreateNumberCounterAudioAsync(int ticketNumber, int counterNumber, string outputPath)
         {
             // Nothing is built when the target file already exists, when the index loaded no
             // labels, or when no source recording is set.
@@ -98,21 +98,21 @@ namespace ValviNex.Services
                 List<(double, double)> segmentsToMerge = new List<(double, double)>();
                 segmentsToMerge.Add(_audioSegments["number"]); // عبارت «شماره»
 
-                // قطعات مربوط به n1
-                foreach (var seg in GetNumberSegments(n1))
+                // قطعات مربوط به ticketNumber
+                foreach (var seg in GetNumberSegments(ticketNumber))
                     segmentsToMerge.Add(seg);
 
                 segmentsToMerge.Add(_audioSegments["counter"]); // عبارت «به باجه»
 
-                // برای n2 از ۱ تا ۲۰ قابل پخش مستقیم است
-                if (n2 >= 1 && n2 <= 20)
+                // برای counterNumber از ۱ تا ۲۰ قابل پخش مستقیم است
+                if (counterNumber >= 1 && counterNumber <= 20)
                 {
-                    string key = "*" + n2.ToString();
+                    string key = "*" + counterNumber.ToString();
                     segmentsToMerge.Add(_audioSegments[key]);
                 }
                 else
                 {
-                    foreach (var seg in GetNumberSegments(n2))
+                    foreach (var seg in GetNumberSegments(counterNumber))
                         segmentsToMerge.Add(seg);
                 }
 
