@@ -693,9 +693,9 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 var matchAudio = Regex.Match(hash, @"_(\d+)_(\d+)");
                 if (matchAudio.Success)
                 {
-                    int ticketNumber = int.Parse(matchAudio.Groups[1].Value);
-                    int counterNumber = int.Parse(matchAudio.Groups[2].Value);
-                    _singleFileAnnouncementService.CreateNumberCounterAudio(counterNumber, ticketNumber, cachedFilePath);
+                    int counterNumber = int.Parse(matchAudio.Groups[1].Value);
+                    int ticketNumber = int.Parse(matchAudio.Groups[2].Value);
+                    _singleFileAnnouncementService.CreateNumberCounterAudio(ticketNumber, counterNumber, cachedFilePath);
                 }
             }
 
