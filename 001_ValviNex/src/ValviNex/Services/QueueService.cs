@@ -708,9 +708,8 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 {
                     contentType = "application/octet-stream";
                 }
-                string mimeType = contentType;
                 requestContext.Response.Clear();
-                requestContext.Response.ContentType = mimeType;
+                requestContext.Response.ContentType = contentType;
                 requestContext.Response.StatusCode = 200;
                 // "x-agent-queue-cache: true" marks answers produced by the agent rather than the
                 // cloud.
@@ -798,9 +797,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
         if (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.PartialContent)
         {
-            var result = await ProcessSuccessGetResponseAsync(requestContext, targetUrl, response, departmentMatch, displayMatch, announceMatch, announceFileMatch);
-
-            return result;
+            return await ProcessSuccessGetResponseAsync(requestContext, targetUrl, response, departmentMatch, displayMatch, announceMatch, announceFileMatch);
         }
         else if ((int)response.StatusCode > 200 && (int)response.StatusCode < 400)
         {
@@ -808,9 +805,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
         }
         else
         {
-            var result = await ProcessFailedGetResponseAsync(requestContext, targetUrl, response);
-
-            return result;
+            return await ProcessFailedGetResponseAsync(requestContext, targetUrl, response);
         }
     }
 
@@ -899,7 +894,6 @@ SingleFileAnnouncementService singleFileAnnouncementService)
         else if (displayMatch.Success)
         {
             var responseContent = await ProxyMiddleware.GetDecompressedContentAsync(response);
-            var contentAgain = responseContent;
             var payloadJObject = JObject.Parse(responseContent);
             var apiKey = displayMatch.Groups["apiKey"].Value;
             var id = displayMatch.Groups["id"].Value;
@@ -918,7 +912,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 {
                     var record = DisplayRecords.FirstOrDefault(f => f.Key == "display_" + id);
                     record.Tickets = JsonConvert.DeserializeObject<List<ValviNex.Models.Queue.TicketApiDto>>(ticketsSerialized);
-                    record.ResponseContent = contentAgain;
+                    record.ResponseContent = responseContent;
                     // Display records expire after 3 s, so screens see near-live tickets while
                     // repeated requests within that window are absorbed locally.
                     record.ExpireDate = DateTime.Now.AddSeconds(3);
@@ -931,7 +925,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     {
                         Tickets = JsonConvert.DeserializeObject<List<ValviNex.Models.Queue.TicketApiDto>>(ticketsSerialized),
                         ExpireDate = DateTime.Now.AddSeconds(3),
-                        ResponseContent = contentAgain,
+                        ResponseContent = responseContent,
                         Key = "display_" + id,
                     };
 
@@ -943,7 +937,6 @@ SingleFileAnnouncementService singleFileAnnouncementService)
         else if (announceMatch.Success && !announceFileMatch.Success)
         {
             var responseContent = await ProxyMiddleware.GetDecompressedContentAsync(response);
-            var contentAgain = responseContent;
             var payloadJObject = JObject.Parse(responseContent);
             var apiKey = announceMatch.Groups["apiKey"].Value;
             var id = announceMatch.Groups["id"].Value;
@@ -972,7 +965,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 {
                     var record = AnnounceRecords.FirstOrDefault(f => f.Key == key);
                     record.AnnouncementItem = announceItem;
-                    record.ResponseContent = contentAgain;
+                    record.ResponseContent = responseContent;
                     record.ExpireDate = DateTime.Now.AddMinutes(10);
                     _record = record;
                 }
@@ -984,7 +977,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                         {
                             AnnouncementItem = announceItem,
                             ExpireDate = DateTime.Now.AddMinutes(10),
-                            ResponseContent = contentAgain,
+                            ResponseContent = responseContent,
                             Key = key,
                         };
                         AnnounceRecords.Add(record);
