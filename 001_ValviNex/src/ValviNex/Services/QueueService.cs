@@ -587,7 +587,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
         var urlPath = requestContext.Request.Path.ToString();
 
-        QMSRecord? _record = null;
+        QMSRecord? cachedRecord = null;
         if (departmentMatch != null && departmentMatch.Success)
         {
             var apiKey = departmentMatch.Groups["apiKey"].Value;
@@ -617,7 +617,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
             lock (_departmentRecordsLock)
             {
-                _record = DepartmentRecords.FirstOrDefault(f => f.Key == "department_" + id && f.ExpireDate >= DateTime.Now);
+                cachedRecord = DepartmentRecords.FirstOrDefault(f => f.Key == "department_" + id && f.ExpireDate >= DateTime.Now);
             }
         }
         else if (displayMatch != null && displayMatch.Success)
@@ -631,11 +631,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 // check. A stale poll result is still served rather than forwarded.
                 if (!_displayByPollingActive)
                 {
-                    _record = DisplayRecords.FirstOrDefault(f => f.Key == "display_" + id && f.ExpireDate >= DateTime.Now);
+                    cachedRecord = DisplayRecords.FirstOrDefault(f => f.Key == "display_" + id && f.ExpireDate >= DateTime.Now);
                 }
                 else
                 {
-                    _record = DisplayRecords.FirstOrDefault(f => f.Key == "display_default");
+                    cachedRecord = DisplayRecords.FirstOrDefault(f => f.Key == "display_default");
                 }
             }
         }
@@ -664,11 +664,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 // equals that Guid. A filterId that is not a Guid throws here.
                 if (string.IsNullOrWhiteSpace(filterId))
                 {
-                    _record = AnnounceRecords.FirstOrDefault(f => f.Key == key && f.ExpireDate >= DateTime.Now);
+                    cachedRecord = AnnounceRecords.FirstOrDefault(f => f.Key == key && f.ExpireDate >= DateTime.Now);
                 }
                 else
                 {
-                    _record = AnnounceRecords.FirstOrDefault(f => (f.Key == key && (f.AnnouncementItem.CounterId == new Guid(filterId) || f.AnnouncementItem.QueueId == new Guid(filterId))) && f.ExpireDate >= DateTime.Now);
+                    cachedRecord = AnnounceRecords.FirstOrDefault(f => (f.Key == key && (f.AnnouncementItem.CounterId == new Guid(filterId) || f.AnnouncementItem.QueueId == new Guid(filterId))) && f.ExpireDate >= DateTime.Now);
                 }
             }
         }
@@ -726,13 +726,13 @@ SingleFileAnnouncementService singleFileAnnouncementService)
             }
         }
 
-        if (_record != null)
+        if (cachedRecord != null)
         {
             requestContext.Response.StatusCode = 200;
             requestContext.Response.ContentType = "application/json";
             // Content-Length is the UTF-8 byte count, not the string length, so non-ASCII names in
             // the payload still frame correctly.
-            var bytes = System.Text.Encoding.UTF8.GetBytes(_record.ResponseContent);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(cachedRecord.ResponseContent);
             requestContext.Response.Headers["Content-Length"] = bytes.Length.ToString();
             requestContext.Response.Headers["x-agent-queue-cache"] = "true";
 
@@ -748,7 +748,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 requestContext.Response.Headers["x-agent-queue-branchid"] = BranchId;
             }
 
-            await requestContext.Response.WriteAsync(_record.ResponseContent);
+            await requestContext.Response.WriteAsync(cachedRecord.ResponseContent);
 
             return true;
         }
@@ -819,7 +819,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
     {
         var cacheKey = requestContext.Request.Path.ToString();
 
-        QMSRecord? _record = null;
+        QMSRecord? cachedRecord = null;
         if (departmentMatch.Success)
         {
             var responseContent = await ProxyMiddleware.GetDecompressedContentAsync(response);
@@ -870,7 +870,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                         record.Department.Id = new Guid(BranchDepartmentId);
                     }
 
-                    _record = record;
+                    cachedRecord = record;
                 }
                 else
                 {
@@ -887,7 +887,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     }
 
                     DepartmentRecords.Add(record);
-                    _record = record;
+                    cachedRecord = record;
                 }
             }
         }
@@ -917,7 +917,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     // repeated requests within that window are absorbed locally.
                     record.ExpireDate = DateTime.Now.AddSeconds(3);
 
-                    _record = record;
+                    cachedRecord = record;
                 }
                 else
                 {
@@ -930,7 +930,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     };
 
                     DisplayRecords.Add(record);
-                    _record = record;
+                    cachedRecord = record;
                 }
             }
         }
@@ -967,7 +967,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     record.AnnouncementItem = announceItem;
                     record.ResponseContent = responseContent;
                     record.ExpireDate = DateTime.Now.AddMinutes(10);
-                    _record = record;
+                    cachedRecord = record;
                 }
                 else
                 {
@@ -981,7 +981,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                             Key = key,
                         };
                         AnnounceRecords.Add(record);
-                        _record = record;
+                        cachedRecord = record;
                     }
                 }
             }
@@ -1066,11 +1066,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
             }
         }
 
-        if (_record != null)
+        if (cachedRecord != null)
         {
             requestContext.Response.StatusCode = 200;
             requestContext.Response.ContentType = "application/json";
-            var bytes = System.Text.Encoding.UTF8.GetBytes(_record.ResponseContent);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(cachedRecord.ResponseContent);
             requestContext.Response.Headers["Content-Length"] = bytes.Length.ToString();
             // The cached body is plain UTF-8, so an encoding header copied from upstream would
             // mislabel it.
