@@ -194,8 +194,8 @@ namespace ValviNex.Services
             }
             // A JSON round trip gives a deep copy, so the overrides below never change
             // _queueService.DefaultDepartment.
-            var jsoStr = JsonConvert.SerializeObject(_queueService.DefaultDepartment);
-            var department = JsonConvert.DeserializeObject<DepartmentApiDto>(jsoStr);
+            var departmentJson = JsonConvert.SerializeObject(_queueService.DefaultDepartment);
+            var department = JsonConvert.DeserializeObject<DepartmentApiDto>(departmentJson);
             department!.LogoFileName = null;
             int i = 0;
             foreach (var queue in department.Queues)
@@ -272,8 +272,8 @@ namespace ValviNex.Services
                 }
                 if (File.Exists(temFilePath))
                 {
-                    var str = await File.ReadAllTextAsync(temFilePath);
-                    if (!string.IsNullOrWhiteSpace(str) && str.StartsWith('{'))
+                    var tempContent = await File.ReadAllTextAsync(temFilePath);
+                    if (!string.IsNullOrWhiteSpace(tempContent) && tempContent.StartsWith('{'))
                     {
                         // Frees the backup name, so File.Replace below can move the current config
                         // there.
@@ -354,8 +354,8 @@ namespace ValviNex.Services
                 }
                 if (File.Exists(temFilePath))
                 {
-                    var str = await File.ReadAllTextAsync(temFilePath);
-                    if (!string.IsNullOrWhiteSpace(str) && str.StartsWith('{'))
+                    var tempContent = await File.ReadAllTextAsync(temFilePath);
+                    if (!string.IsNullOrWhiteSpace(tempContent) && tempContent.StartsWith('{'))
                     {
                         if (File.Exists(backupFilePath))
                         {
@@ -419,20 +419,20 @@ namespace ValviNex.Services
                     }
 
                 }
-                var str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
+                var content = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
                 // Content that is empty or not a JSON object is treated as corrupt and replaced by the
                 // backup or temp file, in that order.
-                if (string.IsNullOrWhiteSpace(str) || !str.StartsWith('{'))
+                if (string.IsNullOrWhiteSpace(content) || !content.StartsWith('{'))
                 {
                     if (File.Exists(backupFilePath))
                     {
                         File.Copy(backupFilePath, configFilePath, true);
-                        str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
+                        content = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
                     }
                     else if (File.Exists(temFilePath))
                     {
                         File.Copy(temFilePath, configFilePath, true);
-                        str = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
+                        content = await File.ReadAllTextAsync(configFilePath, Encoding.UTF8);
                     }
                     else
                     {
@@ -442,7 +442,7 @@ namespace ValviNex.Services
                 }
 
                 // If the fallback file is blank too, the state starts over from defaults.
-                if (string.IsNullOrWhiteSpace(str))
+                if (string.IsNullOrWhiteSpace(content))
                 {
                     QmsConfig = new QmsConfig();
                     ConfigSaveLock.Release();
@@ -451,7 +451,7 @@ namespace ValviNex.Services
 
                 // A null result from deserializing falls back to a fresh default, so QmsConfig is
                 // never null after loading.
-                QmsConfig = JsonConvert.DeserializeObject<QmsConfig>(str);
+                QmsConfig = JsonConvert.DeserializeObject<QmsConfig>(content);
                 if (QmsConfig == null)
                 {
                     QmsConfig = new QmsConfig();
@@ -481,8 +481,8 @@ namespace ValviNex.Services
             {
                 // A ticket already waiting for or building audio is not queued twice. A ticket
                 // whose call is created, failed or passed can be called again.
-                var existingItem = _announcementList.Any(a => a.TicketId == ticketId && (a.Status == "waiting" || a.Status == "creating"));
-                if (existingItem)
+                var alreadyQueued = _announcementList.Any(a => a.TicketId == ticketId && (a.Status == "waiting" || a.Status == "creating"));
+                if (alreadyQueued)
                 {
                     return;
                 }
@@ -573,12 +573,12 @@ namespace ValviNex.Services
             var filePath = Path.Combine(_cacheRootPath, "Announcements", item.Hash + ".mp3");
             // Recovers the counter and ticket numbers from the Hash. If the pattern does not
             // match, no audio is made and the item becomes failed.
-            Match x = Regex.Match(item.Hash, @"_(\d+)_(\d+)");
-            if (x.Success)
+            Match hashMatch = Regex.Match(item.Hash, @"_(\d+)_(\d+)");
+            if (hashMatch.Success)
             {
-                int counterNum = int.Parse(x.Groups[1].Value);
-                int tNumber = int.Parse(x.Groups[2].Value);
-                _singleFileAnnouncementService.CreateNumberCounterAudio(tNumber, counterNum, filePath);
+                int counterNumber = int.Parse(hashMatch.Groups[1].Value);
+                int ticketNumber = int.Parse(hashMatch.Groups[2].Value);
+                _singleFileAnnouncementService.CreateNumberCounterAudio(ticketNumber, counterNumber, filePath);
             }
             if (File.Exists(filePath))
             {
@@ -586,8 +586,8 @@ namespace ValviNex.Services
                 {
                     // The timer may have removed the item while its audio was being built. The
                     // status is set only while the ticket is still in the list.
-                    var oldItem = _announcementList.Any(a => a.TicketId == item.TicketId);
-                    if (oldItem)
+                    var stillListed = _announcementList.Any(a => a.TicketId == item.TicketId);
+                    if (stillListed)
                     {
                         item.Status = "created";
                     }
@@ -597,8 +597,8 @@ namespace ValviNex.Services
             {
                 lock (_announceListLock)
                 {
-                    var oldItem = _announcementList.Any(a => a.TicketId == item.TicketId);
-                    if (oldItem)
+                    var stillListed = _announcementList.Any(a => a.TicketId == item.TicketId);
+                    if (stillListed)
                     {
                         item.Status = "failed";
                     }
@@ -679,12 +679,12 @@ namespace ValviNex.Services
 
         public void PassTicketId(Guid ticketId)
         {
-            IEnumerable<AnnouncementItem> item;
+            IEnumerable<AnnouncementItem> items;
             lock (_announceListLock)
             {
-                item = _announcementList.Where(f => f.TicketId == ticketId).ToList();
+                items = _announcementList.Where(f => f.TicketId == ticketId).ToList();
             }
-            foreach (var a in item)
+            foreach (var a in items)
             {
                 a.Status = "passed";
             }
