@@ -335,13 +335,13 @@ public class PosService
 
             _posPasargad = new PCPOS(Int32.Parse(_posIpPort), _posIp);
 
-            var res = _posPasargad.SyncSale(Convert.ToInt64(_posRequest.Amount));
+            var recivedData = _posPasargad.SyncSale(Convert.ToInt64(_posRequest.Amount));
             if (posRequest != _posRequest) return;
 
 
             // A synchronous sale has no later answer to wait for, so a TransactionType 7 response
             // ends the request as an error and releases the device.
-            if (res.TransactionType == 7)
+            if (recivedData.TransactionType == 7)
             {
                 _posRequest.PosStatus = "error";
                 _posRequest.HasError = true;
@@ -351,8 +351,6 @@ public class PosService
             }
 
             var response = new Dictionary<string, string>();
-
-            PcPosClassLibrary.RecievedData recivedData = res;
 
             var date = recivedData.Date.ToString().Trim().ToLower().TrimEnd().TrimEnd('\0');
 
@@ -879,13 +877,12 @@ public class PosService
 
             _posAsanPardakht.TimeOutPerTransaction = 60000;
 
-            var res = _posAsanPardakht.DoSyncPayment(Math.Floor(_posRequest.Amount).ToString(CultureInfo.InvariantCulture), string.Empty, DateTime.Now.Ticks.ToString(), DateTime.Now);
+            var recivedData = _posAsanPardakht.DoSyncPayment(Math.Floor(_posRequest.Amount).ToString(CultureInfo.InvariantCulture), string.Empty, DateTime.Now.Ticks.ToString(), DateTime.Now);
             if (posRequest != _posRequest) return;
 
             // A null result leaves the request "inprogress".
-            if (res != null)
+            if (recivedData != null)
             {
-                PosInterface.TransactionResult recivedData = res;
                 var response = new Dictionary<string, string>();
 
                 var date = recivedData.DateTime.ToString();
