@@ -145,7 +145,7 @@ namespace TorlaVan.Controllers
                 return ModelStateNotValid(ModelState);
             }
 
-            List<TicketApiDto> queues = _queueLocalService.QmsConfig.Tickets
+            List<TicketApiDto> tickets = _queueLocalService.QmsConfig.Tickets
                 .Where(t => t.QueueId == queueId
                     && t.IsRevoked == revoked
                     && t.IsSummoned == summoned).ToList();
@@ -153,7 +153,7 @@ namespace TorlaVan.Controllers
             {
                 ResultData = new
                 {
-                    queues = queues.OrderBy(t => t.IssueDate),
+                    queues = tickets.OrderBy(t => t.IssueDate),
                 }
             });
         }
