@@ -44,9 +44,9 @@ public class CounterController : SolreVoController<CounterController>
             return ModelStateNotValid(ModelState);
         }
         
-        var pin = _queueLocalService.QmsConfig;
+        var qmsConfig = _queueLocalService.QmsConfig;
         
-        var department = pin.Department;
+        var department = qmsConfig.Department;
         if (department == null)
         {
             return NotFound();
