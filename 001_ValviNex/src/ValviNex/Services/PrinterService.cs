@@ -51,11 +51,11 @@ namespace ValviNex.Services {
                 string query = "SELECT * FROM Win32_Printer WHERE Name = '" + printerName.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
                 {
-                    using (ManagementObjectCollection printer = searcher.Get())
+                    using (ManagementObjectCollection printers = searcher.Get())
                     {
                         // When several rows match, the last one wins; when none match, the
                         // previous status is kept.
-                        foreach (ManagementObject printerInfo in printer)
+                        foreach (ManagementObject printerInfo in printers)
                         {
                             var printerState = Convert.ToUInt32(printerInfo["PrinterState"]);
                             // The JSON is built by hand; the name is written as an escaped JSON
