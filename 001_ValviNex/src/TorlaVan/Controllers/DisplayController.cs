@@ -42,6 +42,6 @@ public class DisplayController : SolreVoController<DisplayController>
             .ThenBy(t => t.Counter.Number)
             .ToList();
         
-        return Ok(new { Data = new { Result = (IEnumerable<TicketApiDto>)tickets } });
+        return Ok(new { Data = new { Result = tickets } });
     }
 }
