@@ -277,30 +277,30 @@ namespace TorlaVan.Controllers
         [HttpGet("/Api/v1/Ticket/Announce/{apiKey}/{departmentId}/{lastAnnouncementId}")]
         public async Task<IActionResult> GetNextAnnouncementAsync(Guid departmentId, string lastAnnouncementId, string apiKey, [FromQuery] string? filterId)
         {
-            Guid? ignoreId = null;
+            Guid? lastId = null;
             if (lastAnnouncementId != "non")
             {
-                if (!Guid.TryParse(lastAnnouncementId, out Guid ignoreResult))
+                if (!Guid.TryParse(lastAnnouncementId, out Guid parsedLastId))
                 {
                     return BadRequest();
                 }
 
-                ignoreId = ignoreResult;
+                lastId = parsedLastId;
             }
 
-            Guid? queueFilter = null;
+            Guid? queueOrCounterFilterId = null;
             if (!string.IsNullOrWhiteSpace(filterId))
             {
                 try
                 {
-                    queueFilter = Guid.Parse(filterId);
+                    queueOrCounterFilterId = Guid.Parse(filterId);
                 }
                 catch
                 {
                 }
             }
 
-            AnnouncementItem? next = _queueLocalService.GetNextAnnouncement(departmentId, ignoreId, queueFilter);
+            AnnouncementItem? next = _queueLocalService.GetNextAnnouncement(departmentId, lastId, queueOrCounterFilterId);
             return Ok(new
             {
                 ResultData = new
