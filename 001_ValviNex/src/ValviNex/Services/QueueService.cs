@@ -587,7 +587,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
         var urlPath = requestContext.Request.Path.ToString();
 
-        QMSRecord? _record = null;
+        QMSRecord? cachedRecord = null;
         if (departmentMatch != null && departmentMatch.Success)
         {
             var apiKey = departmentMatch.Groups["apiKey"].Value;
@@ -617,7 +617,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
             lock (_departmentRecordsLock)
             {
-                _record = DepartmentRecords.FirstOrDefault(f => f.Key == "department_" + id && f.ExpireDate >= DateTime.Now);
+                cachedRecord = DepartmentRecords.FirstOrDefault(f => f.Key == "department_" + id && f.ExpireDate >= DateTime.Now);
             }
         }
         else if (displayMatch != null && displayMatch.Success)
@@ -631,11 +631,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 // check. A stale poll result is still served rather than forwarded.
                 if (!_displayByPollingActive)
                 {
-                    _record = DisplayRecords.FirstOrDefault(f => f.Key == "display_" + id && f.ExpireDate >= DateTime.Now);
+                    cachedRecord = DisplayRecords.FirstOrDefault(f => f.Key == "display_" + id && f.ExpireDate >= DateTime.Now);
                 }
                 else
                 {
-                    _record = DisplayRecords.FirstOrDefault(f => f.Key == "display_default");
+                    cachedRecord = DisplayRecords.FirstOrDefault(f => f.Key == "display_default");
                 }
             }
         }
@@ -664,11 +664,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 // equals that Guid. A filterId that is not a Guid throws here.
                 if (string.IsNullOrWhiteSpace(filterId))
                 {
-                    _record = AnnounceRecords.FirstOrDefault(f => f.Key == key && f.ExpireDate >= DateTime.Now);
+                    cachedRecord = AnnounceRecords.FirstOrDefault(f => f.Key == key && f.ExpireDate >= DateTime.Now);
                 }
                 else
                 {
-                    _record = AnnounceRecords.FirstOrDefault(f => (f.Key == key && (f.AnnouncementItem.CounterId == new Guid(filterId) || f.AnnouncementItem.QueueId == new Guid(filterId))) && f.ExpireDate >= DateTime.Now);
+                    cachedRecord = AnnounceRecords.FirstOrDefault(f => (f.Key == key && (f.AnnouncementItem.CounterId == new Guid(filterId) || f.AnnouncementItem.QueueId == new Guid(filterId))) && f.ExpireDate >= DateTime.Now);
                 }
             }
         }
@@ -693,9 +693,9 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 var matchAudio = Regex.Match(hash, @"_(\d+)_(\d+)");
                 if (matchAudio.Success)
                 {
-                    int ticketNumber = int.Parse(matchAudio.Groups[1].Value);
-                    int counterNumber = int.Parse(matchAudio.Groups[2].Value);
-                    _singleFileAnnouncementService.CreateNumberCounterAudio(counterNumber, ticketNumber, cachedFilePath);
+                    int counterNumber = int.Parse(matchAudio.Groups[1].Value);
+                    int ticketNumber = int.Parse(matchAudio.Groups[2].Value);
+                    _singleFileAnnouncementService.CreateNumberCounterAudio(ticketNumber, counterNumber, cachedFilePath);
                 }
             }
 
@@ -708,9 +708,8 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 {
                     contentType = "application/octet-stream";
                 }
-                string mimeType = contentType;
                 requestContext.Response.Clear();
-                requestContext.Response.ContentType = mimeType;
+                requestContext.Response.ContentType = contentType;
                 requestContext.Response.StatusCode = 200;
                 // "x-agent-queue-cache: true" marks answers produced by the agent rather than the
                 // cloud.
@@ -727,13 +726,13 @@ SingleFileAnnouncementService singleFileAnnouncementService)
             }
         }
 
-        if (_record != null)
+        if (cachedRecord != null)
         {
             requestContext.Response.StatusCode = 200;
             requestContext.Response.ContentType = "application/json";
             // Content-Length is the UTF-8 byte count, not the string length, so non-ASCII names in
             // the payload still frame correctly.
-            var bytes = System.Text.Encoding.UTF8.GetBytes(_record.ResponseContent);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(cachedRecord.ResponseContent);
             requestContext.Response.Headers["Content-Length"] = bytes.Length.ToString();
             requestContext.Response.Headers["x-agent-queue-cache"] = "true";
 
@@ -749,7 +748,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 requestContext.Response.Headers["x-agent-queue-branchid"] = BranchId;
             }
 
-            await requestContext.Response.WriteAsync(_record.ResponseContent);
+            await requestContext.Response.WriteAsync(cachedRecord.ResponseContent);
 
             return true;
         }
@@ -798,9 +797,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
 
         if (response.StatusCode == System.Net.HttpStatusCode.OK || response.StatusCode == System.Net.HttpStatusCode.PartialContent)
         {
-            var result = await ProcessSuccessGetResponseAsync(requestContext, targetUrl, response, departmentMatch, displayMatch, announceMatch, announceFileMatch);
-
-            return result;
+            return await ProcessSuccessGetResponseAsync(requestContext, targetUrl, response, departmentMatch, displayMatch, announceMatch, announceFileMatch);
         }
         else if ((int)response.StatusCode > 200 && (int)response.StatusCode < 400)
         {
@@ -808,9 +805,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
         }
         else
         {
-            var result = await ProcessFailedGetResponseAsync(requestContext, targetUrl, response);
-
-            return result;
+            return await ProcessFailedGetResponseAsync(requestContext, targetUrl, response);
         }
     }
 
@@ -824,7 +819,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
     {
         var cacheKey = requestContext.Request.Path.ToString();
 
-        QMSRecord? _record = null;
+        QMSRecord? cachedRecord = null;
         if (departmentMatch.Success)
         {
             var responseContent = await ProxyMiddleware.GetDecompressedContentAsync(response);
@@ -875,7 +870,7 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                         record.Department.Id = new Guid(BranchDepartmentId);
                     }
 
-                    _record = record;
+                    cachedRecord = record;
                 }
                 else
                 {
@@ -892,14 +887,13 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     }
 
                     DepartmentRecords.Add(record);
-                    _record = record;
+                    cachedRecord = record;
                 }
             }
         }
         else if (displayMatch.Success)
         {
             var responseContent = await ProxyMiddleware.GetDecompressedContentAsync(response);
-            var contentAgain = responseContent;
             var payloadJObject = JObject.Parse(responseContent);
             var apiKey = displayMatch.Groups["apiKey"].Value;
             var id = displayMatch.Groups["id"].Value;
@@ -918,12 +912,12 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 {
                     var record = DisplayRecords.FirstOrDefault(f => f.Key == "display_" + id);
                     record.Tickets = JsonConvert.DeserializeObject<List<ValviNex.Models.Queue.TicketApiDto>>(ticketsSerialized);
-                    record.ResponseContent = contentAgain;
+                    record.ResponseContent = responseContent;
                     // Display records expire after 3 s, so screens see near-live tickets while
                     // repeated requests within that window are absorbed locally.
                     record.ExpireDate = DateTime.Now.AddSeconds(3);
 
-                    _record = record;
+                    cachedRecord = record;
                 }
                 else
                 {
@@ -931,19 +925,18 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                     {
                         Tickets = JsonConvert.DeserializeObject<List<ValviNex.Models.Queue.TicketApiDto>>(ticketsSerialized),
                         ExpireDate = DateTime.Now.AddSeconds(3),
-                        ResponseContent = contentAgain,
+                        ResponseContent = responseContent,
                         Key = "display_" + id,
                     };
 
                     DisplayRecords.Add(record);
-                    _record = record;
+                    cachedRecord = record;
                 }
             }
         }
         else if (announceMatch.Success && !announceFileMatch.Success)
         {
             var responseContent = await ProxyMiddleware.GetDecompressedContentAsync(response);
-            var contentAgain = responseContent;
             var payloadJObject = JObject.Parse(responseContent);
             var apiKey = announceMatch.Groups["apiKey"].Value;
             var id = announceMatch.Groups["id"].Value;
@@ -972,9 +965,9 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                 {
                     var record = AnnounceRecords.FirstOrDefault(f => f.Key == key);
                     record.AnnouncementItem = announceItem;
-                    record.ResponseContent = contentAgain;
+                    record.ResponseContent = responseContent;
                     record.ExpireDate = DateTime.Now.AddMinutes(10);
-                    _record = record;
+                    cachedRecord = record;
                 }
                 else
                 {
@@ -984,11 +977,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
                         {
                             AnnouncementItem = announceItem,
                             ExpireDate = DateTime.Now.AddMinutes(10),
-                            ResponseContent = contentAgain,
+                            ResponseContent = responseContent,
                             Key = key,
                         };
                         AnnounceRecords.Add(record);
-                        _record = record;
+                        cachedRecord = record;
                     }
                 }
             }
@@ -1073,11 +1066,11 @@ SingleFileAnnouncementService singleFileAnnouncementService)
             }
         }
 
-        if (_record != null)
+        if (cachedRecord != null)
         {
             requestContext.Response.StatusCode = 200;
             requestContext.Response.ContentType = "application/json";
-            var bytes = System.Text.Encoding.UTF8.GetBytes(_record.ResponseContent);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(cachedRecord.ResponseContent);
             requestContext.Response.Headers["Content-Length"] = bytes.Length.ToString();
             // The cached body is plain UTF-8, so an encoding header copied from upstream would
             // mislabel it.
