@@ -5,6 +5,14 @@ using System.Text.Json;
 
 namespace ValviNex.Controllers
 {
+    public class PrinterInfo
+    {
+        public string Name { get; set; }
+        public int PageWidth { get; set; }
+        public int PageHeight { get; set; }
+        public bool IsDefault { get; set; }
+    }
+
     public class SelfCheckoutController(ILogger<SelfCheckoutController> logger, AppStaticsService appStaticsService, IHttpClientFactory httpClientFactory, SelfCheckoutService selfCheckoutService, NfcService nfcService, ConfigUpdateService configUpdateService) : Controller
     {
         private readonly ILogger<SelfCheckoutController> _logger = logger;
