@@ -19,7 +19,7 @@ namespace DALLEVO.PcPos.Infrastructure
         public const string ALDEFENMti = "0200";
         public const string ALDEFENCurrency = "364";
         public const long MinimumAmount = 1000;
-        /// <summary>First step of a multi-step payment-service exchange (field 46).</summary>
+        /// <summary>First step of a multi-step exchange (field 46): a payment service, or a purchase begun with its card read.</summary>
         public const string ALDEFENStep1 = "100";
         /// <summary>DES key of the field-64 MAC.</summary>
         public static readonly byte[] SSPkey = { 0x13, 0x34, 0x57, 0x79, 0x9B, 0xBC, 0xDF, 0xF1 };
