@@ -216,7 +216,7 @@ public class NetworkJobsTests(AgentFixture agent)
         const string route = "/Api/v1/local/download/stat/", id = "sample-stat";
         await cloud.PostAsync($"monitoring/command?apiKey=demo-key&command=reload&data=now&id={id}", null);
         var answer = "";
-        for (var i = 0; i < 50 && !answer.Contains(id); i++) answer = await client.GetStringAsync(route);
+        for (var i = 0; i < 100 && !(answer = await client.GetStringAsync(route)).Contains(id); i++) await Task.Delay(100);
         Assert.Contains(id, answer);
         Assert.DoesNotContain(id, await client.GetStringAsync(route));
     }
@@ -355,7 +355,7 @@ public class NetworkJobsTests(AgentFixture agent)
             await client.GetAsync("/Api/v1/OpenSignage");
             await Until(() => lockService.ProcessLocked);
             var launches = agent.PlayerLaunches();
-            foreach (var player in Process.GetProcessesByName("ValviNexPlayer").Where(p => File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(agent.DataDir))) player.Kill();
+            foreach (var player in Process.GetProcessesByName("ValviNexPlayer").Where(p => { try { return File.ReadAllText($"/proc/{p.Id}/cmdline").Contains(agent.DataDir); } catch (IOException) { return false; } })) player.Kill();
             await Until(() => agent.PlayerLaunches() == launches + 1);
 
             // A running player that has not checked in for two minutes is restarted.

@@ -157,9 +157,11 @@ public class SignageJobsTests(AgentFixture agent)
         var service = agent.Service<SignagePanelUpdateService>();
         var panel = Path.Combine(agent.DataDir, "SignagePanel");
         var info = Path.Combine(panel, "info.json");
+        // The agent may be writing info.json; a read that meets its lock is tried again.
+        string Info() { try { return File.ReadAllText(info); } catch (IOException) { return ""; } }
         async Task Installed()
         {
-            for (var i = 0; i < 200 && !(File.Exists(info) && File.ReadAllText(info).Contains(PanelZip) && File.Exists(Path.Combine(panel, "Active", "index.html"))); i++) await Task.Delay(100);
+            for (var i = 0; i < 200 && (service.CheckingUpdate || Program.UpdateInProgress || !(File.Exists(info) && Info().Contains(PanelZip) && File.Exists(Path.Combine(panel, "Active", "index.html")))); i++) await Task.Delay(100);
             Assert.Contains(PanelZip, File.ReadAllText(info));
             Assert.True(File.Exists(Path.Combine(panel, "Active", "index.html")));
         }
