@@ -161,7 +161,7 @@ public class SignageJobsTests(AgentFixture agent)
         string Info() { try { return File.ReadAllText(info); } catch (IOException) { return ""; } }
         async Task Installed()
         {
-            for (var i = 0; i < 200 && (service.CheckingUpdate || Program.UpdateInProgress || !(File.Exists(info) && Info().Contains(PanelZip) && File.Exists(Path.Combine(panel, "Active", "index.html")))); i++) await Task.Delay(100);
+            for (var i = 0; i < 200 && (service.CheckingUpdate || Program.UpdateInProgress || !(Info().Contains(PanelZip) && File.Exists(Path.Combine(panel, "Active", "index.html")))); i++) await Task.Delay(100);
             Assert.Contains(PanelZip, File.ReadAllText(info));
             Assert.True(File.Exists(Path.Combine(panel, "Active", "index.html")));
         }
